@@ -1,0 +1,27 @@
+namespace BlendDock.Core.Health;
+
+public enum ProjectHealthState
+{
+    Ready,
+    NeedsAttention,
+    Blocked,
+    Unknown,
+}
+
+public enum FileHealthCheckTone
+{
+    Neutral,
+    Healthy,
+    Warning,
+    Problem,
+}
+
+/// <summary>
+/// Values rise with severity, so Problem compares greater than Warning and Healthy.
+/// </summary>
+public enum FileHealthSeverity
+{
+    Healthy = 0,
+    Warning = 1,
+    Problem = 2,
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BlendDock.App;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,138 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Runtime;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using BlendDock.Core.Models;
+using BlendDock.Core.Licensing;
+using BlendDock.Core.Statistics;
+using BlendDock.Infrastructure.Bootstrap;
+using BlendDock.Infrastructure.Licensing;
+using BlendDock.Infrastructure.Os;
+using BlendDock.Infrastructure.Projects;
+using BlendDock.Infrastructure.Processes;
+using BlendDock.Infrastructure.Settings;
+using Microsoft.Win32;
+
+
+namespace BlendDock.App;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Returns true when any file's launch state was set or removed.
+    /// </summary>
+    private async Task<bool> RefreshChangedTrackedFilesAsync(IReadOnlyList<BlenderFileSessionChange> changes)
+    {
+        var anyRegistered = false;
+        foreach (var change in changes)
+        {
+            // Thumbnails are stored only with premium access. A failed store is swallowed so the
+            // rest of the change is still processed.
+            if (!string.IsNullOrWhiteSpace(change.ViewportPreviewPath)
+                && runtime.CurrentAccess.Has(PremiumFeature.CustomThumbnails))
+            {
+                try
+                {
+                    await runtime.ViewportThumbnails.StoreAsync(
+                        change.CurrentFilePath,
+                        change.ViewportPreviewPath);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException or NotSupportedException)
+                {
+                }
+
+                // When a preview is present, an unchanged path is handled as a save whether or not
+                // IsSave is set, and the rename handling below is skipped.
+                if (string.Equals(
+                    change.PreviousFilePath,
+                    change.CurrentFilePath,
+                    StringComparison.OrdinalIgnoreCase))
+                {
+                    var saveProject = projectDocument.Projects.FirstOrDefault(project =>
+                        project.Files.Any(file => string.Equals(
+                            PathForCompare(file.FilePath),
+                            PathForCompare(change.CurrentFilePath),
+                            StringComparison.OrdinalIgnoreCase)));
+                    if (saveProject is not null)
+                    {
+                        await RefreshSavedFileAsync(new TrackedBlendFileChangedEventArgs(
+                            saveProject.Id,
+                            change.CurrentFilePath));
+                    }
+
+                    continue;
+                }
+            }
+
+            // An unchanged path means the file was saved in place, so only its tracked entry needs
+            // refreshing.
+            if (change.IsSave
+                && string.Equals(
+                change.PreviousFilePath,
+                change.CurrentFilePath,
+                StringComparison.OrdinalIgnoreCase))
+            {
+                var saveProject = projectDocument.Projects.FirstOrDefault(project =>
+                    project.Files.Any(file => string.Equals(
+                        PathForCompare(file.FilePath),
+                        PathForCompare(change.CurrentFilePath),
+                        StringComparison.OrdinalIgnoreCase)));
+                if (saveProject is not null)
+                {
+                    await RefreshSavedFileAsync(new TrackedBlendFileChangedEventArgs(
+                        saveProject.Id,
+                        change.CurrentFilePath));
+                }
+
+                continue;
+            }
+
+            // From here the file was saved under a new path. The old launch stops being tracked
+            // and the origin file's open state is dropped before the new path is looked up.
+            runtime.IncrementalSaves.Untrack(change.Launch);
+            var originProject = projectDocument.Projects.FirstOrDefault(project =>
+                project.Id == change.Launch.OriginProjectId);
+            var originFile = originProject?.Files.FirstOrDefault(file => file.Id == change.Launch.OriginFileId);
+            if (originFile is not null)
+            {
+                anyRegistered |= projectLaunchStates.Remove(originFile.Id);
+            }
+
+            // These comparisons are exact and case-sensitive, unlike the ones above. They match
+            // only when OriginProjectPath and CurrentFilePath are already in PathForCompare form.
+            var project = projectDocument.Projects.FirstOrDefault(project =>
+                PathForCompare(project.FilePath) == change.Launch.OriginProjectPath);
+            var candidate = project?.Files.FirstOrDefault(file =>
+                    PathForCompare(file.FilePath) == change.CurrentFilePath);
+            if (project is null || candidate is null)
+            {
+                // A new path that is not a file of the origin project is reported, not added.
+                QueueUnregisteredFileNotification(change, originProject?.Id ?? change.Launch.OriginProjectId);
+                continue;
+            }
+
+            projectLaunchStates[candidate.Id] = ProjectLaunchState.Open;
+            anyRegistered = true;
+            if (appSettings.TrackIncrementalSaves)
+            {
+                runtime.IncrementalSaves.Track(project.Id, candidate.FilePath, change.Launch);
+            }
+
+            // If persisting the opened mark fails, the in-memory open state stays set.
+            try
+            {
+                await runtime.Projects.MarkFileOpenedAsync(projectDocument, project.Id, candidate.Id);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+
+        return anyRegistered;
+    }
+}
