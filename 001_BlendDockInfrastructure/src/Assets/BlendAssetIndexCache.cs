@@ -49,7 +49,7 @@ public sealed class BlendAssetIndexCache : IBlendAssetIndexCache
         // enforces also caps what is parsed.
         if (!File.Exists(cacheFile) || new FileInfo(cacheFile).Length > MaximumCacheBytes)
         {
-            return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.Missing, null);
+            return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.NotIndexed, null);
         }
 
         // Only malformed JSON is reported as Missing; I/O errors and cancellation reach the
@@ -72,18 +72,18 @@ public sealed class BlendAssetIndexCache : IBlendAssetIndexCache
             // assets, counts as Missing rather than Stale.
             if (snapshot?.Fingerprint is null || snapshot.Assets is null || snapshot.Assets.Count > MaximumAssetCount)
             {
-                return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.Missing, null);
+                return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.NotIndexed, null);
             }
 
             // Without an expected fingerprint a valid snapshot is always Stale, never Fresh.
             var freshness = expectedFingerprint is not null && Matches(snapshot.Fingerprint, expectedFingerprint)
-                ? BlendDock.Core.Assets.BlendAssetIndexFreshness.Fresh
+                ? BlendDock.Core.Assets.BlendAssetIndexFreshness.Current
                 : BlendDock.Core.Assets.BlendAssetIndexFreshness.Stale;
             return new(freshness, snapshot);
         }
         catch (JsonException)
         {
-            return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.Missing, null);
+            return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.NotIndexed, null);
         }
     }
 

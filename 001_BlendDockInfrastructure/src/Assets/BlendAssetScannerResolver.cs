@@ -10,7 +10,7 @@ public static class BlendAssetScannerResolver
         ArgumentNullException.ThrowIfNull(installs);
 
         // Order of precedence: created version, then metadata version, then the user override.
-        var targetVersion = file.ResolvedCreatedVersion ?? file.Metadata?.Version ?? file.SelectedVersionOverride;
+        var targetVersion = file.ResolvedCreatedVersion ?? file.Metadata?.FormatVersion ?? file.SelectedVersionOverride;
         if (targetVersion is { } version)
         {
             var exact = installs.FirstOrDefault(install => install.Version == version);

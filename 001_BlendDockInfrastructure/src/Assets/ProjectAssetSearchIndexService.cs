@@ -100,7 +100,7 @@ public sealed class ProjectAssetSearchIndexService
     {
         // A recorded Missing status short-circuits the disk probe. A missing file gets no scanner
         // and no fingerprint.
-        bool fileExists = item.File.Status != ProjectFileStatus.Missing && File.Exists(item.File.FilePath);
+        bool fileExists = item.File.Status != ProjectFileStatus.FileMissing && File.Exists(item.File.FilePath);
         BlenderInstall? scanner = fileExists
             ? BlendAssetScannerResolver.Resolve(item.File, installs)
             : null;

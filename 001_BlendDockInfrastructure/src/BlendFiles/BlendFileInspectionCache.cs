@@ -31,21 +31,21 @@ public sealed class BlendFileInspectionCache : IBlendFileInspectionCache
 
     public async Task<BlendFileInspectionCacheResult> LoadAsync(
         string filePath,
-        BlendFileInspectionFingerprint expectedFingerprint,
+        BlendFileInspectionFingerprint? expectedFingerprint = null,
         CancellationToken cancellationToken = default)
     {
         var cacheFile = GetCacheFilePath(filePath);
 
         if (!File.Exists(cacheFile))
         {
-            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.Missing, null);
+            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.NotScanned, null);
         }
 
         var cacheFileInfo = new FileInfo(cacheFile);
         // Files over 16 MiB (16,777,216 bytes) are treated as missing and never read.
         if (cacheFileInfo.Length > MaximumCacheBytes)
         {
-            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.Missing, null);
+            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.NotScanned, null);
         }
 
         try
@@ -67,12 +67,12 @@ public sealed class BlendFileInspectionCache : IBlendFileInspectionCache
             // A snapshot without a fingerprint cannot be checked, so it counts as missing.
             if (snapshot?.Fingerprint is null)
             {
-                return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.Missing, null);
+                return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.NotScanned, null);
             }
 
             // A null expected fingerprint yields Stale, but the snapshot is still returned.
             var freshness = expectedFingerprint is not null && Matches(snapshot.Fingerprint, expectedFingerprint)
-                ? BlendFileInspectionFreshness.Fresh
+                ? BlendFileInspectionFreshness.Current
                 : BlendFileInspectionFreshness.Stale;
 
             return new BlendFileInspectionCacheResult(freshness, snapshot);
@@ -80,7 +80,7 @@ public sealed class BlendFileInspectionCache : IBlendFileInspectionCache
         catch (JsonException)
         {
             // Malformed JSON counts as missing; I/O errors and cancellation still propagate.
-            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.Missing, null);
+            return new BlendFileInspectionCacheResult(BlendFileInspectionFreshness.NotScanned, null);
         }
     }
 

@@ -1,4 +1,3 @@
-using BlendDock.Core.BlendDataChildren;
 
 using System.Text.Json;
 

@@ -27,7 +27,7 @@ public sealed class BlendFileSafetyCopyService
         // Only major and minor are used, so 4.2.1 and 4.2.3 share a suffix and are told apart by
         // the numbering.
         var versionSuffix = $"{targetVersion.Major}_{targetVersion.Minor}";
-        var filenameSuffix = kind == BlendFileSafetyCopyKind.TestCopy
+        var filenameSuffix = kind == BlendFileSafetyCopyKind.OpenAsCopy
             ? $"__test_in_{versionSuffix}"
             : $"__backup_before_{versionSuffix}";
 

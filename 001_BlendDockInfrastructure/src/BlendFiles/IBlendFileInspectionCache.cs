@@ -5,12 +5,12 @@ using BlendDock.Core.Inspection;
 namespace BlendDock.Infrastructure.BlendFiles;
 
 /// <summary>
-/// Unlike the asset index cache, this one requires a non-null expected fingerprint.
+/// A null expected fingerprint returns a cached snapshot as Stale.
 /// </summary>
 public interface IBlendFileInspectionCache
 {
     Task<BlendFileInspectionCacheResult> LoadAsync(
         string filePath,
-        BlendFileInspectionFingerprint expectedFingerprint,
+        BlendFileInspectionFingerprint? expectedFingerprint = null,
         CancellationToken cancellationToken = default);
 }

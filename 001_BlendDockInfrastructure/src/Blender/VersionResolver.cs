@@ -19,18 +19,18 @@ public sealed class VersionResolver
         var exactRelease = string.IsNullOrWhiteSpace(hash) ? null : releases?.FirstOrDefault(release => HashMatches(hash, release.BuildHash));
         if (install is not null)
         {
-            return new VersionResolution(install.Version, VersionMatchConfidence.Exact, install, true, true);
+            return new VersionResolution(install.Version, VersionMatchConfidence.ExactBuildHash, install, true, true);
         }
 
         if (exactRelease is not null)
         {
             var localMatch = installs.FirstOrDefault(candidate => candidate.Version == exactRelease.Version);
-            return new VersionResolution(exactRelease.Version, VersionMatchConfidence.Exact, localMatch, localMatch is not null, installs.Any(candidate => candidate.Version.Family == exactRelease.Version.Family));
+            return new VersionResolution(exactRelease.Version, VersionMatchConfidence.ExactBuildHash, localMatch, localMatch is not null, installs.Any(candidate => candidate.Version.Family == exactRelease.Version.Family));
         }
 
         var family = metadata.FormatVersion.Family;
         var familyInstalls = installs.Where(install => install.Version.Family == family).OrderByDescending(static install => install.Version).ToList();
-        return new VersionResolution(null, VersionMatchConfidence.Family, familyInstalls.FirstOrDefault(), InstalledExactRelease: false, DownloadCandidateAvailable: familyInstalls.Count > 0);
+        return new VersionResolution(null, VersionMatchConfidence.MajorMinorOnly, familyInstalls.FirstOrDefault(), ExactInstallAvailable: false, FamilyInstallAvailable: familyInstalls.Count > 0);
     }
 
     /// <summary>

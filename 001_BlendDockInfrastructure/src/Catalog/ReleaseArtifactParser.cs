@@ -49,9 +49,9 @@ public sealed partial class ReleaseArtifactParser
         "lts" => BuildChannel.Lts,
         "beta" => BuildChannel.Beta,
         "candidate" or "rc" or "release-candidate" => BuildChannel.ReleaseCandidate,
-        "alpha" or "experimental" => BuildChannel.Alpha,
+        "alpha" or "experimental" => BuildChannel.Experimental,
         "daily" => BuildChannel.Daily,
-        _ => BuildChannel.Official
+        _ => BuildChannel.Custom
     };
 
     private static CpuArchitecture ParseArchitecture(string value) => value.ToLowerInvariant() switch

@@ -41,13 +41,13 @@ public sealed partial class ReleaseCatalogClient
     public async Task<IReadOnlyList<ReleaseArtifact>> RefreshCurrentAsync(BlendDockSettings settings, CancellationToken cancellationToken = default)
     {
         var html = await GetStringAsync(DailyUri, cancellationToken).ConfigureAwait(false);
-        // Stable and LongTerm are always kept. The other channels depend on the settings. Because
+        // Stable and Lts are always kept. The other channels depend on the settings. Because
         // && binds tighter than ||, each setting only gates its own channels.
         var artifacts = ParseArtifactLinks(DailyUri, html)
             .Where(artifact =>
-                artifact.Channel is BuildChannel.Stable or BuildChannel.LongTerm ||
+                artifact.Channel is BuildChannel.Stable or BuildChannel.Lts ||
                 settings.IncludeDailyBuilds && artifact.Channel == BuildChannel.Daily ||
-                settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Alpha or BuildChannel.Beta or BuildChannel.Experimental)
+                settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Beta or BuildChannel.Experimental)
             .ToList();
         await MergeAndSaveAsync(artifacts, cancellationToken).ConfigureAwait(false);
         return Order(artifacts);
@@ -130,7 +130,7 @@ public sealed partial class ReleaseCatalogClient
         BlenderVersion? requestedVersion = null)
     {
         var maintained = artifacts
-            .Where(artifact => artifact.Channel == BuildChannel.LongTerm)
+            .Where(artifact => artifact.Channel == BuildChannel.Lts)
             .Select(artifact => artifact.Version)
             .Distinct()
             .ToList();
@@ -249,7 +249,7 @@ public sealed partial class ReleaseCatalogClient
         IReadOnlyCollection<BlenderVersion> ltsFamilies)
     {
         // Only official archive paths can prove LTS ownership; filenames alone cannot. Inside the
-        // archive a family is either LongTerm or Stable, and any other host keeps its parsed channel.
+        // archive a family is either Lts or Stable, and any other host keeps its parsed channel.
         if (!artifact.DownloadUri.IdnHost.Equals("download.blender.org", StringComparison.OrdinalIgnoreCase) ||
             !artifact.DownloadUri.AbsolutePath.StartsWith("/release/", StringComparison.OrdinalIgnoreCase))
         {
@@ -259,7 +259,7 @@ public sealed partial class ReleaseCatalogClient
         // Families are compared by major.minor only. For example, 4.2.7 counts as LTS when 4.2 is
         // listed.
         var expected = ltsFamilies.Any(family => family.Family == artifact.Version.Family)
-            ? BuildChannel.LongTerm
+            ? BuildChannel.Lts
             : BuildChannel.Stable;
         // A copy is made only when the channel actually changes.
         return artifact.Channel == expected ? artifact : artifact with { Channel = expected };

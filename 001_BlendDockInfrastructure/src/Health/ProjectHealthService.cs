@@ -53,7 +53,7 @@ public sealed class ProjectHealthService
                 snapshot is not null,
                 sourceChanged,
                 snapshot?.Dependencies.Count(dependency => dependency.Availability == BlendFileDependencyAvailability.Missing) ?? 0,
-                snapshot?.Dependencies.Count(dependency => dependency.Availability == BlendFileDependencyAvailability.Unresolved) ?? 0));
+                snapshot?.Dependencies.Count(dependency => dependency.Availability == BlendFileDependencyAvailability.Unverified) ?? 0));
         }
 
         return ProjectHealthEvaluator.Evaluate(files, project.PreferredBlenderVersion, fileAnalyses);

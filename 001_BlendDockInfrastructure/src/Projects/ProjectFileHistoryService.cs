@@ -34,7 +34,7 @@ public sealed class ProjectFileHistoryService
                 selectedFileId,
                 manualCandidates,
                 currentFileId,
-                isAutomatic: false);
+                requireSequence: false);
         }
 
         if (selected.IsIncrementalGroupingExcluded ||
@@ -68,7 +68,7 @@ public sealed class ProjectFileHistoryService
             selectedFileId,
             automaticCandidates,
             currentFileId,
-            isAutomatic: true);
+            requireSequence: true);
     }
 
     public bool HasReliableAutomaticFamily(ProjectGroup project, Guid fileId)
@@ -118,5 +118,5 @@ public sealed class ProjectFileHistoryService
             file.Name,
             sequence,
             file.LastActivityUtc ?? file.Metadata?.LastModifiedUtc ?? file.LastSeenUtc,
-            file.Status is ProjectFileStatus.Missing or ProjectFileStatus.Inaccessible);
+            file.Status is not (ProjectFileStatus.FileMissing or ProjectFileStatus.UnreadableFile));
 }

@@ -886,10 +886,10 @@ public sealed class ProjectRegistryService
             throw new InvalidDataException($"Blender reported {exactVersion}, but the file header reports the {metadata.FormatVersion.Family} family.");
         }
         entry.ResolvedCreatedVersion = exactVersion;
-        entry.VersionConfidence = VersionMatchConfidence.Verified;
+        entry.VersionConfidence = VersionMatchConfidence.ExactVersion;
         entry.Status = installs.Any(install => install.Version == exactVersion)
             ? ProjectFileStatus.Ready
-            : ProjectFileStatus.NeedsInstall;
+            : ProjectFileStatus.ExactVersionMissing;
         entry.LastSeenUtc = DateTimeOffset.UtcNow;
 
         await SaveAsync(document, cancellationToken).ConfigureAwait(false);
@@ -1000,16 +1000,16 @@ public sealed class ProjectRegistryService
         var changed = false;
         foreach (var file in files)
         {
-            if (file.Status is ProjectFileStatus.Missing or ProjectFileStatus.DamagedOrUnreadable or ProjectFileStatus.Upgrading)
+            if (file.Status is ProjectFileStatus.FileMissing or ProjectFileStatus.UnreadableFile or ProjectFileStatus.AlreadyOpen)
             {
                 continue;
             }
             if (file.ResolvedCreatedVersion is { } exactVersion &&
-                file.VersionConfidence is VersionMatchConfidence.Verified or VersionMatchConfidence.UserConfirmed)
+                file.VersionConfidence is VersionMatchConfidence.ExactVersion or VersionMatchConfidence.ExactBuildHash)
             {
                 var status = installs.Any(install => install.Version == exactVersion)
                     ? ProjectFileStatus.Ready
-                    : ProjectFileStatus.NeedsInstall;
+                    : ProjectFileStatus.ExactVersionMissing;
                 if (file.Status != status)
                 {
                     file.Status = status;
@@ -1020,8 +1020,8 @@ public sealed class ProjectRegistryService
 
             var newStatus = file.Metadata is { } metadata &&
                             installs.Any(install => install.Version.Family == metadata.FormatVersion.Family)
-                ? ProjectFileStatus.NeedsFamily
-                : ProjectFileStatus.NeedsFamilyInstall;
+                ? ProjectFileStatus.ExactPatchUnknown
+                : ProjectFileStatus.VersionFamilyMissing;
             if (file.Status != newStatus)
             {
                 file.Status = newStatus;
@@ -1244,7 +1244,7 @@ public sealed class ProjectRegistryService
     {
         if (!File.Exists(file.FilePath))
         {
-            file.Status = ProjectFileStatus.Missing;
+            file.Status = ProjectFileStatus.FileMissing;
             return;
         }
 
@@ -1262,22 +1262,23 @@ public sealed class ProjectRegistryService
             file.ResolvedCreatedVersion = resolution.CreatedVersion;
             file.VersionConfidence = resolution.Confidence;
             // Status order: an exact install means Ready. A version inferred only from the header
-            // becomes NeedsFamily if an install of that family exists, else NeedsFamilyInstall.
-            // Any other confidence without an exact install becomes NeedsInstall.
+            // becomes ExactPatchUnknown if an install of that family exists, else
+            // VersionFamilyMissing. Any other confidence without an exact install becomes
+            // ExactVersionMissing.
             file.Status = resolution.ExactInstallAvailable ? ProjectFileStatus.Ready
-                : resolution.Confidence == VersionMatchConfidence.HeaderInferred && resolution.FamilyInstallAvailable
-                    ? ProjectFileStatus.NeedsFamily
-                    : resolution.Confidence == VersionMatchConfidence.HeaderInferred
-                        ? ProjectFileStatus.NeedsFamilyInstall
-                        : ProjectFileStatus.NeedsInstall;
+                : resolution.Confidence == VersionMatchConfidence.MajorMinorOnly && resolution.FamilyInstallAvailable
+                    ? ProjectFileStatus.ExactPatchUnknown
+                    : resolution.Confidence == VersionMatchConfidence.MajorMinorOnly
+                        ? ProjectFileStatus.VersionFamilyMissing
+                        : ProjectFileStatus.ExactVersionMissing;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             // Existence is checked again, so a file deleted during the read is reported as Missing
             // rather than damaged.
             file.Status = File.Exists(file.FilePath)
-                ? ProjectFileStatus.DamagedOrUnreadable
-                : ProjectFileStatus.Missing;
+                ? ProjectFileStatus.UnreadableFile
+                : ProjectFileStatus.FileMissing;
         }
     }
 

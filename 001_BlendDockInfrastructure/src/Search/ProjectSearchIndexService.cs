@@ -58,7 +58,7 @@ public sealed class ProjectSearchIndexService
             {
                 results.Add(new ProjectSearchDocument
                 {
-                    Kind = ProjectSearchDocumentKind.ProjectFileGroup,
+                    Kind = ProjectSearchDocumentKind.Group,
                     ProjectId = project.Id,
                     ProjectName = project.Name,
                     GroupId = group.Id,
@@ -84,7 +84,7 @@ public sealed class ProjectSearchIndexService
                     result,
                     file.ResolvedCreatedVersion ?? (file.Metadata is not null ? null : file.SelectedVersionOverride),
                     file.Metadata?.FormatVersion.Family,
-                    file.Status != ProjectFileStatus.MissingFile));
+                    file.Status != ProjectFileStatus.FileMissing));
             }
         }
 
@@ -157,11 +157,11 @@ public sealed class ProjectSearchIndexService
         var missingCount = dependencies.Count(dependency => dependency.Availability == BlendFileDependencyAvailability.Missing);
         var health = item.Document.Health;
         var healthText = item.Document.HealthText;
-        // A missing dependency only raises a null or Healthy status to Info. Worse severities and
+        // A missing dependency only raises a null or Healthy status to Warning. Worse severities and
         // their text are kept.
         if (missingCount > 0 && health is null or FileHealthSeverity.Healthy)
         {
-            health = FileHealthSeverity.Info;
+            health = FileHealthSeverity.Warning;
             // For example, "Healthy. Fine" becomes "Healthy. Fine Missing external files."
             healthText = string.IsNullOrWhiteSpace(healthText)
                 ? "Missing external files"
@@ -202,18 +202,18 @@ public sealed class ProjectSearchIndexService
         ProjectFileEntry file,
         IReadOnlySet<string> openPaths)
     {
-        var fileExists = file.Status != ProjectFileStatus.MissingFile;
-        var nameMatchesPath = fileExists && file.Status != ProjectFileStatus.Unreadable;
+        var fileExists = file.Status != ProjectFileStatus.FileMissing;
+        var nameMatchesPath = fileExists && file.Status != ProjectFileStatus.UnreadableFile;
         var scanSucceeded = file.Status
-            is not (ProjectFileStatus.VersionUnknown
-            or ProjectFileStatus.BlenderVersionMissing);
+            is not (ProjectFileStatus.ExactVersionMissing
+            or ProjectFileStatus.VersionFamilyMissing);
         var health = FileHealthEvaluator.Evaluate(file, fileExists, nameMatchesPath, scanSucceeded);
         var preferredMismatch = ProjectHealthEvaluator.IsPreferredVersionMismatch(
             file,
             project.PreferredBlenderVersion);
         return new ProjectSearchDocument
         {
-            Kind = ProjectSearchDocumentKind.ProjectFile,
+            Kind = ProjectSearchDocumentKind.File,
             ProjectId = project.Id,
             ProjectName = project.Name,
             GroupId = group?.Id,
@@ -228,7 +228,7 @@ public sealed class ProjectSearchIndexService
             IsCurrentlyOpen = IsOpen(file.FilePath, openPaths),
             FileStatus = file.Status,
             Health = preferredMismatch && health.Severity == FileHealthSeverity.Healthy
-                ? FileHealthSeverity.Info
+                ? FileHealthSeverity.Warning
                 : health.Severity,
             StatusText = StatusText(file.Status),
             HealthText = preferredMismatch
@@ -309,11 +309,11 @@ public sealed class ProjectSearchIndexService
 
     private static string StatusText(ProjectFileStatus status) => status switch
     {
-        ProjectFileStatus.MissingFile => "File missing",
-        ProjectFileStatus.Unreadable => "File unreadable",
-        ProjectFileStatus.VersionUnknown or ProjectFileStatus.BlenderVersionMissing => "Blender version missing",
-        ProjectFileStatus.UnknownPatch => "Exact patch unknown",
-        ProjectFileStatus.CurrentlyOpen => "Currently open",
+        ProjectFileStatus.FileMissing => "File missing",
+        ProjectFileStatus.UnreadableFile => "File unreadable",
+        ProjectFileStatus.ExactVersionMissing or ProjectFileStatus.VersionFamilyMissing => "Blender version missing",
+        ProjectFileStatus.ExactPatchUnknown => "Exact patch unknown",
+        ProjectFileStatus.AlreadyOpen => "Currently open",
         _ => "Ready"
     };
 

@@ -12,12 +12,12 @@ public static class FileHealthEvaluator
     {
         var checks = new List<FileHealthCheck>
         {
-            new("File", exists ? "Available" : "Missing", exists ? FileHealthCheckTone.Good : FileHealthCheckTone.Problem),
-            new("Read access", readable ? "Readable" : "Unavailable", readable ? FileHealthCheckTone.Good : FileHealthCheckTone.Problem),
-            new("Blender version", selectedVersionAvailable ? "Installed" : "Not installed", selectedVersionAvailable ? FileHealthCheckTone.Good : FileHealthCheckTone.Warning),
+            new("File", exists ? "Available" : "Missing", exists ? FileHealthCheckTone.Healthy : FileHealthCheckTone.Problem),
+            new("Read access", readable ? "Readable" : "Unavailable", readable ? FileHealthCheckTone.Healthy : FileHealthCheckTone.Problem),
+            new("Blender version", selectedVersionAvailable ? "Installed" : "Not installed", selectedVersionAvailable ? FileHealthCheckTone.Healthy : FileHealthCheckTone.Warning),
             new("Version evidence", VersionEvidence(file), file.VersionConfidence == VersionMatchConfidence.MajorMinorOnly || file.Status == ProjectFileStatus.ExactPatchUnknown
                 ? FileHealthCheckTone.Warning
-                : file.VersionConfidence == VersionMatchConfidence.Unknown ? FileHealthCheckTone.Neutral : FileHealthCheckTone.Good)
+                : file.VersionConfidence == VersionMatchConfidence.Unknown ? FileHealthCheckTone.Neutral : FileHealthCheckTone.Healthy)
         };
 
         // Missing is tested before readability, so an entry that fails both reports as missing and
@@ -26,7 +26,7 @@ public static class FileHealthEvaluator
             return new FileHealthResult(FileHealthSeverity.Problem, "File missing", "Relink this entry to its current .blend file location.", checks);
         if (!readable || file.Status == ProjectFileStatus.UnreadableFile)
             return new FileHealthResult(FileHealthSeverity.Problem, "File unreadable", "Windows could not read this .blend file.", checks);
-        if (!selectedVersionAvailable || file.Status is ProjectFileStatus.VersionMissing or ProjectFileStatus.NoBlenderOpenThisVersion)
+        if (!selectedVersionAvailable || file.Status is ProjectFileStatus.ExactVersionMissing or ProjectFileStatus.VersionFamilyMissing)
             return new FileHealthResult(FileHealthSeverity.Warning, "Blender version missing", "The selected Blender version is not installed.", checks);
         // This is reached only when the chosen version is installed, so an installed override
         // still warns.

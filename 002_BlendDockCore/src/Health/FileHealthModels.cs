@@ -1,13 +1,5 @@
 namespace BlendDock.Core.Health;
 
-public enum ProjectHealthState
-{
-    Ready,
-    NeedsAttention,
-    Blocked,
-    Unknown,
-}
-
 public enum FileHealthCheckTone
 {
     Neutral,

@@ -67,7 +67,7 @@ public static class ProjectHealthEvaluator
                 (analysisByFile.TryGetValue(file.Id, out var stateCheck) && !stateCheck.IsAvailable);
             if (missing) { missingFiles++; issueIds.Add(file.Id); }
 
-            if (file.Status is ProjectFileStatus.VersionMissing or ProjectFileStatus.NoBlenderOpenThisVersion)
+            if (file.Status is ProjectFileStatus.ExactVersionMissing or ProjectFileStatus.VersionFamilyMissing)
             { missingVersions++; issueIds.Add(file.Id); }
 
             if (IsPreferredVersionMismatch(file, preferredVersion))

@@ -73,10 +73,10 @@ public static class FileHistoryProjector
                 IsCurrent: candidate.FileId == ordered[currentIndex].FileId,
                 IsSelected: candidate.FileId == selectedFileId,
                 Relation: index < currentIndex
-                    ? FileHistoryRelation.Previous
+                    ? FileHistoryRelation.Prior
                     : index == currentIndex
                         ? FileHistoryRelation.Current
-                        : FileHistoryRelation.Newer))
+                        : FileHistoryRelation.Later))
             .Reverse()
             .ToArray();
         var current = entries.Single(entry => entry.IsCurrent);

@@ -5,5 +5,5 @@ namespace BlendDock.Core.Inspection;
 /// </summary>
 public sealed record BlendFileInspectionCacheResult(
     BlendFileInspectionFreshness Freshness,
-    BlendFileInspectionSnapshot Snapshot
+    BlendFileInspectionSnapshot? Snapshot
 );

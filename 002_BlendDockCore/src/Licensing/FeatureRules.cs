@@ -1,5 +1,3 @@
-using BlendDock.Core.Persistence;
-
 namespace BlendDock.Core.Licensing;
 
 public static class FeatureRules

@@ -6,7 +6,7 @@ public sealed record BlendFileMetadata(
     string FilePath,
     int FormatVersionCode,
     int FileSubversion,
-    string BuildHash,
+    string? BuildHash,
     bool IsCompressed,
     DateTimeOffset LastModifiedUtc)
 {

@@ -21,7 +21,7 @@ public sealed class ProjectFileEntry
     public BlendFileMetadata? Metadata { get; set; }
     public BlenderVersion? ResolvedCreatedVersion { get; set; }
     public VersionMatchConfidence VersionConfidence { get; set; } = VersionMatchConfidence.Unknown;
-    public ProjectFileStatus Status { get; set; } = ProjectFileStatus.Active;
+    public ProjectFileStatus Status { get; set; } = ProjectFileStatus.Ready;
     public DateTimeOffset? LastSeenUtc { get; set; }
     public DateTimeOffset? LastActivityUtc { get; set; }
     public DateTimeOffset? LastOpenedUtc { get; set; }

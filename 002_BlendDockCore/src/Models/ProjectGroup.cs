@@ -41,7 +41,7 @@ public sealed class ProjectRegistryDocument
     /// current.
     /// </summary>
     public int SchemaVersion { get; set; } = CurrentSchemaVersion;
-    public ProjectGroupSortField SortField { get; set; } = ProjectGroupSortField.Modified;
+    public ProjectGroupSortField SortField { get; set; } = ProjectGroupSortField.LatestEdit;
     public SortDirection SortDirection { get; set; } = SortDirection.Descending;
     public List<ProjectGroup> Projects { get; set; } = [];
 }

@@ -9,7 +9,7 @@ public sealed record ReleaseArtifact(
     PackageKind PackageKind,
     Uri DownloadUri,
     Uri ChecksumUri,
-    string BuildHash,
+    string BuildHash = "",
     DateTimeOffset? PublishedUtc = null)
 {
     /// <summary>

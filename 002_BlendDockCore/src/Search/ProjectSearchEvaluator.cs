@@ -54,10 +54,10 @@ public static class ProjectSearchEvaluator
         if (filters.HasFlag(ProjectSearchQuickFilter.CurrentlyOpen) && !document.IsCurrentlyOpen) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.MissingFile) && document.FileStatus != ProjectFileStatus.FileMissing) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.MissingBlenderVersion) &&
-            document.FileStatus is not (ProjectFileStatus.WrongBlenderMajor or ProjectFileStatus.InvalidVersion)) return false;
+            document.FileStatus is not (ProjectFileStatus.ExactVersionMissing or ProjectFileStatus.VersionFamilyMissing)) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.MissingExternalFiles) && document.MissingExternalFileCount <= 0) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.HealthWarnings) &&
-            document.Health is not (FileHealthSeverity.Warning or FileHealthSeverity.Critical)) return false;
+            document.Health is not (FileHealthSeverity.Warning or FileHealthSeverity.Problem)) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.AnalysisOutdated) &&
             document.InspectionFreshness != BlendFileInspectionFreshness.Stale) return false;
         if (filters.HasFlag(ProjectSearchQuickFilter.HasTimeline) && !document.HasTimeline) return false;

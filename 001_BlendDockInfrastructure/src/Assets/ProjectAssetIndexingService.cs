@@ -1,0 +1,6 @@
+// TODO-SKELETON
+namespace BlendDock.Infrastructure.Assets;
+public sealed class ProjectAssetIndexingService
+{
+    public ProjectAssetIndexingService(BlendAssetIndexService service, IBlendAssetIndexCache cache, BlendAssetIndexCoordinator coordinator) { }
+}

@@ -1,0 +1,6 @@
+// TODO-SKELETON
+namespace BlendDock.Infrastructure.Blender;
+public sealed class BlenderBuildVersionLookup
+{
+    public BlenderBuildVersionLookup(HttpClient httpClient) { }
+}
