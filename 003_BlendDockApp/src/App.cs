@@ -18,6 +18,9 @@ public class App : Application
     private BlendDockRuntime? runtime;
     private CrashLogService? crashLogs;
 
+    [STAThread]
+    public static int Main() => new App().Run();
+
     /// <summary>
     /// Startup either applies a pending update and exits, or builds the runtime and window. In
     /// capture mode it then stages the requested interface state, saves a screenshot of the client

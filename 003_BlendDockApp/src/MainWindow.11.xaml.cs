@@ -12,7 +12,6 @@ using BlendDock.Infrastructure.Catalog;
 using BlendDock.Infrastructure.Downloads;
 using BlendDock.Infrastructure.Processes;
 using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Proxy;
 using BlendDock.Infrastructure.Runtime;
 using System.Text.Json;
 using Microsoft.Win32;

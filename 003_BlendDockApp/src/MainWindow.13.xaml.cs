@@ -16,7 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using BlendDock.Core.Models;
-using BlendDock.Core.Services;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.BlendFiles;
 

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using BlendDock.App.Rendering;
 using BlendDock.Core;
 using BlendDock.Infrastructure;
 using Media = System.Windows.Media;

@@ -14,19 +14,10 @@ using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using BlendDock.Core.Analysis;
 using BlendDock.Core.Models;
-using BlendDock.Core.FileBrowser;
-using BlendDock.Core.ProductionMetadata;
-using BlendDock.Core.Render;
-using BlendDock.Core.RenderQueue;
 using BlendDock.Core.Search;
-using BlendDock.Core.SourceControl;
-using BlendDock.Core.Status;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure;
-using CoreProjectPlayback = BlendDock.Core.Projects.ProjectPlaybackMetadata;
-using CoreProjectPlaybackReader = BlendDock.Core.Projects.ProjectPlaybackMetadataReader;
 
 namespace BlendDock.App;
 

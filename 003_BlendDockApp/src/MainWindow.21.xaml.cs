@@ -60,13 +60,12 @@ public partial class MainWindow : Window
         public long LastWriteUtcTicks { get; init; } = LastWriteUtcTicks;
     }
 
-    public sealed record GlobalSearchResultItem
+    public sealed partial record GlobalSearchResultItem
     {
         /// <summary>
-        /// null! only silences the compiler; every property below reads Document, so it must be set
-        /// when the item is created.
+        /// Set from the positional parameter; every property below reads Document.
         /// </summary>
-        public ProjectSearchDocument Document { get; init; } = null!;
+        public ProjectSearchDocument Document { get; init; } = Document;
 
         public string Name => Document.Name;
         public string ProjectName => Document.ProjectName;

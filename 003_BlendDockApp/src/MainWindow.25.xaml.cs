@@ -3,21 +3,12 @@ using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using BlendDock.App.Services;
-using BlendDock.Core.Abstractions;
-using BlendDock.Core.Ai;
-using BlendDock.Core.Discovery;
-using BlendDock.Core.Downloads;
 using BlendDock.Core.History;
 using BlendDock.Core.Models;
-using BlendDock.Core.Profiles;
-using BlendDock.Core.Update;
 using BlendDock.Core.Versioning;
-using BlendDock.Infrastructure.Abstractions;
 using BlendDock.Infrastructure.Downloads;
 using BlendDock.Infrastructure.Processes;
 using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Stores;
 
 namespace BlendDock.App;
 

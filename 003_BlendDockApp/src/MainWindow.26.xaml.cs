@@ -9,13 +9,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using BlendDock.Core.Models;
 using BlendDock.Core.Licensing;
-using BlendDock.Core.Statistics;
-using BlendDock.Infrastructure.Bootstrap;
 using BlendDock.Infrastructure.Licensing;
-using BlendDock.Infrastructure.Os;
 using BlendDock.Infrastructure.Projects;
 using BlendDock.Infrastructure.Processes;
-using BlendDock.Infrastructure.Settings;
 using Microsoft.Win32;
 
 

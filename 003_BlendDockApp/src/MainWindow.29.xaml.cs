@@ -7,13 +7,8 @@ using System.Text.Json;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using BlendDock.Core.Downloads;
 using BlendDock.Core.Licensing;
 using BlendDock.Core.Models;
-using BlendDock.Core.Paths;
-using BlendDock.Core.Projects;
-using BlendDock.Core.Storage;
-using BlendDock.Core.Versions;
 using BlendDock.Infrastructure;
 using BlendDock.App.Inspector;
 

@@ -10,19 +10,12 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using BlendDock.App.Inspector;
-using BlendDock.Core.Abstractions;
 using BlendDock.Core.Health;
 using BlendDock.Core.Models;
-using BlendDock.Core.Queries;
 using BlendDock.Core.Search;
 using BlendDock.Core.Versioning;
-using BlendDock.Infrastructure.Files;
-using BlendDock.Infrastructure.Http;
-using BlendDock.Infrastructure.Diagnostics;
 using BlendDock.Infrastructure.Installs;
-using BlendDock.Infrastructure.Launching;
 using BlendDock.Infrastructure.Persistence;
-using BlendDock.Infrastructure.State;
 
 namespace BlendDock.App;
 

@@ -8,15 +8,10 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
-using BlendDock.Infrastructure.Backup;
-using BlendDock.Infrastructure.Favorites;
 using BlendDock.Infrastructure.Projects;
 using BlendDock.Infrastructure.Processes;
-using BlendDock.Infrastructure.UiState;
 using BlendDock.Core.Models;
-using BlendDock.Core.Services;
 using BlendDock.Infrastructure.Updates;
-using BlendDock.Infrastructure.Ipc;
 using DragDrop = System.Windows.DragDrop;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

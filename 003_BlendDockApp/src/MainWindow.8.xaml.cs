@@ -6,20 +6,11 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using BlendDock.Core.Diagnostics;
-using BlendDock.Core.Launching;
 using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure;
 using BlendDock.Infrastructure.Catalog;
-using BlendDock.Infrastructure.Diagnostics;
-using BlendDock.Infrastructure.Installations;
-using BlendDock.Infrastructure.IO;
-using BlendDock.Infrastructure.Launching;
 using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Serialization;
-using BlendDock.Infrastructure.Settings;
-using BlendDock.Infrastructure.Shell;
 
 namespace BlendDock.App;
 

@@ -12,14 +12,10 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using BlendDock.App.FileEvents;
-using BlendDock.App.LocalData;
-using BlendDock.App.Design;
 using BlendDock.App.Inspector;
 using BlendDock.Core.Licensing;
 using BlendDock.Core.Models;
 using BlendDock.Infrastructure.Blender;
-using BlendDock.Infrastructure.Storage;
 using BlendDock.Infrastructure.Runtime;
 
 namespace BlendDock.App;

@@ -1,0 +1,17 @@
+global using System.ComponentModel;
+global using System.Diagnostics;
+global using System.Globalization;
+global using System.IO;
+global using System.Net.Http;
+global using System.Windows;
+global using System.Windows.Controls;
+global using System.Windows.Controls.Primitives;
+global using System.Windows.Input;
+global using System.Windows.Interop;
+global using System.Windows.Media;
+global using System.Windows.Media.Animation;
+global using System.Windows.Threading;
+global using BlendDock.App.Inspector;
+global using BlendDock.App.Onboarding;
+global using BlendDock.Core.Models;
+global using BlendDock.Core.Versioning;

@@ -1,0 +1,3 @@
+// TODO-SKELETON
+namespace BlendDock.App.Inspector;
+public partial class InspectorPanel : UserControl { }
