@@ -289,9 +289,9 @@ public partial class MainWindow : Window
                 : Visibility.Collapsed;
             // Shown when either the stored entry status or the displayed row status reports the
             // file missing.
-            RelinkMissingFileButton.Visibility = entry?.Status == ProjectFileStatus.MissingOriginal
+            RelinkMissingFileButton.Visibility = entry?.Status == ProjectFileStatus.FileMissing
                 || file.Status == "File missing" ? Visibility.Visible : Visibility.Collapsed;
-            RescanExactVersionButton.Visibility = entry?.Status == ProjectFileStatus.MissingRequiredBlender
+            RescanExactVersionButton.Visibility = entry?.Status == ProjectFileStatus.ExactVersionMissing
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }

@@ -335,7 +335,7 @@ public partial class MainWindow : Window
 
                     break;
 
-                case PendingConfirmation.DeleteUserData:
+                case PendingConfirmation.ResetUserData:
                     CancellationTokenSource cancellation = new();
                     deleteUserDataCancellation = cancellation;
                     SetUserDataBusy(true);
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            if (pendingConfirmation != PendingConfirmation.DeleteUserData)
+            if (pendingConfirmation != PendingConfirmation.ResetUserData)
             {
                 CloseConfirmation();
             }
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
-            if (pendingConfirmation == PendingConfirmation.DeleteUserData)
+            if (pendingConfirmation == PendingConfirmation.ResetUserData)
             {
                 SetUserDataBusy(false);
                 SetUserDataStatus(exception.Message, true);
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         // Both plans are made up front so their destination paths can be shown before the choice,
         // and the same plan objects are later executed.
         BlendFileSafetyCopyPlan copyPlan = runtime.SafetyCopies.Plan(file.FilePath, selectedVersion, BlendFileSafetyCopyKind.OpenAsCopy);
-        BlendFileSafetyCopyPlan backupPlan = runtime.SafetyCopies.Plan(file.FilePath, selectedVersion, BlendFileSafetyCopyKind.BackupAndOpen);
+        BlendFileSafetyCopyPlan backupPlan = runtime.SafetyCopies.Plan(file.FilePath, selectedVersion, BlendFileSafetyCopyKind.Backup);
         // Falls back from the exact created version to the metadata format family, then to
         // "Unknown".
         string savedVersion = file.ResolvedCreatedVersion is { } created
@@ -498,7 +498,7 @@ public partial class MainWindow : Window
         CloseSafeOpenDecision();
     }
     private async void BackupAndOpenSafeOpen_Click(object sender, RoutedEventArgs e)
-        => await ExecuteSafeOpenAsync(BlendFileSafetyCopyKind.BackupAndOpen);
+        => await ExecuteSafeOpenAsync(BlendFileSafetyCopyKind.Backup);
     private async void OpenAsCopySafeOpen_Click(object sender, RoutedEventArgs e)
         => await ExecuteSafeOpenAsync(BlendFileSafetyCopyKind.OpenAsCopy);
 
@@ -538,7 +538,7 @@ public partial class MainWindow : Window
             // Once the copy exists, Cancel no longer cancels; CancelSafeOpen_Click sees no source
             // and closes the dialog instead.
             safeOpenCancellation = null;
-            if (kind == BlendFileSafetyCopyKind.BackupAndOpen)
+            if (kind == BlendFileSafetyCopyKind.Backup)
             {
                 CloseSafeOpenDecision();
                 // After a backup the original file is opened, not the backup.
@@ -548,7 +548,7 @@ public partial class MainWindow : Window
 
             // Used as is when the copy is not registered; replaced by the registered entry when
             // registration succeeds.
-            ProjectFileEntry copy = new ProjectFileEntry { FilePath = createdPath, ResolvedCreatedVersion = file.ResolvedCreatedVersion, SelectedVersionOverride = targetVersion, Status = ProjectFileStatus.Unchecked };
+            ProjectFileEntry copy = new ProjectFileEntry { FilePath = createdPath, ResolvedCreatedVersion = file.ResolvedCreatedVersion, SelectedVersionOverride = targetVersion, Status = ProjectFileStatus.Ready };
             Exception? registrationFailure = null;
             if (RegisterSafeOpenCopyCheckBox.IsChecked == true)
             {

@@ -262,7 +262,7 @@ private static bool MatchesChannel(BuildChannel channel, string category)
         {
             "LTS" => channel == BuildChannel.Lts,
             "Stable" => channel == BuildChannel.Stable,
-            "Experimental" => channel is BuildChannel.Alpha or BuildChannel.Beta or BuildChannel.Candidate,
+            "Experimental" => channel is BuildChannel.Experimental or BuildChannel.Beta or BuildChannel.ReleaseCandidate,
             "Daily" => channel == BuildChannel.Daily,
             _ => false
         };

@@ -102,16 +102,16 @@ public partial class MainWindow : Window
             // Casting to nullable makes Max return null when there are no Release artifacts,
             // instead of throwing on an empty sequence.
             var latestStable = artifacts
-                .Where(artifact => artifact.Channel is BuildChannel.Release)
+                .Where(artifact => artifact.Channel is BuildChannel.Stable)
                 .Select(artifact => (BlenderVersion?)artifact.Version)
                 .Max();
             var all = artifacts
                 .Where(artifact =>
                     artifact.Architecture is CpuArchitecture.X64 &&
-                    artifact.PackageKind is PackageKind.Archive &&
-                    (artifact.Channel is BuildChannel.Lts or BuildChannel.Release ||
+                    artifact.PackageKind is PackageKind.Zip &&
+                    (artifact.Channel is BuildChannel.Lts or BuildChannel.Stable ||
                         (settings.IncludeDailyBuilds && artifact.Channel is BuildChannel.Daily) ||
-                        (settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Patch or BuildChannel.Rc or BuildChannel.Alpha)) &&
+                        (settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Experimental or BuildChannel.ReleaseCandidate or BuildChannel.Experimental)) &&
                     (requestedVersion is null || artifact.Version.Family == requestedVersion.Value.Family))
                 .GroupBy(artifact => (artifact.Version, artifact.Channel))
                 .Select(group => group.First())

@@ -38,8 +38,8 @@ public partial class MainWindow
         var previewInstalls = new[]
         {
             new BlenderInstall("preview-managed", new BlenderVersion(5, 0, 1), @"C:\Users\User\AppData\Local\BlendDock\Blender\blender-5.0.1\blender.exe", "a3db93c5b259", BuildChannel.Stable, CpuArchitecture.X64, true),
-            new BlenderInstall("preview-system", new BlenderVersion(4, 5, 0), @"C:\Program Files\Blender Foundation\Blender 4.5\blender.exe", "8cb6b388974a", BuildChannel.LongTermSupport, CpuArchitecture.X64, false, "msiexec.exe /x {PREVIEW}"),
-            new BlenderInstall("preview-portable", new BlenderVersion(3, 6, 21), @"D:\Tools\Blender 3.6.21\blender.exe", "e7f18247b228", BuildChannel.LongTermSupport, CpuArchitecture.X64)
+            new BlenderInstall("preview-system", new BlenderVersion(4, 5, 0), @"C:\Program Files\Blender Foundation\Blender 4.5\blender.exe", "8cb6b388974a", BuildChannel.Lts, CpuArchitecture.X64, false, "msiexec.exe /x {PREVIEW}"),
+            new BlenderInstall("preview-portable", new BlenderVersion(3, 6, 21), @"D:\Tools\Blender 3.6.21\blender.exe", "e7f18247b228", BuildChannel.Lts, CpuArchitecture.X64)
         };
 
         allInstallItems.Clear();
@@ -54,7 +54,7 @@ public partial class MainWindow
         {
             // The LTS rows must be taken before Clear empties the list. Of the three previews,
             // only 4.5.0 and 3.6.21 are LTS, so the repeated rows alternate between them.
-            var ltsSamples = allInstallItems.Where(item => item.Channel == BuildChannel.LongTermSupport).ToArray();
+            var ltsSamples = allInstallItems.Where(item => item.Channel == BuildChannel.Lts).ToArray();
             allInstallItems.Clear();
             for (var index = 0; index < requestedRows; index++)
             {
@@ -127,13 +127,13 @@ public partial class MainWindow
     {
         var artifacts = new[]
         {
-            PreviewArtifact(new BlenderVersion(5, 2, 0), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(4, 5, 12), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(4, 2, 23), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(3, 6, 23), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(3, 3, 21), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(2, 93, 18), BuildChannel.LongTermSupport),
-            PreviewArtifact(new BlenderVersion(2, 83, 20), BuildChannel.LongTermSupport)
+            PreviewArtifact(new BlenderVersion(5, 2, 0), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(4, 5, 12), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(4, 2, 23), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(3, 6, 23), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(3, 3, 21), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(2, 93, 18), BuildChannel.Lts),
+            PreviewArtifact(new BlenderVersion(2, 83, 20), BuildChannel.Lts)
         };
         allDownloadItems.Clear();
         allDownloadItems.AddRange(artifacts.Select(artifact => DownloadItem.From(
@@ -154,7 +154,7 @@ public partial class MainWindow
         if (rows > artifacts.Length)
         {
             // All seven artifacts are LTS, so this holds every row. It must be read before Clear.
-            var samples = allDownloadItems.Where(item => item.Artifact.Channel == BuildChannel.LongTermSupport).ToArray();
+            var samples = allDownloadItems.Where(item => item.Artifact.Channel == BuildChannel.Lts).ToArray();
             allDownloadItems.Clear();
             for (var index = 0; index < rows; index++)
             {
@@ -187,7 +187,7 @@ public partial class MainWindow
             version,
             channel,
             CpuArchitecture.X64,
-            PackageKind.Portable,
+            PackageKind.Zip,
             new Uri($"https://download.blender.org/release/Blender{version.Family}/blender-{version}-windows-x64.zip"),
             new Uri($"https://download.blender.org/release/Blender{version.Family}/blender-{version}.sha256"));
     }

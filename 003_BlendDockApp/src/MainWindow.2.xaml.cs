@@ -32,7 +32,7 @@ public partial class MainWindow
         suppressGlobalSearchFilterChanged = true;
         GlobalFilterWarnings.IsChecked = true;
         suppressGlobalSearchFilterChanged = false;
-        globalSearchQuickFilters = ProjectSearchQuickFilter.Warnings;
+        globalSearchQuickFilters = ProjectSearchQuickFilter.HealthWarnings;
         // Entering search builds the index. When search is already open, only a deferred
         // re-evaluation is needed.
         if (!isGlobalSearchActive)
@@ -468,7 +468,7 @@ public partial class MainWindow
             {
                 GlobalFilterReady.IsChecked = true;
                 GlobalFilterWarnings.IsChecked = true;
-                globalSearchQuickFilters = ProjectSearchQuickFilter.Ready | ProjectSearchQuickFilter.Warnings;
+                globalSearchQuickFilters = ProjectSearchQuickFilter.Ready | ProjectSearchQuickFilter.HealthWarnings;
             }
             else
             {
@@ -482,7 +482,7 @@ public partial class MainWindow
                 GlobalFilterResolutionWidth.Text = "2560";
                 GlobalFilterResolutionHeight.Text = "1440";
                 GlobalFilterTimeline.IsChecked = true;
-                globalSearchQuickFilters = ProjectSearchQuickFilter.Timeline;
+                globalSearchQuickFilters = ProjectSearchQuickFilter.HasTimeline;
                 SetGlobalAdvancedFiltersExpanded(true, animate: false);
             }
             suppressGlobalSearchAdvancedFilterChanged = false;
@@ -566,7 +566,7 @@ public partial class MainWindow
                             Remark = "Selected global result",
                             ManualGroupId = groupId,
                             ResolvedCreatedVersion = new(4, 5, 0, ""),
-                            VersionConfidence = VersionMatchConfidence.Exact,
+                            VersionConfidence = VersionMatchConfidence.ExactBuildHash,
                             Status = ProjectFileStatus.Ready,
                             LastActivityUtc = DateTimeOffset.Now
                         }

@@ -149,12 +149,12 @@ public partial class MainWindow : Window
             BlendAssetKind.NodeGroup => "Node group",
             BlendAssetKind.GreasePencil => "Grease Pencil",
             BlendAssetKind.ShapeKey => "Shape key",
-            BlendAssetKind.Hair => "Hair curves",
+            BlendAssetKind.HairCurves => "Hair curves",
             BlendAssetKind.LightProbe => "Light probe",
             BlendAssetKind.MovieClip => "Movie clip",
-            BlendAssetKind.Particle => "Particles",
+            BlendAssetKind.ParticleSettings => "Particles",
             BlendAssetKind.PointCloud => "Point cloud",
-            BlendAssetKind.Text => "Text block",
+            BlendAssetKind.TextBlock => "Text block",
             _ => kind.ToString()
         };
     }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
 
         public string Name => Document.Name;
         public string ProjectName => Document.ProjectName;
-        public bool IsGroup => Document.Kind == ProjectSearchDocumentKind.FileGroup;
+        public bool IsGroup => Document.Kind == ProjectSearchDocumentKind.Group;
         public string KindLabel => IsGroup ? "File group" : !string.IsNullOrWhiteSpace(Document.GroupName) ? Document.GroupName : "File";
         public string ContextText => IsGroup
             ? !string.IsNullOrWhiteSpace(Document.GroupRemark) ? Document.GroupRemark : "File group"
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             ? "#C78A5C"
             : Document.IsCurrentlyOpen
                 ? "#73A66B"
-                : Document.FileStatus is ProjectFileStatus.Missing or ProjectFileStatus.NeedsReview or ProjectFileStatus.NotInstalled or ProjectFileStatus.ReadOnly
+                : Document.FileStatus is ProjectFileStatus.FileMissing or ProjectFileStatus.ExactPatchUnknown or ProjectFileStatus.ExactVersionMissing or ProjectFileStatus.UnreadableFile
                     ? "#B66A64"
                     : "#E6E6E6";
         public string IconBrush => IsGroup ? "#C78A5C" : "#858585";

@@ -20,8 +20,8 @@ public partial class MainWindow : Window
             // LTS arm. A stable build only reads "Stable build" when no latest stable is known.
             return channel switch
             {
-                BuildChannel.LTS when ltsSupport.IsMaintained(version) => ("Maintained LTS", "#C78A5C"),
-                BuildChannel.LTS => ("Previous LTS", "#858585"),
+                BuildChannel.Lts when ltsSupport.IsMaintained(version) => ("Maintained LTS", "#C78A5C"),
+                BuildChannel.Lts => ("Previous LTS", "#858585"),
                 BuildChannel.Stable when latestStable is { } stable && version.Family == stable.Family =>
                     ("Current stable", "#A85F2A"),
                 BuildChannel.Stable when latestStable is not null => ("Previous build", "#858585"),
@@ -102,9 +102,9 @@ public partial class MainWindow : Window
                     ("Current stable", "#A85F2A"),
                 BuildChannel.Stable => ("Previous build", "#858585"),
                 BuildChannel.Daily => ("Daily build", "#B0B0B0"),
-                BuildChannel.LTS when !ltsSupport.IsMaintained(artifact.Version) =>
+                BuildChannel.Lts when !ltsSupport.IsMaintained(artifact.Version) =>
                     ("Previous LTS", "#858585"),
-                BuildChannel.LTS => ("Maintained LTS", "#C78A5C"),
+                BuildChannel.Lts => ("Maintained LTS", "#C78A5C"),
                 _ => ("Experimental", "#B0B0B0")
             };
         }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             // Thumbnails are stored only with premium access. A failed store is swallowed so the
             // rest of the change is still processed.
             if (!string.IsNullOrWhiteSpace(change.ViewportPreviewPath)
-                && runtime.CurrentAccess.Has(PremiumFeature.CustomThumbnails))
+                && runtime.CurrentAccess.Has(PremiumFeature.ViewportThumbnails))
             {
                 try
                 {

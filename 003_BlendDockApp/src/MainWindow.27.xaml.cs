@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                         CloseConfirmation();
                         // Only a direct clean has finished by this point, so only then is the
                         // installs panel reloaded. Otherwise the user is asked to refresh later.
-                        if (start.Kind == UninstallKind.DirectClean)
+                        if (start.Kind == UninstallKind.ManagedReversible)
                         {
                             await LoadInstallsPanelAsync(true);
                             SetInspectorContextStatus("Managed Blender installation removed", false);

@@ -181,7 +181,7 @@ public partial class MainWindow : Window
         {
             // Uses a None target rather than a Section target, so this state differs from the
             // other sections' empty states.
-            var target = new InspectorTarget(InspectorTargetKind.None, description: string.Empty);
+            var target = new InspectorTarget(InspectorTargetKind.Empty, description: string.Empty);
             inspectorCoordinator.SetTarget(target);
             InspectorView.ApplyState(new InspectorViewState
             {
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
     {
         // The section name is the target description, so each secondary section has a distinct
         // empty target.
-        var target = new InspectorTarget(InspectorTargetKind.Section, description: currentSection.ToString());
+        var target = new InspectorTarget(InspectorTargetKind.Secondary, description: currentSection.ToString());
         inspectorCoordinator.SetTarget(target);
         InspectorView.ApplyState(new InspectorViewState
         {
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             .Concat(cachedReleases ?? [])
             .Where(candidate => candidate.Version == version)
             .OrderByDescending(candidate => candidate.Architecture == CpuArchitecture.X64)
-            .ThenByDescending(candidate => candidate.PackageKind == PackageKind.Archive)
+            .ThenByDescending(candidate => candidate.PackageKind == PackageKind.Zip)
             .FirstOrDefault();
         if (artifact is not null)
         {
@@ -346,8 +346,8 @@ public partial class MainWindow : Window
                 health.TotalFiles == 0
                     ? InspectorHealthTone.Neutral
                     : health.MissingFiles == 0
-                        ? InspectorHealthTone.Positive
-                        : InspectorHealthTone.Critical),
+                        ? InspectorHealthTone.Healthy
+                        : InspectorHealthTone.Problem),
             new(
                 "Blender versions",
                 health.TotalFiles == 0
@@ -358,8 +358,8 @@ public partial class MainWindow : Window
                 health.TotalFiles == 0
                     ? InspectorHealthTone.Neutral
                     : health.MissingBlenderVersions == 0
-                        ? InspectorHealthTone.Positive
-                        : InspectorHealthTone.Critical),
+                        ? InspectorHealthTone.Healthy
+                        : InspectorHealthTone.Problem),
             new(
                 "Preferred Blender",
                 project.PreferredBlenderVersion is { } preferredVersion
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
                 project.PreferredBlenderVersion is null
                     ? InspectorHealthTone.Neutral
                     : health.PreferredVersionMismatches == 0
-                        ? InspectorHealthTone.Positive
+                        ? InspectorHealthTone.Healthy
                         : InspectorHealthTone.Warning),
             new(
                 "Saved analyses",
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
                 health.TotalFiles > 0
                     && health.AnalyzedFiles == health.TotalFiles
                     && health.StaleAnalyses == 0
-                    ? InspectorHealthTone.Positive
+                    ? InspectorHealthTone.Healthy
                     : InspectorHealthTone.Neutral)
         };
         // The external files row appears only once at least one analysis is saved. A missing
@@ -395,10 +395,10 @@ public partial class MainWindow : Window
                         ? $"{health.UnverifiedDependencies} unverified"
                         : "No known issue",
                 health.MissingDependencies > 0
-                    ? InspectorHealthTone.Critical
+                    ? InspectorHealthTone.Problem
                     : health.UnverifiedDependencies > 0
                         ? InspectorHealthTone.Warning
-                        : InspectorHealthTone.Positive));
+                        : InspectorHealthTone.Healthy));
         }
         return new InspectorViewState
         {
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
 
     private void ShowInstalledBlenderInspector(BlenderInstall install)
     {
-        var target = new InspectorTarget(InspectorTargetKind.InstalledBlender, description: install.Id);
+        var target = new InspectorTarget(InspectorTargetKind.BlenderInstall, description: install.Id);
         inspectorCoordinator.SetTarget(target);
         // A file counts toward an install by its launch version: the override if set, else the
         // resolved created version. Files with neither are skipped. Matching ignores architecture,
@@ -443,8 +443,8 @@ public partial class MainWindow : Window
         // description combines both.
         var removal = uninstallKind switch
         {
-            UninstallKind.BlenDockManaged => "Recoverable BlenDock removal",
-            UninstallKind.WindowsRegistered => "Windows registered uninstaller",
+            UninstallKind.ManagedReversible => "Recoverable BlenDock removal",
+            UninstallKind.RegisteredExternal => "Windows registered uninstaller",
             _ => "No registered uninstaller"
         };
         InspectorView.ApplyState(new InspectorViewState
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
             Subtitle = "Installed build details",
             Description = install.IsManaged
                 ? "BlenDock owns this installation payload and removes it through its recovery workflow."
-                : uninstallKind == UninstallKind.WindowsRegistered
+                : uninstallKind == UninstallKind.RegisteredExternal
                     ? "Uninstall is handed to Windows; BlenDock does not modify the installation directly."
                     : "This discovered build remains fully outside BlenDock's ownership.",
             ContextSectionTitle = "Registered use",
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
             ContextCopyAction = "Copy path",
             ContextRevealAction = "Show in folder",
             PrimaryAction = "Launch Blender",
-            SecondaryAction = uninstallKind == UninstallKind.None ? "Show folder" : "Uninstall"
+            SecondaryAction = uninstallKind == UninstallKind.NotAvailable ? "Show folder" : "Uninstall"
         });
     }
 

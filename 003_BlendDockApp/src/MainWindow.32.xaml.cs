@@ -33,7 +33,7 @@ public partial class MainWindow : Window
 	private enum GlobalSearchDisplayState { Prompt, Loading, Empty, Results, Error }
 	private enum PendingProjectAction { None, OpenPlanSettings, CreateBlank, ImportFolder, RenameProject, RenameFile, CreateFileGroup, GroupSelectedFiles, RenameFileGroup }
 	private enum NotificationAction { None, Downloads, IncrementalFile, UnregisteredFile, AppUpdate, AppUpdateRestart, AppUpdatePage }
-	private enum PendingConfirmation { None, RemoveProject, RemoveFile, RemoveFileGroup, Uninstall, OpenWithChangedVersion, RestoreUserData, ResetUserData }
+	private enum PendingConfirmation { None, RemoveProject, RemoveFile, RemoveFileGroup, Uninstall, OpenWithChangedVersion, RestoreUserData, ResetUserData, Notice }
 	private struct NativeRect { public int Left; public int Top; public int Right; public int Bottom; }
 	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
 	private struct MonitorInfo { public int Size; public NativeRect MonitorArea; public NativeRect WorkArea; public uint Flags; }
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
 		var target = snapshot?.Entries.FirstOrDefault(entry => entry.Id == historyFile.Id);
 		// Only a recorded, still-present earlier save can be copied; other history entries are
 		// refused with a message.
-		if (target is null || target.Relation != FileHistoryRelation.Recorded || !target.IsAvailable)
+		if (target is null || target.Relation != FileHistoryRelation.Prior || !target.IsAvailable)
 		{
 			SetMainToolbarStatus("Only an available previous save can be restored as a copy.", true);
 			return;

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 health.TotalFiles == 0
                     ? InspectorHealthTone.Neutral
                     : health.MissingFiles == 0
-                        ? InspectorHealthTone.Positive
+                        ? InspectorHealthTone.Healthy
                         : InspectorHealthTone.Problem),
             new(
                 "Blender versions",
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 health.TotalFiles == 0
                     ? InspectorHealthTone.Neutral
                     : health.MissingBlenderVersions == 0
-                        ? InspectorHealthTone.Positive
+                        ? InspectorHealthTone.Healthy
                         : InspectorHealthTone.Problem),
             new(
                 "Saved analyses",
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                     ? "Not applicable"
                     : $"{health.AnalyzedFiles}/{health.TotalFiles}",
                 health.TotalFiles > 0 && health.AnalyzedFiles == health.TotalFiles && health.StaleAnalyses == 0
-                    ? InspectorHealthTone.Positive
+                    ? InspectorHealthTone.Healthy
                     : InspectorHealthTone.Neutral)
         };
         // The external-files row only appears once at least one file has a saved analysis, because
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
                     ? InspectorHealthTone.Problem
                     : health.UnverifiedDependencies > 0
                         ? InspectorHealthTone.Warning
-                        : InspectorHealthTone.Positive));
+                        : InspectorHealthTone.Healthy));
         }
 
         return new InspectorViewState
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
                 ? string.Empty
                 : preview.ActionText,
             CanRelink = target.SelectionKey != "favorite"
-                && file.Status == ProjectFileStatus.Missing,
+                && file.Status == ProjectFileStatus.FileMissing,
             FileHistory = fileHistory ?? new InspectorFileHistoryViewState(),
             Analysis = analysis ?? new InspectorAnalysisViewState
             {
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
                     entry.IsCurrent,
                     entry.IsAvailable && !entry.IsCurrent,
                     entry.IsAvailable && entry.Relation ==
-                        FileHistoryRelation.Previous,
+                        FileHistoryRelation.Prior,
                     manualHistory))
                 .ToArray(),
             CanLink = linkCandidates.Length > 0,
@@ -368,11 +368,11 @@ public partial class MainWindow : Window
         // from history.
         if (projectLaunchStates.ContainsKey(file.Id)
             || file.Status is
-                ProjectFileStatus.Missing
-                or ProjectFileStatus.FileUnavailable
-                or ProjectFileStatus.BlenderMissing
-                or ProjectFileStatus.VersionUnknown
-                or ProjectFileStatus.Unsupported)
+                ProjectFileStatus.FileMissing
+                or ProjectFileStatus.UnreadableFile
+                or ProjectFileStatus.ExactVersionMissing
+                or ProjectFileStatus.ExactVersionMissing
+                or ProjectFileStatus.VersionFamilyMissing)
         {
             return false;
         }
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
     private static string FormatHistoryLinkDetail(ProjectFileEntry file)
     {
         // FileUnavailable is also shown as "Missing" here.
-        var status = file.Status is ProjectFileStatus.Missing or ProjectFileStatus.FileUnavailable
+        var status = file.Status is ProjectFileStatus.FileMissing or ProjectFileStatus.UnreadableFile
             ? "Missing"
             : file.ManualHistoryFamilyId is null
                 ? "Registered file"
@@ -690,7 +690,7 @@ public partial class MainWindow : Window
         // A null snapshot counts as zero missing and zero unverified, giving "Analysis current"
         // with Positive tone.
         var missing = snapshot?.Dependencies.Count(dependency =>
-            dependency.Availability == BlendFileDependencyAvailability.SourceMissing) ?? 0;
+            dependency.Availability == BlendFileDependencyAvailability.Missing) ?? 0;
         var unverified = snapshot?.Dependencies.Count(dependency =>
             dependency.Availability == BlendFileDependencyAvailability.Unverified) ?? 0;
         // The title counts only missing dependencies, while unverified ones only lower the tone to
@@ -702,7 +702,7 @@ public partial class MainWindow : Window
             ? InspectorHealthTone.Problem
             : unverified > 0
                 ? InspectorHealthTone.Warning
-                : InspectorHealthTone.Positive;
+                : InspectorHealthTone.Healthy;
         return BuildSnapshotAnalysisState(
             snapshot,
             InspectorAnalysisStage.Current,

@@ -35,7 +35,7 @@ public partial class MainWindow
         // The ended notice needs three things: the user is back on Free, a trial was actually
         // started, and the notice has not been shown. Paid users and users who never began a trial
         // never see it.
-        if (access.Edition != Edition.Free || runtime.Trial.StartedAt is null || runtime.Trial.EndNoticeShown)
+        if (access.Edition != Edition.Basic || runtime.Trial.StartedAt is null || runtime.Trial.EndNoticeShown)
         {
             return;
         }
@@ -320,7 +320,7 @@ public partial class MainWindow
             true);
     }
     
-    public void ShowPlanFeatureDialogForCapture() => ShowPlanFeatureDialog(PremiumFeature.ProjectCleanup);
+    public void ShowPlanFeatureDialogForCapture() => ShowPlanFeatureDialog(PremiumFeature.FileHistory);
     
     /// <summary>
     /// Maps inspector actions to the plan feature they need. null means the action has no plan
@@ -330,12 +330,12 @@ public partial class MainWindow
     {
         return action switch
         {
-            BlendDock.App.Inspector.InspectorAction.Analyze => PremiumFeature.ShowErrorDetails,
+            BlendDock.App.Inspector.InspectorAction.Analyze => PremiumFeature.FileInspection,
             BlendDock.App.Inspector.InspectorAction.HistoryOpen
                 or BlendDock.App.Inspector.InspectorAction.HistoryMakeCurrent
                 or BlendDock.App.Inspector.InspectorAction.HistoryRestoreAsCopy
                 or BlendDock.App.Inspector.InspectorAction.HistoryLink
-                or BlendDock.App.Inspector.InspectorAction.HistoryUnlink => PremiumFeature.ProjectCleanup,
+                or BlendDock.App.Inspector.InspectorAction.HistoryUnlink => PremiumFeature.FileHistory,
             _ => null
         };
     }
@@ -611,7 +611,7 @@ public partial class MainWindow
             if (!helpPanelInitialized) PopulateHelpPanel();
             ShowHelpCategory(tutorialState.HelpCategory);
         }
-        else if (tutorialState.Section != NavigationSection.Home)
+        else
         {
             RefreshSidebarCategories();
         }

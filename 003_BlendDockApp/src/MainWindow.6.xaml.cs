@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 
         var check = await runtime.AppUpdates.CheckWithOutcomeAsync();
         // When the check failed, it is unknown whether an update exists, so nothing is cleaned up.
-        if (check.Outcome != AppUpdateCheckOutcome.CheckFailed)
+        if (check.Outcome != AppUpdateCheckOutcome.Failed)
         {
             // Leftover copies of the previous version are safe to remove once
             // nothing new needs them.
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
             {
                 SetLiveRegionText(
                     HelpUpdateStatus,
-                    check.Outcome == AppUpdateCheckOutcome.CheckFailed
+                    check.Outcome == AppUpdateCheckOutcome.Failed
                         ? "Couldn't reach solvovio.com. Try again later."
                         : "You have the latest version, BlenDock " + ProductIdentity.InformationalVersion + ".");
                 return;

@@ -116,10 +116,10 @@ public partial class MainWindow
     private void SetAssetsRailsBlank(bool blank)
     {
         SidebarHeader.Visibility = blank ? Visibility.Collapsed : Visibility.Visible;
-        // When blank, the button is collapsed. On Assets, Addon, Preferences and About it is
-        // Hidden, so it keeps its layout space. Otherwise it is visible.
+        // When blank, the button is collapsed. On Assets, Settings and Help it is Hidden, so it
+        // keeps its layout space. Otherwise it is visible.
         NewProjectButton.Visibility = blank ? Visibility.Collapsed : currentSection == NavigationSection.Assets
-            || currentSection is NavigationSection.Addon or NavigationSection.Preferences or NavigationSection.About
+            || currentSection is NavigationSection.Settings or NavigationSection.Help
             ? Visibility.Hidden
             : Visibility.Visible;
         SidebarSearch.Visibility = blank ? Visibility.Collapsed : Visibility.Visible;
@@ -430,7 +430,7 @@ public partial class MainWindow
     {
         // Only one indexing pass runs at a time, and indexing also requires the ApiTools plan
         // feature.
-        if (isAssetWorkspaceIndexing || !EnsurePlanIncludes(PremiumFeature.ApiTools))
+        if (isAssetWorkspaceIndexing || !EnsurePlanIncludes(PremiumFeature.AssetSearch))
         {
             return;
         }
@@ -639,11 +639,10 @@ public partial class MainWindow
     /// <summary>Converts popup selections to explicit cache kinds, omitting unknown values and the Project kind.</summary>
     private static IReadOnlyList<BlendAssetKind> GetAssetFilterKinds(IEnumerable<string> filters)
     {
-        // Unparsed names become None and are dropped along with Project. Distinct removes repeated
-        // kinds.
+        // Unparsed names become Unknown and are dropped. Distinct removes repeated kinds.
         return filters
-            .Select(filter => Enum.TryParse(filter, out BlendAssetKind kind) ? kind : BlendAssetKind.None)
-            .Where(kind => kind != BlendAssetKind.None && kind != BlendAssetKind.Project)
+            .Select(filter => Enum.TryParse(filter, out BlendAssetKind kind) ? kind : BlendAssetKind.Unknown)
+            .Where(kind => kind != BlendAssetKind.Unknown)
             .Distinct()
             .ToArray();
     }

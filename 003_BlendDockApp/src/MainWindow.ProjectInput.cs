@@ -233,7 +233,7 @@ public partial class MainWindow
         PlanBuyButton.Visibility = action == PendingProjectAction.OpenPlanSettings ? Visibility.Visible : Visibility.Collapsed;
         CancelProjectNameButton.Visibility = action == PendingProjectAction.None ? Visibility.Collapsed : Visibility.Visible;
         CancelProjectNameButton.Content = action == PendingProjectAction.OpenPlanSettings ? "Not now" : "Cancel";
-        var showsInitials = action is PendingProjectAction.CreateProject or PendingProjectAction.RenameProject or PendingProjectAction.CreateFileGroup;
+        var showsInitials = action is PendingProjectAction.CreateBlank or PendingProjectAction.RenameProject or PendingProjectAction.CreateFileGroup;
         ProjectInitialsPanel.Visibility = showsInitials ? Visibility.Visible : Visibility.Collapsed;
         if (showsInitials)
         {

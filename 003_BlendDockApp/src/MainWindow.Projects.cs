@@ -88,7 +88,7 @@ public partial class MainWindow
             || ProjectPreferredVersionChoice.SelectedItem is not PreferredVersionChoice choice) return;
         // Only setting a version needs ProfessionalSeriesIsolation. Clearing the preference (null)
         // stays allowed on every plan.
-        if (choice.Version is not null && !EnsurePlanIncludes(PremiumFeature.ProfessionalSeriesIsolation)) return;
+        if (choice.Version is not null && !EnsurePlanIncludes(PremiumFeature.PreferredBlenderVersion)) return;
         try
         {
             await runtime.Projects.SetPreferredBlenderVersionAsync(
@@ -164,7 +164,7 @@ public partial class MainWindow
     private async void SaveProjectLibrary_Click(object sender, RoutedEventArgs e)
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project) return;
-        if (!EnsurePlanIncludes(PremiumFeature.SharedLibraryToolkit)) return;
+        if (!EnsurePlanIncludes(PremiumFeature.SharedLibraries)) return;
         try
         {
             // Matching the trimmed name case-insensitively turns a save under an existing name
@@ -264,7 +264,7 @@ public partial class MainWindow
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project) return;
         // The plan is checked before the dialog, so users without the feature never pick a file.
-        if (!EnsurePlanIncludes(PremiumFeature.TeamProjectSetup)) return;
+        if (!EnsurePlanIncludes(PremiumFeature.ProjectSetupTransfer)) return;
         var dialog = new SaveFileDialog
         {
             Title = "Export BlenDock Project Setup",
@@ -287,7 +287,7 @@ public partial class MainWindow
     private async void ImportProjectEnvironment_Click(object sender, RoutedEventArgs e)
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project) return;
-        if (!EnsurePlanIncludes(PremiumFeature.TeamProjectSetup)) return;
+        if (!EnsurePlanIncludes(PremiumFeature.ProjectSetupTransfer)) return;
         var dialog = new OpenFileDialog
         {
             Title = "Import BlenDock Project Setup",
@@ -323,7 +323,7 @@ public partial class MainWindow
         ProjectAddMenu.Visibility = Visibility.Collapsed;
         if (projectSetupImportBusy
             || !EnsurePlanAllowsNewProject()
-            || !EnsurePlanIncludes(PremiumFeature.TeamProjectSetup)) return;
+            || !EnsurePlanIncludes(PremiumFeature.ProjectSetupTransfer)) return;
 
         var dialog = new OpenFileDialog
         {
@@ -365,7 +365,7 @@ public partial class MainWindow
     private async void ExportProjectReport_Click(object sender, RoutedEventArgs e)
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project) return;
-        if (!EnsurePlanIncludes(PremiumFeature.ShareableProjectSummary)) return;
+        if (!EnsurePlanIncludes(PremiumFeature.HandoffPackage)) return;
         var dialog = new SaveFileDialog
         {
             Title = "Export project summary",
@@ -398,8 +398,8 @@ public partial class MainWindow
         // Git-ready packages need GitReadyPackage. Handoff packages share the
         // ShareableProjectSummary entitlement with the Markdown summary.
         if (!EnsurePlanIncludes(kind == ProjectPackageKind.GitReady
-            ? PremiumFeature.GitReadyPackage
-            : PremiumFeature.ShareableProjectSummary)) return;
+            ? PremiumFeature.GitPackage
+            : PremiumFeature.HandoffPackage)) return;
         var suffix = kind == ProjectPackageKind.GitReady ? "git-ready" : "handoff";
         var dialog = new SaveFileDialog
         {

@@ -580,7 +580,7 @@ public partial class MainWindow : Window
         // The ids are sorted, so the same set of files always gives the same descriptor string
         // whatever order they were picked in.
         var target = new InspectorTarget(
-            InspectorTargetKind.MultiFile,
+            InspectorTargetKind.MultipleFiles,
             selectedProject?.Id,
             SelectionDescriptor: string.Join(',', selectedIds.Order()));
         inspectorCoordinator.SetTarget(target);

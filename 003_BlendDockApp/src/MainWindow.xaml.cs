@@ -215,7 +215,7 @@ public partial class MainWindow : Window
                 // nothing happens here when it is missing.
                 await ExitGlobalSearchAsync(restoreFocus: true);
             }
-            else if (EnsurePlanIncludes(PremiumFeature.SearchFiltering))
+            else if (EnsurePlanIncludes(PremiumFeature.GlobalSearch))
             {
                 await EnterGlobalSearchAsync();
             }
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (token == nameof(ProjectSearchQuickFilter.RecentlyOpened))
+            if (token == "RecentlyOpened")
             {
                 globalSearchRecentFilter = checkBox.IsChecked == true;
             }
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
                     : null,
                 BlenderVersion = blenderVersion,
                 VersionMatch = GlobalFilterVersionMatch.SelectedIndex == 1
-                    ? ProjectSearchVersionMatch.AtLeast
+                    ? ProjectSearchVersionMatch.Family
                     : ProjectSearchVersionMatch.Exact,
                 RenderEngine = GlobalFilterRenderEngine.Text.Trim(),
                 FramesPerSecond = frameRate,

@@ -54,7 +54,7 @@ public partial class MainWindow
             LtsSupportSnapshot ltsSupport,
             BlenderVersion? latestStable)
         {
-            var canUninstall = BlenderUninstallService.GetKind(install) != UninstallKind.Unsupported;
+            var canUninstall = BlenderUninstallService.GetKind(install) != UninstallKind.NotAvailable;
             // Any family listed in the LTS snapshot overrides the install's own channel, and this
             // overridden channel is what GetReleaseStatus receives.
             var channel = ltsSupport.AllFamilies.Any(

@@ -6,7 +6,7 @@ public sealed record InspectorAnalysisViewState
     /// Defaults describe a file never analyzed: unknown stage, neutral tone, analysis offered and
     /// cancel disabled.
     /// </summary>
-    public InspectorAnalysisStage Stage { get; init; } = InspectorAnalysisStage.Unknown;
+    public InspectorAnalysisStage Stage { get; init; } = InspectorAnalysisStage.NotScanned;
 
     public string Title { get; init; } = "Not analyzed";
 

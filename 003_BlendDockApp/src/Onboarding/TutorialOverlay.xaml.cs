@@ -348,12 +348,12 @@ public partial class TutorialOverlay : UserControl
         SpotlightBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(90, 134, 181));
         SpotlightBorder.BorderThickness = new Thickness(1);
         SpotlightBorder.Background = Brushes.Transparent;
-        // Pulse and the default both settle the highlight; None leaves a static border.
+        // Focus and the default both settle the highlight; Soft leaves a static border.
         switch (step?.HighlightStyle)
         {
-            case TutorialHighlightStyle.None:
+            case TutorialHighlightStyle.Soft:
                 break;
-            case TutorialHighlightStyle.Pulse:
+            case TutorialHighlightStyle.Focus:
                 TutorialAnimator.SettleHighlight(SpotlightBorder);
                 break;
             default:
@@ -377,7 +377,7 @@ public partial class TutorialOverlay : UserControl
             : placement;
         var raw = preferred switch
         {
-            TutorialPlacement.Up => new Point(r.Left + (r.Width - size.Width) / 2, r.Top - size.Height - gap),
+            TutorialPlacement.Top => new Point(r.Left + (r.Width - size.Width) / 2, r.Top - size.Height - gap),
             TutorialPlacement.Left => new Point(r.Left - size.Width - gap, r.Top + (r.Height - size.Height) / 2),
             TutorialPlacement.Right => new Point(r.Right + gap, r.Top + (r.Height - size.Height) / 2),
             _ => new Point(r.Left + (r.Width - size.Width) / 2, r.Bottom + gap)
@@ -393,12 +393,12 @@ public partial class TutorialOverlay : UserControl
     {
         if (ActualHeight - bounds.Bottom >= size.Height + gap + margin)
         {
-            return TutorialPlacement.Down;
+            return TutorialPlacement.Bottom;
         }
 
         if (bounds.Top >= size.Height + gap + margin)
         {
-            return TutorialPlacement.Up;
+            return TutorialPlacement.Top;
         }
 
         if (ActualWidth - bounds.Right >= size.Width + gap + margin)
@@ -413,8 +413,8 @@ public partial class TutorialOverlay : UserControl
     {
         return placement switch
         {
-            TutorialPlacement.Up => bounds.Top >= size.Height + gap + margin,
-            TutorialPlacement.Down => ActualHeight - bounds.Bottom >= size.Height + gap + margin,
+            TutorialPlacement.Top => bounds.Top >= size.Height + gap + margin,
+            TutorialPlacement.Bottom => ActualHeight - bounds.Bottom >= size.Height + gap + margin,
             TutorialPlacement.Left => bounds.Left >= size.Width + gap + margin,
             TutorialPlacement.Right => ActualWidth - bounds.Right >= size.Width + gap + margin,
             _ => true
