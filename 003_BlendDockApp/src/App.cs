@@ -163,7 +163,7 @@ public class App : Application
                     // animation so only the collapse is animated.
                     if (captureSidebarEarly || captureSidebarMidpoint || captureSidebarLate)
                     {
-                        window.SetSidebarCollapsed(false, animated: false);
+                        window.SetSidebarCollapsed(false, animate: false);
                         await Task.Delay(100);
                     }
 
@@ -205,7 +205,7 @@ public class App : Application
 
                 if (captureSidebarEarly || captureSidebarMidpoint || captureSidebarLate)
                 {
-                    window.SetSidebarCollapsed(true, animated: true, animationMilliseconds: sidebarCaptureDuration);
+                    window.SetSidebarCollapsed(true, animate: true, durationMilliseconds: sidebarCaptureDuration);
                     // Default 1200 ms gives 300 ms for early, 900 ms for late and 600 ms for
                     // midpoint. Integer division rounds down, so a clamped 201 ms duration gives
                     // 50, 150 and 100.
@@ -221,9 +221,9 @@ public class App : Application
                 {
                     // Expansion starts from a sidebar collapsed without animation, and 100 ms lets
                     // that state render before the animated expand.
-                    window.SetSidebarCollapsed(true, animated: false);
+                    window.SetSidebarCollapsed(true, animate: false);
                     await Task.Delay(100);
-                    window.SetSidebarCollapsed(false, animated: true, animationMilliseconds: sidebarCaptureDuration);
+                    window.SetSidebarCollapsed(false, animate: true, durationMilliseconds: sidebarCaptureDuration);
                     await Task.Delay(captureSidebarExpandEarly ? sidebarCaptureDuration / 4 : captureSidebarExpandLate ? sidebarCaptureDuration * 3 / 4 : sidebarCaptureDuration / 2);
                     window.CaptureClientArea(e.Args[captureIndex + 1]);
                     Shutdown();
@@ -247,10 +247,10 @@ public class App : Application
                     // animation runs from closed to open.
                     if (expanding)
                     {
-                        window.SetInspectorOpenForCapture(false, animationMilliseconds: 0);
+                        window.SetInspectorOpenForCapture(false, durationMilliseconds: 0);
                         await Task.Delay(100);
                     }
-                    window.SetInspectorOpenForCapture(expanding, animationMilliseconds: inspectorCaptureDuration);
+                    window.SetInspectorOpenForCapture(expanding, durationMilliseconds: inspectorCaptureDuration);
                     if (expanding && e.Args.Contains("--preview-inspector-analysis", StringComparer.OrdinalIgnoreCase))
                     {
                         window.ShowInspectorAnalysisForCapture("current");
@@ -302,7 +302,7 @@ public class App : Application
                 {
                     window.SetSidebarCollapsed(true);
                     await Task.Delay(450);
-                    window.SetSidebarCollapsed(false, animated: true, animationMilliseconds: 250);
+                    window.SetSidebarCollapsed(false, animate: true, durationMilliseconds: 250);
                     await Task.Delay(450);
                 }
 
@@ -310,7 +310,7 @@ public class App : Application
                 {
                     // The sidebar is collapsed instantly, and the expand-and-focus call is
                     // awaited, so the capture follows its completion.
-                    window.SetSidebarCollapsed(true, animated: false);
+                    window.SetSidebarCollapsed(true, animate: false);
                     await Task.Delay(100);
                     await window.ExpandSidebarAndFocusSearchAsync();
                 }
@@ -869,7 +869,7 @@ public class App : Application
                 // already closed.
                 if (e.Args.Contains("--inspector-collapsed", StringComparer.OrdinalIgnoreCase))
                 {
-                    window.SetInspectorOpenForCapture(false, animationMilliseconds: 0);
+                    window.SetInspectorOpenForCapture(false, durationMilliseconds: 0);
                 }
                 if (e.Args.Contains("--inspector-scroll-middle", StringComparer.OrdinalIgnoreCase))
                 {
@@ -1000,7 +1000,7 @@ public class App : Application
     {
         // Flatten merges nested aggregate exceptions into one list before logging. Marking the
         // exception observed afterwards treats it as handled, and it is not logged as terminating.
-        crashLogs?.TryWrite(e.Exception.Flatten(), "Unobserved background task");
+        crashLogs?.TryWrite(e.Exception.Flatten(), "Unobserved background task", isTerminating: false);
         e.SetObserved();
     }
 }

@@ -430,6 +430,6 @@ private async Task SaveSettingsAsync()
     {
         // The section is switched first so the panel is visible while the forced load runs.
         ShowNavigationSection(NavigationSection.Downloads);
-        await LoadDownloadsPanelAsync(requestedVersion, force: true);
+        await LoadDownloadsPanelAsync(requestedVersion, refresh: true);
     }
 }

@@ -74,7 +74,7 @@ public partial class MainWindow
                         IsManualGroupExpanded = true,
                         Remark = "Body pass"
                     },
-                    PreviewFile.Ready("Male_S.blend", @"...\Solstice Cinematic\Characters", "Today", "13:54", "5.0.1", readOnly: true) with
+                    PreviewFile.Ready("Male_S.blend", @"...\Solstice Cinematic\Characters", "Today", "13:54", "5.0.1") with
                     {
                         Id = Guid.NewGuid(),
                         ManualGroupId = changeRequestGroup,
@@ -125,7 +125,7 @@ public partial class MainWindow
                 "3 files  |  Edited yesterday",
                 @"D:\Projects\Creature Lab",
                 [
-                    PreviewFile.Ready("creature_sculpt.blend", @"...\Creature Lab\Sculpt", "Yesterday", "17:20", "5.0.1", readOnly: true),
+                    PreviewFile.Ready("creature_sculpt.blend", @"...\Creature Lab\Sculpt", "Yesterday", "17:20", "5.0.1"),
                     PreviewFile.Ready("retopology.blend", @"...\Creature Lab\Production", "19 Jul 2026", "11:42", "4.5.0"),
                     PreviewFile.Ready("fur_tests.blend", @"...\Creature Lab\Lookdev", "18 Jul 2026", "16:05", "4.5.0")
                 ]),
@@ -134,7 +134,7 @@ public partial class MainWindow
                 "5 files  |  Edited 18 Jul",
                 @"D:\Projects\Museum Interior",
                 [
-                    PreviewFile.Ready("museum_main.blend", @"...\Museum Interior", "18 Jul 2026", "20:18", "4.5.0", readOnly: true),
+                    PreviewFile.Ready("museum_main.blend", @"...\Museum Interior", "18 Jul 2026", "20:18", "4.5.0"),
                     PreviewFile.Ready("gallery_props.blend", @"...\Museum Interior\Props", "18 Jul 2026", "19:02", "4.5.0"),
                     PreviewFile.Ready("lighting_day.blend", @"...\Museum Interior\Lighting", "17 Jul 2026", "14:27", "4.5.0")
                 ]),

@@ -37,10 +37,10 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("The drag payload did not preserve the complete file selection.");
         }
 
-        SetGrabbedFileRows(dragIds, isGrabbed: true);
+        SetGrabbedFileRows(dragIds, active: true);
     }
 
-    public void HideFileGrabbedForCapture() => SetGrabbedFileRows([], isGrabbed: false);
+    public void HideFileGrabbedForCapture() => SetGrabbedFileRows([], active: false);
 
     public void StartFileMoveForCapture(int durationMilliseconds)
     {

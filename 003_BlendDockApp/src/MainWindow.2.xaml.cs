@@ -41,7 +41,7 @@ public partial class MainWindow
         }
         else
         {
-            QueueGlobalSearchEvaluation(immediate: false);
+            QueueGlobalSearchEvaluation(debounce: true);
         }
         UpdateGlobalSearchFilterUi();
         SetMainToolbarStatus(

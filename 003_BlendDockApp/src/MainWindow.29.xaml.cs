@@ -303,8 +303,7 @@ public partial class MainWindow : Window
                 ReloadProjects(group.Id, refreshInspectorAnalysis: true);
                 await RefreshInspectorThumbnailAfterSaveAsync(
                     group.Id,
-                    file.Id,
-                    showAnalysisStatus: true);
+                    file.Id);
             }
             catch (Exception exception) when (
                 exception is IOException or UnauthorizedAccessException or InvalidDataException)

@@ -487,9 +487,9 @@ public partial class MainWindow : Window
         return new AppUpdateInfo(
             "1.0.3",
             new Uri("https://solvovio.com/downloads"),
-            Sha256: null,
-            PackageUrl: new Uri("https://solvovio.com/download/BlenDock-win-x64.zip"),
-            PackageSha256: new string('0', 64));
+            ReleasedOn: string.Empty,
+            PackageUri: new Uri("https://solvovio.com/download/BlenDock-win-x64.zip"),
+            Sha256: new string('0', 64));
     }
 
     public void ShowAppUpdateNotificationForCapture()

@@ -65,7 +65,7 @@ public partial class MainWindow
         // the selection it reached.
         if (e.Key == Key.Escape && isGlobalSearchActive)
         {
-            await ExitGlobalSearchAsync(preserveSelection: true);
+            await ExitGlobalSearchAsync(navigateToSelection: true);
             e.Handled = true;
             return;
         }

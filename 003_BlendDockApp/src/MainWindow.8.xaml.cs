@@ -171,9 +171,9 @@ public partial class MainWindow
 
                 if (isGlobalSearchActive)
                 {
-                    // restoreSelection is false so leaving the search does not overwrite the
+                    // navigateToSelection is false so leaving the search does not overwrite the
                     // project that was just picked.
-                    await ExitGlobalSearchAsync(restoreSelection: false);
+                    await ExitGlobalSearchAsync(navigateToSelection: false);
                 }
 
                 // File selection and inspector state are cleared only when a different project is

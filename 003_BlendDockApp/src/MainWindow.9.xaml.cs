@@ -486,7 +486,7 @@ public partial class MainWindow : Window
             case NavigationSection.Downloads:
                 // forceRefresh reloads downloads for the currently requested version, not from
                 // cached results.
-                await LoadDownloadsPanelAsync(requestedDownloadVersion, forceRefresh: true).ConfigureAwait(true);
+                await LoadDownloadsPanelAsync(requestedDownloadVersion, refresh: true).ConfigureAwait(true);
                 break;
         }
     }
@@ -649,6 +649,6 @@ public partial class MainWindow : Window
     private async void RefreshInstallLocations_Click(object sender, RoutedEventArgs e)
     {
         InstallSettingsMenu.Visibility = Visibility.Collapsed;
-        await LoadInstallsPanelAsync(forceRefresh: true).ConfigureAwait(true);
+        await LoadInstallsPanelAsync(force: true).ConfigureAwait(true);
     }
 }

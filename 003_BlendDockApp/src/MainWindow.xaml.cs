@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             {
                 // Exit is always allowed; entry requires the SearchFiltering plan feature, and
                 // nothing happens here when it is missing.
-                await ExitGlobalSearchAsync(restoreFocus: true);
+                await ExitGlobalSearchAsync(navigateToSelection: false);
             }
             else if (EnsurePlanIncludes(PremiumFeature.GlobalSearch))
             {
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
         }
 
         private async void GlobalSearchCloseButton_Click(object sender, RoutedEventArgs e) =>
-            await ExitGlobalSearchAsync(restoreFocus: true);
+            await ExitGlobalSearchAsync(navigateToSelection: false);
 
         private void CloseGlobalSearchFilters_Click(object sender, RoutedEventArgs e) =>
             CloseGlobalSearchFilters(restoreFocus: true);
