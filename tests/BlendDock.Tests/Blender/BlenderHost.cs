@@ -1,0 +1,50 @@
+using System.Text.Json;
+using BlendDock.Infrastructure.Installs;
+using BlendDock.Infrastructure.Runtime;
+
+namespace BlendDock.Tests.Blender;
+
+/// <summary>
+/// The repository's Blender wrapper and bridge script, and a data folder laid out as the app lays
+/// out its own.
+/// </summary>
+internal static class BlenderHost
+{
+    private static readonly string RepoRoot = FindRepoRoot(AppContext.BaseDirectory);
+
+    public static string Wrapper { get; } = Path.Combine(RepoRoot, "stubs", "blender", "blender.exe");
+
+    public static AppPaths CreatePaths(TestFolder folder)
+    {
+        var paths = AppPaths.Create(folder.Root, forcePortable: true);
+        paths.EnsureDirectories();
+        // The app build copies the bridge script next to the program.
+        var script = Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py");
+        Directory.CreateDirectory(Path.GetDirectoryName(script)!);
+        File.Copy(Path.Combine(RepoRoot, "003_BlendDockApp", "src", "Assets", "Blender", "blendock_bridge.py"), script);
+        return paths;
+    }
+
+    /// <summary>
+    /// A managed install as ManagedBlenderInstaller leaves it: a folder in the install root with
+    /// the manifest beside the executable's folder.
+    /// </summary>
+    public static string CreateManagedInstall(AppPaths paths)
+    {
+        var root = Path.Combine(paths.InstallRoot, "blender-4.2.1-396f546c9d82");
+        var executable = Path.Combine(root, "blender-4.2.1-windows-x64", "blender.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+        File.Copy(Wrapper, executable);
+        File.WriteAllText(Path.Combine(root, ManagedInstallManifest.FileName), JsonSerializer.Serialize(new ManagedInstallManifest
+        {
+            Version = "4.2.1",
+            BuildHash = "396f546c9d82",
+            SourceUri = "https://cdn.builder.blender.org/download/daily/blender-4.2.1-lts+v42.396f546c9d82-windows.amd64-release.zip",
+            ExecutableRelativePath = Path.Combine("blender-4.2.1-windows-x64", "blender.exe"),
+        }));
+        return executable;
+    }
+
+    private static string FindRepoRoot(string start) =>
+        File.Exists(Path.Combine(start, "BlendDock.sln")) ? start : FindRepoRoot(Path.GetDirectoryName(start.TrimEnd(Path.DirectorySeparatorChar))!);
+}
