@@ -869,7 +869,7 @@ public sealed class ProjectRegistryService
 
     /// <summary>
     /// A version reported by Blender is accepted only when it matches the family in the file
-    /// header. It is then stored as Verified, and status is set by whether that exact version is
+    /// header. It is then stored as ExactVersion, and status is set by whether that exact version is
     /// installed.
     /// </summary>
     public async Task ApplyExactVersionEvidenceAsync(
@@ -990,8 +990,8 @@ public sealed class ProjectRegistryService
 
     /// <summary>
     /// Recomputes status after the set of installs changed, without reading files. Missing, damaged
-    /// and upgrading files are left alone. An exact version only counts when it was Verified or
-    /// UserConfirmed; otherwise only the header family is matched against installs.
+    /// and already open files are left alone. An exact version only counts when it was
+    /// ExactVersion or ExactBuildHash; otherwise only the header family is matched against installs.
     /// </summary>
     public static bool ReconcileInstallStatuses(
         IEnumerable<ProjectFileEntry> files,
