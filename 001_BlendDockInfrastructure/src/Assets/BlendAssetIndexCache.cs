@@ -31,7 +31,7 @@ public sealed class BlendAssetIndexCache : IBlendAssetIndexCache
     };
 
     private readonly string cacheRoot;
-    private const int MaximumAssetCount = 25_000;
+    internal const int MaximumAssetCount = 25_000;
     private const long MaximumCacheBytes = 64L * 1024 * 1024;
 
     public BlendAssetIndexCache(string cacheRoot)
