@@ -496,7 +496,7 @@ public partial class MainWindow
     /// The walk is depth-first pre-order and also yields matches nested inside a match. Only
     /// elements present in the visual tree are seen.
     /// </summary>
-    private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root)
+    internal static IEnumerable<T> FindVisualChildren<T>(DependencyObject root)
         where T : DependencyObject
     {
         for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
@@ -693,7 +693,7 @@ public partial class MainWindow
 
         await runtime.Projects.RelinkFileAsync(projectDocument, activeFileMenuId.Value,
             dialog.FileName);
-        ReloadProjects(activeFileMenuProjectId, true);
+        ReloadProjects(selectedProject?.Id, true);
         // After the reload, the file menu is reopened for the relinked entry so its items reflect
         // the new state.
         FileAction_Click(FindFilePanelMenuButton(activeFileMenuId.Value), new RoutedEventArgs());

@@ -16,6 +16,10 @@ public partial class MainWindow : Window
 {
     private sealed partial class FileIdMatcher
     {
+        public Guid fileId;
+
+        public Guid historyFileId;
+
         internal bool MatchesFile(ProjectFileEntry candidate)
         {
             return candidate.Id == fileId;
@@ -735,12 +739,8 @@ public partial class MainWindow : Window
             bool flag3 = true;
             bool flag4 = false;
             bool flag5 = false;
-            result.ManualGroupId = id;
-            result.IsManualGroupExpanded = flag2;
-            result.IsManualGroupVisible = flag3;
-            result.IsFirstManualGroupMember = flag4;
-            result.IsLastManualGroupMember = flag5;
-            return result;
+            return result with { ManualGroupId = id, IsManualGroupExpanded = flag2, IsManualGroupVisible = flag3,
+                IsFirstManualGroupMember = flag4, IsLastManualGroupMember = flag5 };
         }
     }
 

@@ -3,7 +3,10 @@ using BlendDock.Core;
 using BlendDock.Core.Models;
 using BlendDock.Core.Search;
 using BlendDock.Core.Versioning;
+using BlendDock.Infrastructure.Assets;
+using BlendDock.Infrastructure.BlendFiles;
 using BlendDock.Infrastructure.Catalog;
+using BlendDock.Infrastructure.Persistence;
 using BlendDock.Infrastructure.Runtime;
 using BlendDock.Infrastructure.Projects;
 using BlendDock.Infrastructure.Updates;
@@ -560,6 +563,129 @@ public partial class MainWindow : Window
     private readonly HashSet<Guid> activeGroupTransitions = [];
     private IReadOnlyList<Guid> pendingGroupFileIds = [];
     private double expandedSidebarWidth = 252;
+    private readonly BlendDockRuntime runtime;
+    private readonly bool isCaptureMode;
+    private readonly List<PreviewProject> allProjects;
+    private readonly DispatcherTimer openFileStatusTimer;
+    private readonly DispatcherTimer fileDragAutoScrollTimer;
+    private PreviewProject? selectedProject;
+    private NavigationSection currentSection;
+    private TutorialEngine? tutorialEngine;
+    private TutorialProgressManager? tutorialProgress;
+    private bool tutorialDemoWorkspaceActive;
+    private bool settingsPanelInitialized;
+    private bool helpPanelInitialized;
+    private bool isPopulatingSettings;
+    private bool licenseActionRunning;
+    private bool isStartupLogoGrowing;
+
+    private IReadOnlyList<ReleaseArtifact>? cachedReleases;
+    /// <summary>
+    /// Null until the first discovery, and set back to null when installs change.
+    /// </summary>
+    private IReadOnlyList<BlenderInstall>? installedBlenderBuilds;
+    private bool isRefreshingInstalls;
+    private bool isRefreshingDownloads;
+    private bool isDownloadingBuild;
+    private CancellationTokenSource? downloadCancellation;
+    private BlenderVersion? requestedDownloadVersion;
+    private string? selectedInstallKey;
+    private string? selectedDownloadKey;
+    private string? selectedFavoriteKey;
+
+    private bool appUpdateInProgress;
+    private bool appUpdateProgressDismissed;
+    private AppUpdateInfo? pendingAppUpdate;
+    private AppUpdateInfo? failedAppUpdate;
+    private (AppUpdateInfo Update, string ScriptPath)? preparedAppUpdate;
+    private NotificationAction notificationAction;
+    private PendingIncrementalNotice? pendingIncrementalNotice;
+    private PendingUnregisteredFileNotice? pendingUnregisteredFileNotice;
+
+    private FrameworkElement? activeMenuAnchor;
+    private FrameworkElement? activeFileMenuRoot;
+    private Point? activeActionMenuCursorPoint;
+    private Guid? activeFileMenuId;
+    private Guid? activeFileGroupMenuId;
+    private UIElement? modalFocusReturn;
+    private PendingConfirmation pendingConfirmation;
+    private PendingProjectAction pendingProjectAction;
+    private string? pendingFolderPath;
+    private BlenderInstall? pendingUninstall;
+    private string? pendingUserDataBackupPath;
+    private CancellationTokenSource? deleteUserDataCancellation;
+    private ProjectFileEntry? pendingSafeOpenFile;
+    private BlenderVersion? pendingSafeOpenVersion;
+    private BlendFileSafetyCopyPlan? pendingSafeOpenCopyPlan;
+    private BlendFileSafetyCopyPlan? pendingSafeOpenBackupPlan;
+    private CancellationTokenSource? safeOpenCancellation;
+    private Guid? activeProjectToolsProjectId;
+    private bool projectToolsBusy;
+    private CancellationTokenSource? projectToolsCancellation;
+    private bool projectSetupImportBusy;
+    private ToolTip? captureToolTip;
+
+    private Guid? selectionAnchorFileId;
+    private ListBoxItem? activeProjectDropTarget;
+    private Border? activeFileDropTarget;
+    private Guid? activeFileDropTargetGroupId;
+    private GroupMotionAnimation? _groupMotionAnimation;
+    private int activeGroupMotionCount;
+    private bool fileSelectionOutlineUpdatePending;
+    private bool groupShadowBoundsUpdatePending;
+    private bool activeProjectConnectorUpdatePending;
+    private bool isSmoothProjectScrollActive;
+    private double smoothProjectScrollPosition;
+    private double smoothProjectScrollTarget;
+    private double smoothProjectScrollVelocity;
+    private TimeSpan smoothProjectScrollLastFrame;
+    private bool isSidebarCollapsed;
+    private bool isSidebarWidthAnimating;
+    private int sidebarAnimationGeneration;
+
+    private bool isInspectorOpen;
+    private bool isDisposingInspector;
+    private bool isRefreshingInspectorFile;
+    private Guid? activeInspectorGroupId;
+    private CancellationTokenSource? inspectorMetadataCancellation;
+    private CancellationTokenSource? inspectorAnalysisCancellation;
+    private Guid? inspectorAnalysisProjectId;
+    private Guid? inspectorAnalysisFileId;
+    private Task? inspectorAnalysisQueueTask;
+    private CancellationTokenSource? historyRestoreCancellation;
+    private InspectorFileFingerprint? observedInspectorFile;
+    private InspectorFileFingerprint? pendingInspectorFile;
+
+    private bool isGlobalSearchActive;
+    private bool globalSearchIndexReady;
+    private int globalSearchGeneration;
+    private CancellationTokenSource? globalSearchIndexCancellation;
+    private CancellationTokenSource? globalSearchQueryCancellation;
+    private GlobalSearchResultItem? selectedGlobalSearchResult;
+    private ProjectSearchQuickFilter globalSearchQuickFilters;
+    private bool globalSearchRecentFilter;
+    private Guid? globalSearchProjectScopeId;
+    private Guid? globalSearchGroupScopeId;
+    private bool suppressGlobalSearchTextChanged;
+    private bool suppressGlobalSearchFilterChanged;
+    private bool suppressGlobalSearchAdvancedFilterChanged;
+
+    private ProjectAssetSearchIndexSnapshot? assetIndexSnapshot;
+    private AssetResultItem? selectedAssetResult;
+    private int assetIndexGeneration;
+    private int assetQueryGeneration;
+    private CancellationTokenSource? assetIndexLoadCancellation;
+    private CancellationTokenSource? assetQueryCancellation;
+    private CancellationTokenSource? assetWorkspaceIndexingCancellation;
+    private bool isAssetWorkspaceIndexing;
+    private bool assetWorkspaceRailsLocked;
+    private bool assetWorkspaceSidebarWasCollapsed;
+    private bool assetWorkspaceInspectorWasOpen;
+
+    /// <summary>
+    /// The easing of list rows that slide, grow or fold while groups change.
+    /// </summary>
+    internal static IEasingFunction PureListMotion => new CubicEase { EasingMode = EasingMode.EaseInOut };
 
     public ObservableCollection<PreviewProject> Projects { get; } = [];
     public ObservableCollection<PreviewFile> Files { get; } = [];
