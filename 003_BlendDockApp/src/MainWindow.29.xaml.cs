@@ -43,10 +43,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        // For a download, only the primary action with a non-blank path is handled. Other download
+        // For a download, only the copy action with a non-blank path is handled. Other download
         // actions fall to the file check below and do nothing.
         if (InspectorView.Target is { Kind: InspectorTargetKind.Download } &&
-            e.Action == InspectorAction.Primary &&
+            e.Action == InspectorAction.CopyPath &&
             !string.IsNullOrWhiteSpace(InspectorView.State.FullPath))
         {
             CopyInspectorText(InspectorView.State.FullPath, "Download URL copied");

@@ -179,9 +179,9 @@ public partial class MainWindow : Window
         var project = FindSelectedProjectGroup();
         if (project is null)
         {
-            // Uses a None target rather than a Section target, so this state differs from the
+            // Uses an Empty target rather than a Secondary target, so this state differs from the
             // other sections' empty states.
-            var target = new InspectorTarget(InspectorTargetKind.Empty, description: string.Empty);
+            var target = new InspectorTarget(InspectorTargetKind.Empty, SelectionKey: string.Empty);
             inspectorCoordinator.SetTarget(target);
             InspectorView.ApplyState(new InspectorViewState
             {
@@ -252,9 +252,9 @@ public partial class MainWindow : Window
 
     private void ShowSecondaryInspectorEmpty(string title, string description)
     {
-        // The section name is the target description, so each secondary section has a distinct
+        // The section name is the target's selection key, so each secondary section has a distinct
         // empty target.
-        var target = new InspectorTarget(InspectorTargetKind.Secondary, description: currentSection.ToString());
+        var target = new InspectorTarget(InspectorTargetKind.Secondary, SelectionKey: currentSection.ToString());
         inspectorCoordinator.SetTarget(target);
         InspectorView.ApplyState(new InspectorViewState
         {
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
 
     private void ShowInstalledBlenderInspector(BlenderInstall install)
     {
-        var target = new InspectorTarget(InspectorTargetKind.BlenderInstall, description: install.Id);
+        var target = new InspectorTarget(InspectorTargetKind.BlenderInstall, SelectionKey: install.Id);
         inspectorCoordinator.SetTarget(target);
         // A file counts toward an install by its launch version: the override if set, else the
         // resolved created version. Files with neither are skipped. Matching ignores architecture,
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
         // keeps it apart from a URL.
         var target = new InspectorTarget(
             InspectorTargetKind.Download,
-            description: artifact?.DownloadUri.AbsoluteUri ?? "version:" + versionText);
+            SelectionKey: artifact?.DownloadUri.AbsoluteUri ?? "version:" + versionText);
         inspectorCoordinator.SetTarget(target);
         var facts = new List<InspectorFactView>();
         if (!string.IsNullOrWhiteSpace(artifact?.BuildHash))

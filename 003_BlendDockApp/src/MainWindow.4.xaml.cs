@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             () => ResolveGroupHealthCache(projectId, groupId, cancellationToken),
             cancellationToken);
         // Drops the cached health if the selection changed while it was being resolved.
-        if (!inspectorCoordinator.IsCurrent(generation, target))
+        if (!inspectorCoordinator.IsCurrent(target, generation))
         {
             return;
         }
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         cancellationToken.ThrowIfCancellationRequested();
         // Compares against the target captured at call time, so a slower lookup for an earlier
         // selection cannot overwrite what the panel now shows.
-        if (!inspectorCoordinator.IsCurrent(generation, target)
+        if (!inspectorCoordinator.IsCurrent(target, generation)
             || target.ProjectId != projectId
             || target.ItemId != fileId)
         {

@@ -98,17 +98,19 @@ public partial class MainWindow : Window
     {
         // Only a single-file target with both ids is watched. For groups, projects and
         // multi-selections the timer keeps ticking but does nothing.
-        if (!isInspectorOpen || inspectorCoordinator.Current.Kind != InspectorTargetKind.File ||
-            inspectorCoordinator.Current.ProjectId is not { } projectId ||
-            inspectorCoordinator.Current.FileId is not { } fileId)
+        if (!isInspectorOpen || inspectorCoordinator.Target.Kind != InspectorTargetKind.File ||
+            inspectorCoordinator.Target.ProjectId is not { } projectId ||
+            inspectorCoordinator.Target.ItemId is not { } fileId)
         {
             return;
         }
 
-        var current = ReadInspectorFileFingerprint(fileId, inspectorCoordinator.Current.FilePath);
+        var filePath = projectDocument.Projects.FirstOrDefault(project => project.Id == projectId)?
+            .Files.FirstOrDefault(file => file.Id == fileId)?.FilePath ?? string.Empty;
+        var current = ReadInspectorFileFingerprint(fileId, filePath);
         // A change is only reported against an earlier baseline. With no observed fingerprint,
         // this reading just becomes the baseline.
-        var externallyChanged = observedInspectorFile is { } observed && observed.Token != current.Token;
+        var externallyChanged = observedInspectorFile is { } observed && observed != current;
         observedInspectorFile = current;
 
         // Each tick takes one of three paths. A new change records the reading as pending and
@@ -121,10 +123,10 @@ public partial class MainWindow : Window
             pendingInspectorFile = current;
         }
         else if (pendingInspectorFile is not { } pending ||
-                 pending.Id != current.Id ||
+                 pending.FileId != current.FileId ||
                  pending.Exists != current.Exists ||
                  pending.Length != current.Length ||
-                 pending.LastWriteTicks != current.LastWriteTicks)
+                 pending.LastWriteUtcTicks != current.LastWriteUtcTicks)
         {
             return;
         }
@@ -141,8 +143,7 @@ public partial class MainWindow : Window
         // On the settled path pending was cleared above, so this normally runs only after a fresh
         // change.
         if (pendingInspectorFile is { } stablePending &&
-            stablePending.Id == current.Id &&
-            stablePending.Token == current.Token)
+            stablePending == current)
         {
             // Passing externallyChanged makes a detected change wait for a freshly generated
             // embedded preview rather than accept the first attempt.
@@ -164,9 +165,9 @@ public partial class MainWindow : Window
             await Task.Delay(TimeSpan.FromMilliseconds(500));
             // This is checked after every delay: if the inspector closed or moved to another file
             // meanwhile, the refresh is dropped.
-            if (!isInspectorOpen || inspectorCoordinator.Current.Kind != InspectorTargetKind.File ||
-                inspectorCoordinator.Current.ProjectId != projectId ||
-                inspectorCoordinator.Current.FileId != fileId)
+            if (!isInspectorOpen || inspectorCoordinator.Target.Kind != InspectorTargetKind.File ||
+                inspectorCoordinator.Target.ProjectId != projectId ||
+                inspectorCoordinator.Target.ItemId != fileId)
             {
                 return;
             }
@@ -331,7 +332,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var target = new InspectorTarget(InspectorTargetKind.Project, project.Id, SelectionDescriptor: "projects");
+        var target = new InspectorTarget(InspectorTargetKind.Project, project.Id, SelectionKey: "projects");
         inspectorCoordinator.SetTarget(target);
         InspectorView.ApplyState(new InspectorViewState
         {
@@ -577,12 +578,12 @@ public partial class MainWindow : Window
         selectedFileIds.Clear();
         selectedFileIds.UnionWith(selectedIds);
         RefreshFileSelectionVisuals();
-        // The ids are sorted, so the same set of files always gives the same descriptor string
+        // The ids are sorted, so the same set of files always gives the same selection key
         // whatever order they were picked in.
         var target = new InspectorTarget(
             InspectorTargetKind.MultipleFiles,
             selectedProject?.Id,
-            SelectionDescriptor: string.Join(',', selectedIds.Order()));
+            SelectionKey: string.Join(',', selectedIds.Order()));
         inspectorCoordinator.SetTarget(target);
         InspectorView.ApplyState(new InspectorViewState
         {

@@ -1,3 +1,0 @@
-// TODO-SKELETON
-namespace BlendDock.App.Inspector;
-public partial class InspectorPanel : UserControl { }
