@@ -172,6 +172,25 @@ public partial class MainWindow : Window
             BeginAnimation(AnimatedSidebarWidthProperty, widthAnimation);
         }
 
+        /// <summary>
+        /// Opens a collapsed sidebar with the default animation and puts the caret in the project
+        /// search once the sidebar has its full width.
+        /// </summary>
+        public async Task ExpandSidebarAndFocusSearchAsync()
+        {
+            if (isSidebarCollapsed)
+            {
+                const int durationMilliseconds = 250;
+                SetSidebarCollapsed(false, animate: true, durationMilliseconds);
+                if (MotionPreferences.ClientAreaAnimation)
+                {
+                    await Task.Delay(durationMilliseconds);
+                }
+            }
+            ProjectSearch.Focus();
+            Keyboard.Focus(ProjectSearch);
+        }
+
         private static void AnimateIconSize(FrameworkElement icon, double target, TimeSpan duration, IEasingFunction easing)
         {
             // An icon not yet rendered has ActualWidth 0, so its declared Width is the start.

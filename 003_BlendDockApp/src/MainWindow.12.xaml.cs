@@ -154,6 +154,25 @@ public partial class MainWindow
         RefreshFavoritesView();
     }
 
+    /// <summary>
+    /// The file's id and those of the other members of its manual group, in registry order. An
+    /// ungrouped or unknown file gives only its own id.
+    /// </summary>
+    private IReadOnlyList<Guid> ExpandGroupMemberIds(Guid fileId)
+    {
+        var project = projectDocument.Projects.FirstOrDefault(candidate =>
+            candidate.Files.Any(file => file.Id == fileId));
+        if (project?.Files.First(file => file.Id == fileId).ManualGroupId is not { } groupId)
+        {
+            return [fileId];
+        }
+
+        return project.Files
+            .Where(file => file.ManualGroupId == groupId)
+            .Select(file => file.Id)
+            .ToList();
+    }
+
     private async void ToggleVersionFavorite_Click(object sender, RoutedEventArgs e)
     {
         // Only install and download items carry a version. Any other data context is ignored.
@@ -225,30 +244,7 @@ public partial class MainWindow
         var items = new List<FavoriteItem>();
         items.AddRange(projectDocument.Projects
             .Where(project => project.IsFavorite)
-            .Select(project =>
-            {
-                var memberIds = ResolveProjectViewMemberIds(
-                    project.FilesSortCriterion, project.Files, appSettings.FilesViewMode);
-                // The favourite flag is read from the first file that is a member of the project's
-                // current view.
-                var fileFavorite = project.Files.FirstOrDefault(file => memberIds.Contains(file.Id))?.IsFavorite == true;
-                // The project name is used when the view shows every file. Otherwise the name
-                // depends on that member's favourite flag.
-                var name = memberIds.Count == project.Files.Count
-                    ? project.Name
-                    : fileFavorite ? project.Files[0].Name : project.Name + " Group";
-                return new FavoriteItem(
-                    name,
-                    "Project - " + FormatDate(project.CreatedAtUtc),
-                    fileFavorite ? "FileGroupMonoIcon" : "FolderIcon",
-                    name,
-                    FormatDate(project.CreatedAtUtc),
-                    0,
-                    FavoriteKind.Project,
-                    project.Id,
-                    null,
-                    null);
-            }));
+            .Select(project => FavoriteItem.Project(project.Id, project.Name, project.FolderPath)));
 
         // One entry is produced per favourite file. A group with several favourite members
         // therefore appears once for each of them.
@@ -256,27 +252,7 @@ public partial class MainWindow
         {
             items.AddRange(project.Files
                 .Where(file => file.IsFavorite)
-                .Select(file =>
-                {
-                    var groupedIds = ExpandGroupMemberIds(file.Id);
-                    var group = groupedIds.Count > 1;
-                    var name = group ? file.Name + " Group" : file.Name;
-                    var groupedFiles = project.Files.Where(candidate => groupedIds.Contains(candidate.Id)).ToArray();
-                    var path = group ? string.Join(Environment.NewLine, groupedFiles.Select(candidate => candidate.FilePath)) : file.FilePath;
-                    var size = group ? groupedFiles.Sum(candidate => candidate.FileSizeBytes) : file.FileSizeBytes;
-                    return new FavoriteItem(
-                        name,
-                        project.Name,
-                        group ? "FileGroupMonoIcon" : "BlenderIcon",
-                        path,
-                        FormatDate(file.LastModifiedUtc),
-                        size,
-                        FavoriteKind.File,
-                        project.Id,
-                        file.Id,
-                        null,
-                        group ? groupedIds.OrderBy(id => project.Files.First(candidate => candidate.Id == id).Name, StringComparer.Create(culture, true)).ToArray() : null);
-                }));
+                .Select(new FavoriteFileFactory { project = project }.CreateFavorite));
         }
 
         // Stored strings that do not parse as a version are left out of the view but stay in
@@ -284,17 +260,7 @@ public partial class MainWindow
         items.AddRange(appSettings.FavoriteBlenderVersions
             .Select(item => BlenderVersion.TryParse(item, out var version) ? (BlenderVersion?)version : null)
             .Where(item => item is not null)
-            .Select(version => new FavoriteItem(
-                $"Blender {version}",
-                "Blender " + version!.Value.ReleaseFamily,
-                "GoToIcon",
-                version.ToString(),
-                "",
-                0,
-                FavoriteKind.Version,
-                null,
-                null,
-                version)));
+            .Select(Blender));
 
         // Entries are grouped by the declaration order of FavoriteKind, then sorted by name within
         // each kind.
@@ -360,13 +326,7 @@ public partial class MainWindow
         RefreshFavoritesView();
     }
 
-    private async void FavoriteAction_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: FavoriteItem item })
-        {
-            await OpenFavoriteAsync(item);
-        }
-    }
+    private void FavoriteAction_Click(object sender, RoutedEventArgs e) => FavoriteItem_OnClick(sender, e);
 
     private void ShowActionMenu(
         FrameworkElement? content,
@@ -593,10 +553,9 @@ public partial class MainWindow
         try
         {
             SetMainToolbarStatus("Scanning Blender builds...");
-            await runtime.Installer.RescanAsync(cachedCatalogVersions, CancellationToken.None);
-            installerSnapshot = await runtime.Installer.GetSnapshotAsync(cachedCatalogVersions, CancellationToken.None);
+            var installs = await RefreshBlenderInstallsAsync();
             await RefreshProjectsAsync();
-            SetMainToolbarStatus($"Blender scan complete. {installerSnapshot.Installations.Count} builds found.");
+            SetMainToolbarStatus($"Blender scan complete. {installs.Count} builds found.");
         }
         catch (Exception exception)
         {

@@ -18,6 +18,7 @@ using System.Windows.Threading;
 using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.BlendFiles;
+using BlendDock.Infrastructure.Installs;
 
 namespace BlendDock.App;
 
@@ -268,6 +269,37 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Runs an installed-build inspector action: Primary launches the build, Secondary uninstalls
+    /// it or, without an uninstaller, shows its folder. The target names the install by id.
+    /// </summary>
+    private void HandleBlenderInstallInspectorAction(InspectorTarget target, InspectorActionEventArgs e)
+    {
+        var install = allInstallItems.FirstOrDefault(item => item.Install.Id == target.SelectionKey)?.Install
+            ?? installedBlenderBuilds?.FirstOrDefault(candidate => candidate.Id == target.SelectionKey);
+        if (install is null)
+        {
+            return;
+        }
+
+        switch (e.Action)
+        {
+            case InspectorAction.Primary:
+                LaunchBlenderInstall(install);
+                break;
+            case InspectorAction.Secondary when BlenderUninstallService.GetKind(install) != UninstallKind.NotAvailable:
+                RequestBlenderUninstall(install);
+                break;
+            case InspectorAction.Secondary:
+            case InspectorAction.Reveal:
+                RevealPathInFolder(install.ExecutablePath, "Blender installation folder is unavailable.", SetInspectorContextStatus);
+                break;
+            case InspectorAction.CopyPath:
+                CopyInspectorText(install.ExecutablePath, "Blender path copied");
+                break;
+        }
+    }
+
     private void ShowConfirmation(string title, string message,
         string confirmText, PendingConfirmation action)
     {
@@ -378,20 +410,25 @@ public partial class MainWindow : Window
                     // Disabled while the uninstaller is requested so a second click cannot start
                     // another request.
                     ConfirmActionButton.IsEnabled = false;
-                    if (await localBuildService.TryUninstallAsync(
-                            pendingUninstall))
+                    try
                     {
+                        var settings = await runtime.Settings.LoadAsync();
+                        // A managed removal has finished on return; a registered uninstaller has
+                        // only been started.
+                        var start = runtime.Uninstaller.Start(pendingUninstall, settings.InstallRoot);
                         CloseConfirmation();
                         await RefreshBlenderInstallsAsync();
-                        SetInstallsStatus("Blender uninstaller opened. Refresh after Windows removes the installation.", false);
+                        SetInstallsStatus(start.Kind == UninstallKind.ManagedReversible
+                            ? "Blender moved to BlenDock's recovery folder."
+                            : "Blender uninstaller opened. Refresh after Windows removes the installation.", false);
                     }
-                    else
+                    catch (Exception exception) when (exception is Win32Exception or IOException or UnauthorizedAccessException or InvalidOperationException)
                     {
                         // On failure the dialog stays open with pendingUninstall kept, so the user
                         // can retry.
                         ConfirmActionButton.IsEnabled = true;
                         SetLiveRegionText(ConfirmationError,
-                            "The Blender uninstaller could not be opened. Try again.");
+                            "The Blender uninstaller could not be opened. " + exception.Message);
                     }
 
                     return;

@@ -426,6 +426,19 @@ private async Task SaveSettingsAsync()
         }
     }
 
+    /// <summary>
+    /// Forgets the known builds and discovers them again through InstallDiscovery, rebuilding the
+    /// Installs panel and project statuses from the new list, which is returned.
+    /// </summary>
+    private async Task<IReadOnlyList<BlenderInstall>> RefreshBlenderInstallsAsync()
+    {
+        installedBlenderBuilds = null;
+        await LoadInstallsPanelAsync(force: true);
+        // When a scan was already running the load returns at once, and the list is discovered
+        // here instead.
+        return await GetInstalledBlenderBuildsAsync();
+    }
+
     private async Task ShowDownloadsAsync(BlenderVersion? requestedVersion)
     {
         // The section is switched first so the panel is visible while the forced load runs.

@@ -476,8 +476,8 @@ public partial class MainWindow : Window
         CreateFileFolder.Text = @"D:\Projects\Solstice Cinematic\Scenes";
         CreateFileVersion.ItemsSource = new[]
         {
-            new BlenderInstall("preview-5", new BlenderVersion(5, 0, 1), @"C:\Blender\5.0.1\blender.exe"),
-            new BlenderInstall("preview-4", new BlenderVersion(4, 5, 0), @"C:\Blender\4.5.0\blender.exe", Channel: BuildChannel.Lts)
+            new BlenderInstall("preview-5", new BlenderVersion(5, 0, 1), @"C:\Blender\5.0.1\blender.exe", string.Empty, BuildChannel.Stable, CpuArchitecture.X64, false),
+            new BlenderInstall("preview-4", new BlenderVersion(4, 5, 0), @"C:\Blender\4.5.0\blender.exe", string.Empty, BuildChannel.Lts, CpuArchitecture.X64, false)
         };
         CreateFileVersion.SelectedIndex = 0;
         CreateFileError.Text = string.Empty;

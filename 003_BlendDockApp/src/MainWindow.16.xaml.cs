@@ -39,7 +39,7 @@ public partial class MainWindow
         {
             new BlenderInstall("preview-managed", new BlenderVersion(5, 0, 1), @"C:\Users\User\AppData\Local\BlendDock\Blender\blender-5.0.1\blender.exe", "a3db93c5b259", BuildChannel.Stable, CpuArchitecture.X64, true),
             new BlenderInstall("preview-system", new BlenderVersion(4, 5, 0), @"C:\Program Files\Blender Foundation\Blender 4.5\blender.exe", "8cb6b388974a", BuildChannel.Lts, CpuArchitecture.X64, false, "msiexec.exe /x {PREVIEW}"),
-            new BlenderInstall("preview-portable", new BlenderVersion(3, 6, 21), @"D:\Tools\Blender 3.6.21\blender.exe", "e7f18247b228", BuildChannel.Lts, CpuArchitecture.X64)
+            new BlenderInstall("preview-portable", new BlenderVersion(3, 6, 21), @"D:\Tools\Blender 3.6.21\blender.exe", "e7f18247b228", BuildChannel.Lts, CpuArchitecture.X64, false)
         };
 
         allInstallItems.Clear();

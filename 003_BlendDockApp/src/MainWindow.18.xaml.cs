@@ -219,12 +219,12 @@ public partial class MainWindow : Window
 
         // The Loaded-priority layout pass and the Background-priority no-op let queued layout and
         // rendering run before row positions are read.
-        await Dispatcher.InvokeAsync(() => ProjectList.UpdateLayout(), DispatcherPriority.Loaded);
+        await Dispatcher.InvokeAsync(() => ProjectFilesList.UpdateLayout(), DispatcherPriority.Loaded);
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
 
         // Row geometry is computed from this fixed height, not from realized containers.
         const double ItemHeight = 34.3;
-        if (ProjectList.Template.FindName("PART_ItemsScrollViewer", ProjectList) is ScrollViewer scrollViewer)
+        if (ProjectFilesScrollViewer is { } scrollViewer)
         {
             double viewportTop = scrollViewer.TransformToAncestor(this).Transform(new Point(0, 0)).Y;
             double viewportBottom = viewportTop + scrollViewer.ViewportHeight;
@@ -234,7 +234,11 @@ public partial class MainWindow : Window
             for (int offset = 0; offset <= 4; offset++)
             {
                 int firstVisibleIndex = Math.Max(0, (int)Math.Ceiling(scrollViewer.VerticalOffset / ItemHeight)) + offset;
-                PreviewFile candidate = (PreviewFile)ProjectList.Items[firstVisibleIndex];
+                if (firstVisibleIndex >= ProjectFilesList.Items.Count)
+                {
+                    break;
+                }
+                PreviewFile candidate = (PreviewFile)ProjectFilesList.Items[firstVisibleIndex];
                 double candidateTop = viewportTop + (firstVisibleIndex * ItemHeight) - scrollViewer.VerticalOffset;
                 if (!candidate.IsManualGroupHeader &&
                     candidate.ManualGroupId is not null &&
@@ -242,7 +246,7 @@ public partial class MainWindow : Window
                     candidateTop + ItemHeight > viewportTop)
                 {
                     scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + (firstVisibleIndex * ItemHeight));
-                    await Dispatcher.InvokeAsync(() => ProjectList.UpdateLayout(), DispatcherPriority.Loaded);
+                    await Dispatcher.InvokeAsync(() => ProjectFilesList.UpdateLayout(), DispatcherPriority.Loaded);
                     await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
                     break;
                 }
@@ -293,9 +297,10 @@ public partial class MainWindow : Window
         // collapseHeight is the distance from the top of the first group shadow with no bottom
         // margin to the bottom of the first member row, each edge pulled in by 1 px and clamped at
         // 0. It stays 0 when either element is missing or the row has no height yet.
-        if (TryFindVisualChild<Border>(ProjectList, border =>
+        if (FindVisualChildren<Border>(ProjectFilesList).FirstOrDefault(border =>
                 border.Name == "GroupShadow" && border.Margin.Bottom == 0) is { } shadow &&
-            GetListRowContent(ProjectList, firstMember.Id) is { ActualHeight: > 0 } memberRow)
+            GetProjectFileRows().FirstOrDefault(row => ((PreviewFile)row.DataContext).Id == firstMember.Id)
+                is { ActualHeight: > 0 } memberRow)
         {
             double shadowTop = shadow.TransformToAncestor(this).Transform(new Point(0, 0)).Y - 1;
             double memberBottom = memberRow.TransformToAncestor(this).Transform(new Point(0, 0)).Y +
@@ -309,7 +314,7 @@ public partial class MainWindow : Window
         // drive the same rows.
         _groupMotionAnimation?.Cancel();
         _groupMotionAnimation = new GroupMotionAnimation(
-            ProjectList,
+            ProjectFilesList,
             new[] { movingFileId },
             beforePositions,
             durationMilliseconds,

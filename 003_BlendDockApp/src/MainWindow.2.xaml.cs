@@ -205,6 +205,32 @@ public partial class MainWindow
         e.Handled = true;
     }
 
+    /// <summary>
+    /// Shows the search over every registered project and builds its index through
+    /// ProjectSearchIndex. A project or group scope set before the call is kept; Exit clears it.
+    /// </summary>
+    private async Task EnterGlobalSearchAsync()
+    {
+        if (isGlobalSearchActive) return;
+        // Search lives in the Projects panel, so another section is left first.
+        if (currentSection != NavigationSection.Projects)
+        {
+            ShowNavigationSection(NavigationSection.Projects);
+        }
+        isGlobalSearchActive = true;
+        globalSearchIndexReady = false;
+        selectedGlobalSearchResult = null;
+        GlobalSearchResults.Clear();
+        SetGlobalSearchUi(active: true);
+        SetGlobalSearchState(GlobalSearchDisplayState.Loading, "Indexing projects",
+            "Reading registered metadata and existing analysis cache.");
+        RefreshInspectorTarget();
+        GlobalSearch.Focus();
+        // The rebuild queues the first evaluation once the index is ready, so text typed while it
+        // runs is searched then.
+        await RebuildGlobalSearchIndexAsync();
+    }
+
     private async Task ExitGlobalSearchAsync(bool navigateToSelection)
     {
         if (!isGlobalSearchActive) return;
@@ -370,7 +396,7 @@ public partial class MainWindow
             if (target.Kind != ProjectSearchDocumentKind.File) return;
             row.Focus();
             Keyboard.Focus(row);
-            PingProjectFile(canonicalId);
+            PingProjectFiles([canonicalId]);
         }, DispatcherPriority.Loaded);
         // The status is set even when no row was found to center.
         SetMainToolbarStatus(target.Kind == ProjectSearchDocumentKind.File
@@ -528,6 +554,69 @@ public partial class MainWindow
         }
         // The menu is opened after the state is applied so it shows over the final result panel.
         if (state is "filters" or "advanced") GlobalSearchFilterMenu.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// The capture index, kept so the "large" preset can repeat it.
+    /// </summary>
+    private IReadOnlyList<ProjectSearchDocument> sampleGlobalSearchResults = [];
+
+    /// <summary>
+    /// Turns the preview projects into the documents an index build gives: one Group document per
+    /// group header row and one File document per file row, with the header's name and remark as
+    /// the file's group. The result is also kept in sampleGlobalSearchResults.
+    /// </summary>
+    private IReadOnlyList<ProjectSearchDocument> CreateGlobalSearchCaptureDocuments()
+    {
+        var documents = new List<ProjectSearchDocument>();
+        foreach (var project in allProjects)
+        {
+            var headers = project.Files
+                .Where(file => file.IsManualGroupHeader && file.ManualGroupId is not null)
+                .ToDictionary(header => header.ManualGroupId!.Value);
+            // Preview folders start with "..." for the folder above the project, as in
+            // "...\Solstice Cinematic\Lighting".
+            var parentFolder = Path.GetDirectoryName(project.Path) ?? project.Path;
+            foreach (var file in project.Files)
+            {
+                var document = new ProjectSearchDocument
+                {
+                    Kind = file.IsManualGroupHeader ? ProjectSearchDocumentKind.Group : ProjectSearchDocumentKind.File,
+                    ProjectId = project.Id,
+                    ProjectName = project.Name,
+                    GroupId = file.ManualGroupId,
+                    Name = file.Name
+                };
+                if (file.IsManualGroupHeader)
+                {
+                    documents.Add(document with { GroupName = file.Name, GroupRemark = file.Remark });
+                    continue;
+                }
+                var header = file.ManualGroupId is { } groupId ? headers.GetValueOrDefault(groupId) : null;
+                var folder = file.Folder.StartsWith("...", StringComparison.Ordinal)
+                    ? parentFolder + file.Folder[3..]
+                    : file.Folder;
+                documents.Add(document with
+                {
+                    FileId = file.Id,
+                    FilePath = Path.Combine(folder, file.Name),
+                    Remark = file.Remark,
+                    GroupName = header?.Name ?? string.Empty,
+                    GroupRemark = header?.Remark ?? string.Empty,
+                    IsCurrentlyOpen = file.Status == "Open",
+                    FileStatus = file.Status switch
+                    {
+                        "Version missing" => ProjectFileStatus.ExactVersionMissing,
+                        "File missing" => ProjectFileStatus.FileMissing,
+                        _ => ProjectFileStatus.Ready
+                    },
+                    StatusText = file.Status,
+                    BlenderVersion = BlenderVersion.TryParse(file.Version, out var version) ? version : null
+                });
+            }
+        }
+        sampleGlobalSearchResults = documents;
+        return documents;
     }
 
     public async Task ShowGlobalSearchRestoredSelectionForCaptureAsync()

@@ -526,7 +526,7 @@ public partial class MainWindow
         }
         else if (currentSection != NavigationSection.Downloads)
         {
-            await ShowDownloadsAsync();
+            await ShowDownloadsAsync(null);
         }
         else
         {

@@ -183,10 +183,9 @@ public partial class MainWindow
             runtime.Settings.Language = runtime.Localization.HasTranslation(CurrentPrimaryLanguage) ?
                 CurrentPrimaryLanguage :
                 "en";
-            runtime.Favorites.Changed += FavoritesService_Changed;
-            runtime.FavoritePreviewGenerationFaulted += FavoritesService_PreviewGenerationFaulted;
-            runtime.FavoritePreviewRegenerationFinished += FavoritesService_PreviewRegenerationFinished;
-            runtime.FavoritePreviewWorker.Start();
+            // Favourites are the IsFavorite flags of projects and files, saved through
+            // runtime.Projects, and the version list in settings. Each place that changes one
+            // refreshes the Favorites view itself, so nothing is subscribed here.
             // The freshly loaded project list is queued and flushed as an autosave backup before
             // anything later in startup changes it.
             projectDocument = runtime.Projects.Load();

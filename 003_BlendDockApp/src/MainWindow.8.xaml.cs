@@ -94,14 +94,16 @@ public partial class MainWindow
     private async Task UpdateCatalogNotificationSnapshotAsync(
         IEnumerable<ReleaseArtifact> artifacts)
     {
-        var installable = artifacts.Where(static artifact => artifact.Installable).ToList();
+        // The managed installer takes the official x64 ZIP packages, the ones Downloads lists.
+        var installable = artifacts.Where(static artifact =>
+            artifact.Architecture == CpuArchitecture.X64 && artifact.PackageKind == PackageKind.Zip).ToList();
         var current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         // The cast to a nullable version makes Max return null on an empty sequence instead of
         // throwing. With no installable stable release, the "Stable" key is left out rather than
         // failing the refresh.
-        if (installable.Where(static artifact => artifact.Channel == ReleaseChannel.Stable)
-            .Select(static artifact => (BlenderVersion?)BlenderVersion.Parse(artifact.Version))
+        if (installable.Where(static artifact => artifact.Channel == BuildChannel.Stable)
+            .Select(static artifact => (BlenderVersion?)artifact.Version)
             .Max() is { } stableVersion)
         {
             current["Stable"] = stableVersion.ToString();
@@ -109,8 +111,8 @@ public partial class MainWindow
 
         foreach (var family in ltsSupport.MaintainedFamilies)
         {
-            if (installable.Where(artifact => artifact.Family == family)
-                .Select(static artifact => (BlenderVersion?)BlenderVersion.Parse(artifact.Version))
+            if (installable.Where(artifact => artifact.Version.Family == family.Family)
+                .Select(static artifact => (BlenderVersion?)artifact.Version)
                 .Max() is { } ltsVersion)
             {
                 current["LTS:" + family.Family] = ltsVersion.ToString();

@@ -651,4 +651,32 @@ public partial class MainWindow : Window
         InstallSettingsMenu.Visibility = Visibility.Collapsed;
         await LoadInstallsPanelAsync(force: true).ConfigureAwait(true);
     }
+
+    /// <summary>
+    /// Adds a chosen folder to the saved Blender scan locations and scans again, so a build
+    /// outside the usual places is found now and on later scans.
+    /// </summary>
+    private async void LocateInstallFolder_Click(object sender, RoutedEventArgs e)
+    {
+        InstallSettingsMenu.Visibility = Visibility.Collapsed;
+        var folder = ChooseSettingsFolder("Locate a Blender folder", null);
+        if (folder is null)
+        {
+            return;
+        }
+
+        if (!appSettings.BlenderScanRoots.Contains(folder, StringComparer.OrdinalIgnoreCase))
+        {
+            appSettings.BlenderScanRoots.Add(folder);
+            await SaveSettingsAsync().ConfigureAwait(true);
+        }
+        var installs = await RefreshBlenderInstallsAsync().ConfigureAwait(true);
+        var prefix = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var found = installs.Count(install =>
+            install.ExecutablePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        SetInstallsStatus(found == 0
+            ? $"No Blender installation was found in {folder}"
+            : $"{found} Blender {(found == 1 ? "installation" : "installations")} found in {folder}",
+            found == 0);
+    }
 }

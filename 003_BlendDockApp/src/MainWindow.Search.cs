@@ -6,7 +6,7 @@ namespace BlendDock.App;
 
 public partial class MainWindow
 {
-    private async Task FocusSearchSelectionAsync()
+    private async Task ClearFileSearchAndRestoreSelectionAsync()
     {
         // With no search text there is no search result to jump to.
         if (FileSearch.Text.Length == 0)
@@ -21,7 +21,7 @@ public partial class MainWindow
             : selectedFileIds.FirstOrDefault();
         var projectGroup = FindSelectedProjectGroup();
         var selectedEntry = projectGroup?.Files.FirstOrDefault(file => file.Id == selectedId);
-        var selectedGroup = projectGroup?.FileGroups.FirstOrDefault(group => group.Id == selectedEntry?.GroupId);
+        var selectedGroup = projectGroup?.FileGroups.FirstOrDefault(group => group.Id == selectedEntry?.ManualGroupId);
         // A collapsed group hides the entry. The group is expanded, the list reloaded and the
         // expanded state saved before scrolling.
         if (selectedGroup is not null && !selectedGroup.IsExpanded)
@@ -53,11 +53,13 @@ public partial class MainWindow
             }
         }
         // Clearing the filter rebuilds the item list, so the scroll waits until Loaded priority
-        // when the containers exist. A SelectedIndex of -1 falls back to the first item.
+        // when the containers exist. A selected file that is not listed falls back to the first
+        // item.
         FileSearch.Text = string.Empty;
         await Dispatcher.InvokeAsync(() =>
         {
-            var element = fileItemsControl.ItemContainerGenerator.ContainerFromIndex(Math.Max(0, fileItemsControl.SelectedIndex)) as FrameworkElement;
+            var selectedIndex = Files.ToList().FindIndex(file => file.Id == selectedId);
+            var element = ProjectFilesList.ItemContainerGenerator.ContainerFromIndex(Math.Max(0, selectedIndex)) as FrameworkElement;
             element?.BringIntoView();
             FileSearch.Focus();
         }, System.Windows.Threading.DispatcherPriority.Loaded);

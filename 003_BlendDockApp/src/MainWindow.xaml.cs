@@ -237,6 +237,58 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
+        /// Opens the filter menu, or closes it when it is already open. Focus goes to the first
+        /// control of whichever filter page the menu shows.
+        /// </summary>
+        private void GlobalSearchFilterButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (GlobalSearchFilterMenu.Visibility == Visibility.Visible)
+            {
+                CloseGlobalSearchFilters(restoreFocus: true);
+                return;
+            }
+            ProjectAddMenu.Visibility = Visibility.Collapsed;
+            MainAddMenu.Visibility = Visibility.Collapsed;
+            ActionMenu.Visibility = Visibility.Collapsed;
+            UpdateGlobalSearchFilterUi();
+            GlobalSearchFilterMenu.Visibility = Visibility.Visible;
+            // Queued at Input priority so focus is set after the menu has become visible.
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
+                (GlobalAdvancedFiltersPanel.Visibility == Visibility.Visible
+                    ? (Control)GlobalFilterBlenderVersion
+                    : GlobalFilterFavorites).Focus());
+        }
+
+        /// <summary>
+        /// Switches the filter menu between the state checkboxes and the advanced fields. Hiding
+        /// the advanced fields is refused while one of them holds invalid text, so its error stays
+        /// in sight.
+        /// </summary>
+        private void SetGlobalAdvancedFiltersExpanded(bool expanded, bool animate = true)
+        {
+            if (!expanded && GlobalAdvancedFilterError.Visibility == Visibility.Visible)
+            {
+                return;
+            }
+            GlobalPrimaryFiltersPanel.Visibility = expanded ? Visibility.Collapsed : Visibility.Visible;
+            GlobalAdvancedFiltersPanel.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
+            var shown = expanded ? GlobalAdvancedFiltersPanel : GlobalPrimaryFiltersPanel;
+            if (animate && MotionPreferences.ClientAreaAnimation)
+            {
+                // The page fades in from transparent and rests opaque when the fade ends.
+                shown.Opacity = 0;
+                AnimateElementDoubleTo(shown, OpacityProperty, 1, TimeSpan.FromMilliseconds(160),
+                    new CubicEase { EasingMode = EasingMode.EaseOut });
+            }
+            // The button that was clicked is on the page just hidden, so focus moves to the page
+            // shown.
+            if (GlobalSearchFilterMenu.IsVisible)
+            {
+                (expanded ? (Control)GlobalFilterBlenderVersion : GlobalAdvancedFiltersToggle).Focus();
+            }
+        }
+
+        /// <summary>
         /// RecentlyOpened is kept as a separate bool that becomes a 30-day OpenedSinceUtc, not a
         /// flag bit. A tag that parses as neither is ignored, but the UI is still refreshed.
         /// </summary>

@@ -48,4 +48,8 @@ public sealed record ProjectSearchDocument
     /// Only values above zero pass the MissingExternalFiles quick filter.
     /// </summary>
     public int MissingExternalFileCount { get; init; }
+    /// <summary>
+    /// The batch a copy of the document was stamped with. Matching and filtering ignore it.
+    /// </summary>
+    public int QueryCacheBucket { get; init; }
 }
