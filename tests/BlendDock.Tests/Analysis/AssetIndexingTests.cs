@@ -1,11 +1,6 @@
 using BlendDock.Core.Assets;
 using BlendDock.Core.Models;
 using BlendDock.Infrastructure.Assets;
-using BlendDock.Infrastructure.Blender;
-using BlendDock.Infrastructure.BlendFiles;
-using BlendDock.Infrastructure.Persistence;
-using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Runtime;
 
 namespace BlendDock.Tests.Analysis;
 
@@ -15,24 +10,16 @@ public sealed class AssetIndexingTests(BlendFileFixture blend)
     [Fact]
     public async Task IndexingAProjectCountsEachFileKeepsWorkDoneBeforeACancelAndFeedsAssetSearch()
     {
-        // The services are built as BlendDockRuntime builds them.
-        using var folder = new TestFolder();
-        var paths = AppPaths.Create(folder.Root, forcePortable: true);
-        var projects = new ProjectRegistryService(
-            new AtomicJsonStore<ProjectRegistryDocument>(paths.ProjectsFile, static () => new ProjectRegistryDocument()),
-            new BlendFileMetadataReader(),
-            new VersionResolver());
-        var service = new BlendAssetIndexService();
-        var cache = new BlendAssetIndexCache(paths.AssetIndexCacheRoot);
-        var indexing = new ProjectAssetIndexingService(service, cache, new BlendAssetIndexCoordinator(service, cache));
+        using var data = await TestServices.StartAsync();
+        var (projects, indexing) = (data.Projects, data.Runtime.ProjectAssetIndexing);
         BlenderInstall[] installs = [BlendFileFixture.Scanner];
         var document = await projects.LoadAsync();
         var project = await projects.AddProjectAsync(document, "Depot");
         foreach (var name in new[] { "first.blend", "second.blend", "gone.blend" })
         {
-            await projects.AddFileAsync(document, project.Id, blend.CopyScene(folder.Root, name), installs);
+            await projects.AddFileAsync(document, project.Id, blend.CopyScene(data.Folder.Root, name), installs);
         }
-        File.Delete(folder.PathOf("gone.blend"));
+        File.Delete(data.Folder.PathOf("gone.blend"));
 
         using var cancellation = new CancellationTokenSource();
         var cancelled = new Reports(report =>
@@ -47,7 +34,7 @@ public sealed class AssetIndexingTests(BlendFileFixture blend)
         Assert.Equal(new ProjectAssetIndexingResult(3, 1, 1, 1, 0, 0), result);
         Assert.Equal((ProjectAssetIndexingFileState.Started, 0), (reports[0].State, reports[0].CompletedFiles));
         Assert.Equal((ProjectAssetIndexingFileState.Missing, 3), (reports[^1].State, reports[^1].CompletedFiles));
-        var catalogue = await new ProjectAssetSearchIndexService(cache, service, 4).BuildAsync(document, installs);
+        var catalogue = await data.Runtime.ProjectAssetSearchIndex.BuildAsync(document, installs);
         var found = BlendAssetSearchEvaluator.Search(catalogue.Assets, new BlendAssetSearchQuery { Text = "crate" })
             .Select(match => (match.Asset.Kind, match.Asset.Name, match.Asset.FileName))
             .ToHashSet();

@@ -6,14 +6,12 @@ namespace BlendDock.Tests.Analysis;
 [Collection(BlenderCollection.Name)]
 public sealed class FileAnalysisTests(BlendFileFixture blend)
 {
-    private readonly BlendFileInspectionService service = new();
-
     [Fact]
     public async Task AnalysisReportsContentsAndMissingLinksAndIsCurrentUntilTheFileChanges()
     {
-        using var folder = new TestFolder();
-        var path = blend.CopyScene(folder.Root, "scene.blend");
-        var cache = new BlendFileInspectionCache(folder.PathOf("Inspections"));
+        using var data = await TestServices.StartAsync();
+        var (service, cache) = (data.Runtime.FileInspections, data.Runtime.FileInspectionCache);
+        var path = blend.CopyScene(data.Folder.Root, "scene.blend");
 
         var snapshot = await service.InspectAsync(path, BlendFileFixture.Scanner);
         await cache.SaveAsync(snapshot);
@@ -21,7 +19,7 @@ public sealed class FileAnalysisTests(BlendFileFixture blend)
         Assert.Equal(("Scene", 4), (snapshot.Content.ActiveSceneName, snapshot.Content.ObjectCount));
         Assert.Contains(snapshot.Dependencies, dependency => dependency is
             { Kind: BlendFileDependencyKind.LinkedLibrary, Availability: BlendFileDependencyAvailability.Missing }
-            && dependency.ResolvedPath == folder.PathOf("rocks.blend"));
+            && dependency.ResolvedPath == data.Folder.PathOf("rocks.blend"));
         Assert.Contains(snapshot.Dependencies, dependency => dependency is
             { Kind: BlendFileDependencyKind.Image, Name: "crate_albedo", Availability: BlendFileDependencyAvailability.Missing });
         var current = await cache.LoadAsync(path, service.CreateFingerprint(path, BlendFileFixture.Scanner));
@@ -36,12 +34,12 @@ public sealed class FileAnalysisTests(BlendFileFixture blend)
     [Fact]
     public async Task AnalysisOfAFileBlenderCannotOpenFails()
     {
-        using var folder = new TestFolder();
-        var path = folder.PathOf("notes.blend");
+        using var data = await TestServices.StartAsync();
+        var path = data.Folder.PathOf("notes.blend");
         await File.WriteAllTextAsync(path, "not a blend file");
 
         var error = await Assert.ThrowsAsync<BlenderInspectionException>(
-            () => service.InspectAsync(path, BlendFileFixture.Scanner));
+            () => data.Runtime.FileInspections.InspectAsync(path, BlendFileFixture.Scanner));
         Assert.Contains("not supported", error.Message);
     }
 }

@@ -1,5 +1,3 @@
-using BlendDock.Infrastructure.BlendFiles;
-
 namespace BlendDock.Tests.Analysis;
 
 public sealed class ViewportThumbnailCacheTests
@@ -7,8 +5,8 @@ public sealed class ViewportThumbnailCacheTests
     [Fact]
     public async Task StoreKeepsThePreviewUnderTheBlendPathAndRefusesANonPng()
     {
-        using var folder = new TestFolder();
-        var cache = new ViewportThumbnailCache(folder.PathOf("Thumbnails"));
+        using var data = await TestServices.StartAsync();
+        var (folder, cache) = (data.Folder, data.Runtime.ViewportThumbnails);
         var preview = folder.PathOf("session.viewport.png");
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
         await File.WriteAllBytesAsync(preview, png);

@@ -5,8 +5,8 @@ using BlendDock.Infrastructure.Runtime;
 namespace BlendDock.Tests.Blender;
 
 /// <summary>
-/// The repository's Blender wrapper and bridge script, and a data folder laid out as the app lays
-/// out its own.
+/// The repository's Blender wrapper and bridge script, and installs laid out as the app lays out
+/// its own.
 /// </summary>
 internal static class BlenderHost
 {
@@ -14,15 +14,20 @@ internal static class BlenderHost
 
     public static string Wrapper { get; } = Path.Combine(RepoRoot, "stubs", "blender", "blender.exe");
 
-    public static AppPaths CreatePaths(TestFolder folder)
+    /// <summary>Puts the bridge script where the app build copies it, next to the program.</summary>
+    public static void CopyBridgeScript(AppPaths paths)
     {
-        var paths = AppPaths.Create(folder.Root, forcePortable: true);
-        paths.EnsureDirectories();
-        // The app build copies the bridge script next to the program.
         var script = Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py");
         Directory.CreateDirectory(Path.GetDirectoryName(script)!);
         File.Copy(Path.Combine(RepoRoot, "003_BlendDockApp", "Assets", "Blender", "blendock_bridge.py"), script);
-        return paths;
+    }
+
+    /// <summary>Writes a shell script and makes it executable.</summary>
+    public static void WriteScript(string path, string text)
+    {
+        File.WriteAllText(path, text);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
     /// <summary>

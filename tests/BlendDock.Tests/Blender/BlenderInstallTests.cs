@@ -2,74 +2,59 @@ using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.Blender;
 using BlendDock.Infrastructure.Installs;
-using BlendDock.Infrastructure.Persistence;
 
 namespace BlendDock.Tests.Blender;
 
 public sealed class BlenderInstallTests
 {
     [Fact]
-    public async Task DiscoveryProbesTheWrapperAndReadsManagedManifests()
+    public async Task DiscoveryProbesTheWrapperReadsManagedManifestsAndRefusesWhatIsNotBlender()
     {
-        using var folder = new TestFolder();
-        var paths = BlenderHost.CreatePaths(folder);
-        var managed = BlenderHost.CreateManagedInstall(paths);
-        var settingsService = new SettingsService(new AtomicJsonStore<BlendDockSettings>(paths.SettingsFile, static () => new BlendDockSettings()), paths);
-        var settings = await settingsService.LoadAsync();
-        settings.BlenderScanRoots.Add(Path.GetDirectoryName(BlenderHost.Wrapper)!);
+        using var data = await TestServices.StartAsync();
+        var managed = BlenderHost.CreateManagedInstall(data.Paths);
+        // A program that answers as something else, and a file that is no program.
+        Directory.CreateDirectory(data.Folder.PathOf("other", "text"));
+        BlenderHost.WriteScript(data.Folder.PathOf("other", "blender.exe"), "#!/bin/sh\necho 'Python 3.11.2'\n");
+        File.WriteAllText(data.Folder.PathOf("other", "text", "blender.exe"), "not a program");
+        var settings = await data.Settings.LoadAsync();
+        settings.BlenderScanRoots.AddRange([Path.GetDirectoryName(BlenderHost.Wrapper)!, data.Folder.PathOf("other")]);
 
-        var installs = await new BlenderInstallDiscovery(new BlenderExecutableProbe(), paths).DiscoverAsync(settings);
+        var installs = await data.Runtime.InstallDiscovery.DiscoverAsync(settings);
 
-        var wrapper = Assert.Single(installs, install => install.ExecutablePath == BlenderHost.Wrapper);
-        Assert.Equal((new BlenderVersion(3, 4, 1), false, ""), (wrapper.Version, wrapper.IsManaged, wrapper.BuildHash));
-        var fromManifest = Assert.Single(installs, install => install.ExecutablePath == managed);
+        Assert.Equal([managed, BlenderHost.Wrapper], installs.Select(install => install.ExecutablePath));
+        Assert.Equal((new BlenderVersion(3, 4, 1), false, ""), (installs[1].Version, installs[1].IsManaged, installs[1].BuildHash));
         Assert.Equal((new BlenderVersion(4, 2, 1), true, "396f546c9d82", BuildChannel.Lts),
-            (fromManifest.Version, fromManifest.IsManaged, fromManifest.BuildHash, fromManifest.Channel));
-    }
-
-    [Theory]
-    [InlineData("#!/bin/sh\necho 'Python 3.11.2'\n", true)]
-    [InlineData("not a program", false)]
-    public async Task ProbeRefusesWhatIsNotBlender(string content, bool executable)
-    {
-        using var folder = new TestFolder();
-        var path = folder.PathOf("blender.exe");
-        File.WriteAllText(path, content);
-        if (executable && !OperatingSystem.IsWindows())
-        {
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
-
-        Assert.Null(await new BlenderExecutableProbe().ProbeAsync(path, false, null));
+            (installs[0].Version, installs[0].IsManaged, installs[0].BuildHash, installs[0].Channel));
     }
 
     [Fact]
     public async Task UninstallMovesManagedInstallToTrash()
     {
-        using var folder = new TestFolder();
-        var paths = BlenderHost.CreatePaths(folder);
-        var install = await new BlenderExecutableProbe().ProbeAsync(BlenderHost.CreateManagedInstall(paths), true, null);
+        using var data = await TestServices.StartAsync();
+        BlenderHost.CreateManagedInstall(data.Paths);
+        var install = Assert.Single(await data.Runtime.InstallDiscovery.DiscoverAsync(await data.Settings.LoadAsync()));
 
-        var result = new BlenderUninstallService(new ManagedBlenderInstaller()).Start(install!, paths.InstallRoot);
+        var result = data.Runtime.Uninstaller.Start(install, data.Paths.InstallRoot);
 
         Assert.Equal(UninstallKind.ManagedReversible, result.Kind);
-        Assert.Equal(Path.Combine(paths.InstallRoot, ".trash"), Path.GetDirectoryName(result.TrashPath));
+        Assert.Equal(Path.Combine(data.Paths.InstallRoot, ".trash"), Path.GetDirectoryName(result.TrashPath));
         Assert.True(File.Exists(Path.Combine(result.TrashPath, ManagedInstallManifest.FileName)));
-        Assert.False(File.Exists(install!.ExecutablePath));
+        Assert.False(File.Exists(install.ExecutablePath));
     }
 
     [Theory]
     [InlineData(true, "uninstall.exe /S", UninstallKind.ManagedReversible)]
     [InlineData(false, "uninstall.exe /S", UninstallKind.RegisteredExternal)]
     [InlineData(false, " ", UninstallKind.NotAvailable)]
-    public void UninstallKindFollowsOwnershipThenRegisteredCommand(bool managed, string command, UninstallKind expected)
+    public async Task UninstallKindFollowsOwnershipThenRegisteredCommand(bool managed, string command, UninstallKind expected)
     {
         var install = new BlenderInstall("id", new BlenderVersion(4, 2), "blender.exe", "", BuildChannel.Stable, CpuArchitecture.X64, managed, command);
 
         Assert.Equal(expected, BlenderUninstallService.GetKind(install));
         if (expected == UninstallKind.NotAvailable)
         {
-            Assert.Throws<InvalidOperationException>(() => new BlenderUninstallService(new ManagedBlenderInstaller()).Start(install, "root"));
+            using var data = await TestServices.StartAsync();
+            Assert.Throws<InvalidOperationException>(() => data.Runtime.Uninstaller.Start(install, "root"));
         }
     }
 }

@@ -1,81 +1,51 @@
 using System.Diagnostics;
 using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
-using BlendDock.Infrastructure.Blender;
-using BlendDock.Infrastructure.BlendFiles;
-using BlendDock.Infrastructure.Persistence;
 using BlendDock.Infrastructure.Processes;
-using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Runtime;
 
 namespace BlendDock.Tests.Blender;
 
 /// <summary>
-/// Runs the real Blender through the wrapper, with the session bridge and launcher built as
-/// BlendDockRuntime builds them.
+/// Runs the real Blender through the runtime's new-project service, launcher and session bridge.
 /// </summary>
 public sealed class BlenderLaunchTests
 {
     [Fact]
-    public async Task BridgeScriptReportsASaveThatTheBridgeReadsBack()
+    public async Task NewProjectIsMadeByBlenderThenOpenedAndItsSaveIsReportedByTheBridge()
     {
-        using var folder = new TestFolder();
-        var paths = BlenderHost.CreatePaths(folder);
-        var target = folder.PathOf("saved.blend");
-        var startInfo = new ProcessStartInfo(BlenderHost.Wrapper) { UseShellExecute = false, RedirectStandardOutput = true };
-        startInfo.ArgumentList.Add("--background");
-        startInfo.ArgumentList.Add("--factory-startup");
-        var bridge = CreateBridge(paths);
-        var bridgeLaunch = bridge.PrepareLaunch(startInfo)!;
-        startInfo.ArgumentList.Add("--python-expr");
-        startInfo.ArgumentList.Add($"import bpy; bpy.ops.wm.save_as_mainfile(filepath='{target}')");
-
-        using var process = Process.Start(startInfo)!;
-        await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        var snapshot = await bridge.ReadAsync(new LaunchRecord
-        {
-            ProcessId = process.Id,
-            BridgeSessionId = bridgeLaunch.SessionId,
-            BridgeToken = bridgeLaunch.Token,
-        });
-
-        Assert.Equal((1L, target, "save"), (snapshot!.Sequence, snapshot.FilePath, snapshot.Event));
-    }
-
-    [Fact]
-    public async Task NewProjectServiceCreatesABlendFileWithRealBlender()
-    {
-        using var folder = new TestFolder();
-        var paths = BlenderHost.CreatePaths(folder);
-        var projects = new ProjectRegistryService(
-            new AtomicJsonStore<ProjectRegistryDocument>(paths.ProjectsFile, static () => new ProjectRegistryDocument()),
-            new BlendFileMetadataReader(),
-            new VersionResolver());
-        var launcher = new BlenderLaunchService(
-            new RunningProjectTracker(new AtomicJsonStore<LaunchRegistryDocument>(paths.LaunchesFile, static () => new LaunchRegistryDocument()), CreateBridge(paths)),
-            CreateBridge(paths));
-        var install = (await new BlenderExecutableProbe().ProbeAsync(BlenderHost.Wrapper, false, null))!;
-        var document = await projects.LoadAsync();
-        var project = await projects.AddProjectAsync(document, "Shots");
+        using var data = await TestServices.StartAsync();
+        BlenderHost.CopyBridgeScript(data.Paths);
+        // Stands in for the user: the Blender opened with the bridge saves its file and stays open.
+        var executable = data.Folder.PathOf("blender.exe");
+        BlenderHost.WriteScript(executable, $"""
+            #!/bin/sh
+            [ -z "$BLENDDOCK_SESSION_PATH" ] && exec "{BlenderHost.Wrapper}" "$@"
+            exec "{BlenderHost.Wrapper}" --background "$@" --python-expr "import bpy, time; bpy.ops.wm.save_mainfile(); time.sleep(60)"
+            """);
+        var install = new BlenderInstall("3.4.1", new BlenderVersion(3, 4, 1), executable, "", BuildChannel.Stable, CpuArchitecture.X64, false);
+        var document = await data.Projects.LoadAsync();
+        var project = await data.Projects.AddProjectAsync(document, "Shots");
 
         try
         {
-            var entry = await new NewProjectService(projects, launcher).CreateAsync(document, project.Id, folder.PathOf("scene"), install, [install]);
+            var entry = await data.Runtime.NewProjects.CreateAsync(document, project.Id, data.Folder.PathOf("scene"), install, [install]);
 
-            var metadata = await new BlendFileMetadataReader().ReadAsync(entry.FilePath);
-            Assert.Equal((folder.PathOf("scene.blend"), new BlenderVersion(3, 4)), (entry.FilePath, metadata.FormatVersion));
+            Assert.Equal((data.Folder.PathOf("scene.blend"), new BlenderVersion(3, 4)), (entry.FilePath, entry.Metadata!.FormatVersion));
+            BlenderFileSessionChange? change = null;
+            for (var attempt = 0; change is null && attempt < 100; attempt++)
+            {
+                await Task.Delay(200);
+                change = (await data.Runtime.Launcher.RefreshOpenSessionsAsync()).Changes.SingleOrDefault();
+            }
+            Assert.NotNull(change);
+            Assert.Equal((true, entry.FilePath, 1L), (change.IsSave, change.CurrentFilePath, change.Launch.BridgeSequence));
         }
         finally
         {
-            // The created file is opened in Blender's window; without a display that Blender ends alone.
-            foreach (var launch in (await launcher.RefreshOpenSessionsAsync()).ActiveLaunches)
+            foreach (var launch in (await data.Runtime.Launcher.RefreshOpenSessionsAsync()).ActiveLaunches)
             {
                 try { Process.GetProcessById(launch.ProcessId).Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { }
             }
         }
     }
-
-    private static BlenderSessionBridge CreateBridge(AppPaths paths) =>
-        new(paths.BlenderSessionRoot, Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py"));
 }

@@ -11,27 +11,26 @@ using BlendDock.Infrastructure.Runtime;
 namespace BlendDock.Tests.Downloads;
 
 /// <summary>
-/// The catalogue, verified download and managed install, built as BlendDockRuntime builds them,
-/// over an HttpClient whose handler serves pages, a zip and its checksum made here.
+/// The catalogue and verified download over an HttpClient whose handler serves pages, a zip and its
+/// checksum made here, and the runtime's managed installer.
 /// </summary>
-public sealed class ReleaseDownloadTests : IDisposable
+public sealed class ReleaseDownloadTests : IAsyncLifetime
 {
     private const string Family = "https://download.blender.org/release/Blender4.2/";
     private const string LtsPage = "https://www.blender.org/download/lts/";
     private const string ZipName = "blender-4.2.1-windows-x64.zip";
-    private readonly TestFolder folder = new();
+    private readonly TestServices data = new();
     private readonly OfficialHostsHandler hosts = new();
     private readonly HttpClient http;
     private readonly AppPaths paths;
     private readonly ReleaseCatalogClient catalog;
     private readonly VerifiedDownloadService downloads;
-    private readonly ManagedBlenderInstaller installer = new();
+    private readonly ManagedBlenderInstaller installer;
     private readonly byte[] zip = Zip("blender-4.2.1-windows-x64/blender.exe", "blender-4.2.1-windows-x64/4.2/readme.txt");
 
     public ReleaseDownloadTests()
     {
-        paths = AppPaths.Create(folder.Root, forcePortable: true);
-        paths.EnsureDirectories();
+        (paths, installer) = (data.Paths, data.Runtime.Installer);
         http = new HttpClient(hosts);
         catalog = new ReleaseCatalogClient(
             http,
@@ -128,7 +127,7 @@ public sealed class ReleaseDownloadTests : IDisposable
     public async Task APackageWithoutASafeBlenderIsRefusedAndLeavesNoFolder(string entry)
     {
         var artifact = Archive("abcdef0123456789");
-        var package = folder.PathOf(ZipName);
+        var package = data.Folder.PathOf(ZipName);
         await File.WriteAllBytesAsync(package, Zip(entry));
 
         await Assert.ThrowsAsync<InvalidDataException>(() => installer.InstallAsync(artifact, package, paths.InstallRoot));
@@ -136,10 +135,12 @@ public sealed class ReleaseDownloadTests : IDisposable
         Assert.Empty(Directory.EnumerateFileSystemEntries(paths.InstallRoot));
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => data.InitializeAsync();
+
+    public Task DisposeAsync()
     {
         http.Dispose();
-        folder.Dispose();
+        return data.DisposeAsync();
     }
 
     private static ReleaseArtifact Archive(string buildHash = "") => new(new BlenderVersion(4, 2, 1), BuildChannel.Lts, CpuArchitecture.X64,

@@ -1,5 +1,3 @@
-using BlendDock.Infrastructure.BlendFiles;
-
 namespace BlendDock.Tests.Infrastructure;
 
 public sealed class BlendFileReaderTests
@@ -12,13 +10,14 @@ public sealed class BlendFileReaderTests
     [InlineData(BlendCompression.Zstd, BlendLayout.Current)]
     public async Task Readers_ReadVersionBuildHashAndPreview(BlendCompression compression, BlendLayout layout)
     {
-        using var folder = new TestFolder();
+        using var data = await TestServices.StartAsync();
+        var (document, project) = await data.ProjectWithFilesAsync();
         // Two rows of two RGBA pixels, bottom row first as Blender stores them.
         byte[] rgba = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16];
-        var path = BlendFileWriter.Write(folder.PathOf("scene.blend"), 405, compression, layout, rgba);
+        var path = BlendFileWriter.Write(data.Folder.PathOf("scene.blend"), 405, compression, layout, rgba);
 
-        var metadata = await new BlendFileMetadataReader().ReadAsync(path);
-        var thumbnail = await new BlendFileThumbnailReader().ReadAsync(path);
+        var metadata = (await data.Projects.AddFileAsync(document, project.Id, path, [])).Metadata!;
+        var thumbnail = await data.Runtime.FileThumbnails.ReadAsync(path);
 
         Assert.Equal(
             ("4.5", (int)BlendFileWriter.SubVersion, BlendFileWriter.BuildHash, compression != BlendCompression.None),
@@ -30,13 +29,13 @@ public sealed class BlendFileReaderTests
     }
 
     [Fact]
-    public async Task NotABlendFile_MetadataIsRefusedAndThereIsNoThumbnail()
+    public async Task NotABlendFile_HasNoThumbnail()
     {
-        using var folder = new TestFolder();
-        var path = folder.PathOf("notes.blend");
+        using var data = await TestServices.StartAsync();
+        var path = data.Folder.PathOf("notes.blend");
         File.WriteAllText(path, "These are notes, not a Blender file.");
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => new BlendFileMetadataReader().ReadAsync(path));
-        Assert.Null(await new BlendFileThumbnailReader().ReadAsync(path));
+        // The register marks its metadata unreadable: see AddFiles_AddsEachPathOnceAndMarksMissingAndUnreadableFiles.
+        Assert.Null(await data.Runtime.FileThumbnails.ReadAsync(path));
     }
 }

@@ -12,7 +12,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task AddBlankProject_IsSavedWithCleanedNameAndInitials()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var document = await data.Projects.LoadAsync();
 
         var project = await data.Projects.AddProjectAsync(document, "  Blank  ", " ab ");
@@ -26,7 +26,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task ImportFolder_ReadsEveryBlendFileAndGroupsNumberedSaves()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         data.Blend("b.blend");
         data.Blend("sub/a.blend");
         data.Blend("shot.blend");
@@ -54,7 +54,7 @@ public sealed class ProjectRegistryServiceTests
     [InlineData("0000000", true, ProjectFileStatus.ExactVersionMissing)]
     public async Task AddFile_StatusFollowsTheInstalledBlenders(string? installedHash, bool releaseKnowsHash, ProjectFileStatus expected)
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync();
         BlenderInstall[] installs = installedHash is null ? [] :
             [new("4.5.2", new BlenderVersion(4, 5, 2), "/opt/blender/blender", installedHash, BuildChannel.Stable, CpuArchitecture.X64, false)];
@@ -71,7 +71,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task AddFiles_AddsEachPathOnceAndMarksMissingAndUnreadableFiles()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync();
         var scene = data.Blend("scene.blend");
         var broken = data.Folder.PathOf("work", "broken.blend");
@@ -91,7 +91,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task FileGroups_CreateRenameMoveAndRemove()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync("a.blend", "b.blend", "shot1.blend", "shot2.blend");
         var (a, b, series) = (project.Files[0], project.Files[1], project.FileGroups.Single());
 
@@ -117,7 +117,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task MoveFilesToProject_TheyArriveUngroupedAndLeaveTheSource()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, source) = await data.ProjectWithFilesAsync("a.blend", "b.blend");
         var a = source.Files[0];
         await data.Projects.CreateFileGroupAsync(document, source.Id, "Props", [a.Id]);
@@ -136,7 +136,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task RenameAndRelinkFile_FollowTheFileOnDisk()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync("draft.blend", "taken.blend");
         var file = project.Files[0];
 
@@ -161,7 +161,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task RemoveFileAndProject_LeaveTheFilesOnDisk()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync("a.blend", "b.blend");
         var a = project.Files[0];
 
@@ -177,7 +177,7 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task PreferredVersion_IsSavedAndCleared()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync();
 
         await data.Projects.SetPreferredBlenderVersionAsync(document, project.Id, new BlenderVersion(4, 2, 3));
@@ -190,12 +190,12 @@ public sealed class ProjectRegistryServiceTests
     [Fact]
     public async Task LinkAndUnlinkHistory_FormAndDissolveAManualFamily()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, project) = await data.ProjectWithFilesAsync("draft.blend", "final.blend", "shot1.blend", "shot2.blend");
         var (draft, final, shot1) = (project.Files[0], project.Files[1], project.Files[2]);
 
         await data.Projects.LinkFileHistoryAsync(document, project.Id, draft.Id, final.Id);
-        var history = data.FileHistory.Build(project, draft.Id);
+        var history = data.Runtime.FileHistory.Build(project, draft.Id);
         Assert.Equal(("Linked saves", 2), (history!.FamilyName, history.Entries.Count));
         Assert.NotNull((await data.ReloadProjectsAsync()).Projects[0].Files[1].ManualHistoryFamilyId);
         // Numbered saves already have an automatic history.
@@ -204,36 +204,37 @@ public sealed class ProjectRegistryServiceTests
         await data.Projects.UnlinkFileHistoryAsync(document, project.Id, final.Id);
         // A family left with one file is dissolved.
         Assert.Null(draft.ManualHistoryFamilyId);
-        Assert.Null(data.FileHistory.Build(project, draft.Id));
+        Assert.Null(data.Runtime.FileHistory.Build(project, draft.Id));
         await Assert.ThrowsAsync<InvalidOperationException>(() => data.Projects.UnlinkFileHistoryAsync(document, project.Id, draft.Id));
     }
 
     [Fact]
     public async Task BasicPlan_RefusesAFourthProject_ATrialDoesNot()
     {
-        using var data = new TestServices();
-        var document = await data.Projects.LoadAsync();
+        using var basic = await TestServices.StartAsync(trialStartedDaysAgo: 15);
+        using var trial = await TestServices.StartAsync();
+        var (document, trialDocument) = (await basic.Projects.LoadAsync(), await trial.Projects.LoadAsync());
         foreach (var name in new[] { "One", "Two", "Three" })
         {
-            await data.Projects.AddProjectAsync(document, name);
+            await basic.Projects.AddProjectAsync(document, name);
+            await trial.Projects.AddProjectAsync(trialDocument, name);
         }
 
-        var refused = await Assert.ThrowsAsync<ProjectLimitReachedException>(() => data.Projects.AddProjectAsync(document, "Four"));
+        var refused = await Assert.ThrowsAsync<ProjectLimitReachedException>(() => basic.Projects.AddProjectAsync(document, "Four"));
         Assert.Equal(EditionRules.BasicProjectLimit, refused.Limit);
         // The limit is checked before the folder is looked at.
         await Assert.ThrowsAsync<ProjectLimitReachedException>(() =>
-            data.Projects.ImportFolderAsync(document, "Four", data.Folder.PathOf("absent"), NoInstalls));
-        Assert.Equal(3, (await data.ReloadProjectsAsync()).Projects.Count);
+            basic.Projects.ImportFolderAsync(document, "Four", basic.Folder.PathOf("absent"), NoInstalls));
+        Assert.Equal(3, (await basic.ReloadProjectsAsync()).Projects.Count);
 
-        data.Access = PlanAccess.Resolve(Edition.Basic, DateTimeOffset.UtcNow.AddDays(-13), DateTimeOffset.UtcNow);
-        await data.Projects.AddProjectAsync(document, "Four");
-        Assert.Equal(4, document.Projects.Count);
+        await trial.Projects.AddProjectAsync(trialDocument, "Four");
+        Assert.Equal(4, trialDocument.Projects.Count);
     }
 
     [Fact]
     public async Task DamagedProjectsJson_FallsBackToTheBackupThenToAnEmptyRegister()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var document = await data.Projects.LoadAsync();
         await data.Projects.AddProjectAsync(document, "First");
         await data.Projects.AddProjectAsync(document, "Second");
@@ -243,7 +244,7 @@ public sealed class ProjectRegistryServiceTests
 
         File.WriteAllText(data.Paths.ProjectsFile, "{ damaged");
         File.WriteAllText(data.Paths.ProjectsFile + ".bak", "[");
-        var fresh = new TestServices(data.Folder).Projects;
+        var fresh = (await data.ReopenAsync()).Projects;
         Assert.Empty((await fresh.LoadAsync()).Projects);
         Assert.Equal("{ damaged", File.ReadAllText(fresh.DamagedCopyPath));
 

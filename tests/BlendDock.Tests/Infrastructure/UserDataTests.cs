@@ -7,7 +7,7 @@ public sealed class UserDataTests
     [Fact]
     public async Task Settings_SaveNormalizesAndTheNextLoadReadsThemBack()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var settings = await data.Settings.LoadAsync();
         settings.InspectorWidth = 500;
         settings.TrackIncrementalSaves = false;
@@ -15,7 +15,7 @@ public sealed class UserDataTests
 
         await data.Settings.SaveAsync(settings);
 
-        var loaded = await new TestServices(data.Folder).Settings.LoadAsync();
+        var loaded = await (await data.ReopenAsync()).Settings.LoadAsync();
         Assert.Equal((420d, false, data.Paths.InstallRoot), (loaded.InspectorWidth, loaded.TrackIncrementalSaves, loaded.InstallRoot));
         Assert.Equal([data.Folder.PathOf("blender")], loaded.BlenderScanRoots);
     }
@@ -23,7 +23,7 @@ public sealed class UserDataTests
     [Fact]
     public async Task Settings_OldSchemaIsMigratedAndANewerOneRefused()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         File.WriteAllText(data.Paths.SettingsFile, """{ "SchemaVersion": 1, "IncludeDailyBuilds": false, "InspectorOpen": true }""");
 
         var migrated = await data.Settings.LoadAsync();
@@ -31,13 +31,14 @@ public sealed class UserDataTests
         Assert.Equal((5, true, false), (migrated.SchemaVersion, migrated.IncludeDailyBuilds, migrated.InspectorOpen));
         Assert.Contains("\"SchemaVersion\": 5", File.ReadAllText(data.Paths.SettingsFile));
         File.WriteAllText(data.Paths.SettingsFile, """{ "SchemaVersion": 6 }""");
-        await Assert.ThrowsAsync<InvalidDataException>(() => new TestServices(data.Folder).Settings.LoadAsync());
+        var next = await data.ReopenAsync();
+        await Assert.ThrowsAsync<InvalidDataException>(() => next.Settings.LoadAsync());
     }
 
     [Fact]
     public async Task Backup_RestoreBringsBackTheExportAfterASafetyBackup()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var (document, _) = await data.ProjectWithFilesAsync();
         var exported = data.Folder.PathOf("out", "data.blendock-backup");
         await data.DataBackups.ExportAsync(exported);
@@ -49,7 +50,7 @@ public sealed class UserDataTests
         // Writes stay off until the program starts again on the restored data.
         await Assert.ThrowsAsync<InvalidOperationException>(() => data.Projects.AddProjectAsync(document, "Blocked"));
         Assert.StartsWith(Path.Combine(data.Paths.DataBackupRoot, "before-restore-"), safety);
-        using var other = new TestServices();
+        using var other = await TestServices.StartAsync();
         await other.DataBackups.RestoreAsync(safety);
         Assert.Equal(["Main", "Later"], (await other.ReloadProjectsAsync()).Projects.Select(project => project.Name));
     }
@@ -57,7 +58,7 @@ public sealed class UserDataTests
     [Fact]
     public async Task Backup_RefusesActiveDataFilesAsTargetsAndForeignZipsAsSources()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         var foreign = data.Folder.PathOf("other.zip");
         using (var archive = ZipFile.Open(foreign, ZipArchiveMode.Create))
         {
@@ -72,7 +73,7 @@ public sealed class UserDataTests
     [Fact]
     public async Task Reset_ClearsProjectsAndSettingsAfterASafetyBackup()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
         await data.ProjectWithFilesAsync();
         var settings = await data.Settings.LoadAsync();
         settings.InspectorWidth = 400;
@@ -81,31 +82,32 @@ public sealed class UserDataTests
         var safety = await data.DataBackups.ResetAsync();
 
         Assert.StartsWith(Path.Combine(data.Paths.DataBackupRoot, "before-reset-"), safety);
-        var fresh = new TestServices(data.Folder);
+        var fresh = await data.ReopenAsync();
         Assert.Empty((await fresh.Projects.LoadAsync()).Projects);
         Assert.Equal(336, (await fresh.Settings.LoadAsync()).InspectorWidth);
         await fresh.DataBackups.RestoreAsync(safety);
-        Assert.Equal(400, (await new TestServices(data.Folder).Settings.LoadAsync()).InspectorWidth);
+        Assert.Equal(400, (await (await data.ReopenAsync()).Settings.LoadAsync()).InspectorWidth);
     }
 
     [Fact]
-    public void CrashLog_WritesOneReportPerExceptionAndKeepsTheNewest20()
+    public async Task CrashLog_WritesOneReportPerExceptionAndKeepsTheNewest20()
     {
-        using var data = new TestServices();
+        using var data = await TestServices.StartAsync();
+        var logs = data.Runtime.CrashLogs;
         var error = new InvalidOperationException("boom");
 
-        var path = data.CrashLogs.TryWrite(error, "Dispatcher", isTerminating: true);
+        var path = logs.TryWrite(error, "Dispatcher", isTerminating: true);
 
         var report = File.ReadAllText(path!);
         Assert.Contains("Source: Dispatcher", report);
         Assert.Contains("Terminating: True", report);
         Assert.Contains("System.InvalidOperationException: boom", report);
         // A second handler reporting the same exception gets the same report.
-        Assert.Equal(path, data.CrashLogs.TryWrite(error, "AppDomain", isTerminating: true));
+        Assert.Equal(path, logs.TryWrite(error, "AppDomain", isTerminating: true));
         for (var index = 0; index < 25; index++)
         {
-            data.CrashLogs.TryWrite(new Exception($"error {index}"), "Task", isTerminating: false);
+            logs.TryWrite(new Exception($"error {index}"), "Task", isTerminating: false);
         }
-        Assert.Equal(20, Directory.GetFiles(data.CrashLogs.DirectoryPath, "crash-*.log").Length);
+        Assert.Equal(20, Directory.GetFiles(logs.DirectoryPath, "crash-*.log").Length);
     }
 }

@@ -1,38 +1,45 @@
 using BlendDock.Core.Licensing;
 using BlendDock.Infrastructure.Licensing;
 using BlendDock.Infrastructure.Persistence;
-using BlendDock.Infrastructure.Runtime;
 
 namespace BlendDock.Tests.Licensing;
 
-public sealed class TrialServiceTests : IDisposable
+public sealed class TrialServiceTests
 {
-    private static readonly DateTimeOffset Start = new(2025, 3, 1, 9, 0, 0, TimeSpan.Zero);
-    private readonly TestFolder folder = new();
-    private readonly MemoryMarker marker = new();
-    private DateTimeOffset now = Start;
-
     [Fact]
     public async Task TrialStartsOnceEvenWhenTrialJsonIsDeleted()
     {
-        await StartedTrialAsync();
-        now = Start.AddDays(2);
-        Assert.Equal(Start, (await StartedTrialAsync()).StartedAt);
+        // The runtime's registry marker does nothing off Windows, so this trial keeps its marker in memory.
+        using var folder = new TestFolder();
+        var marker = new MemoryMarker();
+        var start = new DateTimeOffset(2025, 3, 1, 9, 0, 0, TimeSpan.Zero);
+        var now = start;
+        async Task<DateTimeOffset?> StartedAtAsync()
+        {
+            var trial = new TrialService(
+                new AtomicJsonStore<TrialDocument>(folder.PathOf("trial.json"), static () => new TrialDocument()), marker, () => now);
+            await trial.EnsureStartedAsync();
+            return trial.StartedAt;
+        }
+
+        await StartedAtAsync();
+        now = start.AddDays(2);
+        Assert.Equal(start, await StartedAtAsync());
 
         foreach (var file in Directory.GetFiles(folder.Root))
             File.Delete(file);
 
-        Assert.Equal(Start, (await StartedTrialAsync()).StartedAt);
+        Assert.Equal(start, await StartedAtAsync());
     }
 
     [Fact]
     public async Task NoticeFlagsAreKept()
     {
-        var trial = await StartedTrialAsync();
-        await trial.MarkEndingReminderShownAsync(3);
-        await trial.MarkEndNoticeShownAsync();
+        using var data = await TestServices.StartAsync();
+        await data.Runtime.Trial.MarkEndingReminderShownAsync(3);
+        await data.Runtime.Trial.MarkEndNoticeShownAsync();
 
-        var reloaded = await StartedTrialAsync();
+        var reloaded = (await data.ReopenAsync()).Trial;
 
         Assert.Equal(3, reloaded.EndingReminderDaysLeft);
         Assert.True(reloaded.EndNoticeShown);
@@ -43,28 +50,13 @@ public sealed class TrialServiceTests : IDisposable
     [InlineData(14, false, EditionRules.BasicProjectLimit)]
     public async Task PlanFollowsTheTrialThenFallsBackToBasic(double daysElapsed, bool isTrial, int? projectLimit)
     {
-        using var runtime = new BlendDockRuntime(AppPaths.Create(folder.PathOf("app"), forcePortable: true));
-        await runtime.Licensing.LoadAsync();
-        var trial = await StartedTrialAsync();
-        now = Start.AddDays(daysElapsed);
+        using var data = await TestServices.StartAsync(trialStartedDaysAgo: daysElapsed);
 
-        var access = PlanAccess.Resolve(runtime.Licensing.CurrentEdition, trial.StartedAt, trial.Now);
+        var access = data.Runtime.CurrentAccess;
 
         Assert.Equal(isTrial, access.IsTrial);
         Assert.Equal(projectLimit, access.ProjectLimit);
     }
-
-    private async Task<TrialService> StartedTrialAsync()
-    {
-        var trial = new TrialService(
-            new AtomicJsonStore<TrialDocument>(folder.PathOf("trial.json"), static () => new TrialDocument()),
-            marker,
-            () => now);
-        await trial.EnsureStartedAsync();
-        return trial;
-    }
-
-    public void Dispose() => folder.Dispose();
 
     private sealed class MemoryMarker : ITrialMarker
     {

@@ -5,21 +5,16 @@ using BlendDock.Core.Models;
 using BlendDock.Core.Search;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.Assets;
-using BlendDock.Infrastructure.BlendFiles;
-using BlendDock.Infrastructure.Runtime;
-using BlendDock.Infrastructure.Search;
 
 namespace BlendDock.Tests.Search;
 
 /// <summary>
-/// The project search index and the asset search index, built as BlendDockRuntime builds them,
-/// from a registry whose files have a current, a stale and no saved analysis, one without a
-/// matching Blender, and one missing.
+/// The runtime's project search index and asset search index, built from a registry whose files
+/// have a current, a stale and no saved analysis, one without a matching Blender, and one missing.
 /// </summary>
-public sealed class SearchIndexTests : IDisposable
+public sealed class SearchIndexTests : IAsyncLifetime
 {
-    private readonly TestFolder folder = new();
-    private readonly AppPaths paths;
+    private readonly TestServices data = new();
     private readonly BlenderInstall scanner;
     private readonly ProjectFileGroup shots = new() { Name = "Shots" };
     private readonly ProjectFileEntry current;
@@ -28,15 +23,13 @@ public sealed class SearchIndexTests : IDisposable
 
     public SearchIndexTests()
     {
-        paths = AppPaths.Create(folder.Root, forcePortable: true);
-        paths.EnsureDirectories();
-        var executable = Path.Combine(paths.InstallRoot, "blender-4.2.1", "blender.exe");
+        var executable = Path.Combine(data.Paths.InstallRoot, "blender-4.2.1", "blender.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
         File.WriteAllText(executable, "blender");
         scanner = new BlenderInstall("4.2.1", new BlenderVersion(4, 2, 1), executable, "abc123", BuildChannel.Lts, CpuArchitecture.X64, IsManaged: true);
         current = Blend("robot.blend", new BlenderVersion(4, 2, 1), shots.Id);
         stale = Blend("robot_old.blend", new BlenderVersion(4, 2, 0));
-        var missing = new ProjectFileEntry { FilePath = folder.PathOf("gone.blend"), Status = ProjectFileStatus.FileMissing };
+        var missing = new ProjectFileEntry { FilePath = data.Folder.PathOf("gone.blend"), Status = ProjectFileStatus.FileMissing };
         registry = new ProjectRegistryDocument
         {
             Projects = [new ProjectGroup { Name = "Robot", FileGroups = [shots], Files = [current, stale, Blend("legacy.blend", new BlenderVersion(3, 6, 5)), missing] }]
@@ -46,8 +39,7 @@ public sealed class SearchIndexTests : IDisposable
     [Fact]
     public async Task ProjectSearchIndexCarriesEachFilesSavedAnalysisAndFreshness()
     {
-        var cache = new BlendFileInspectionCache(paths.InspectionCacheRoot);
-        var inspections = new BlendFileInspectionService();
+        var (cache, inspections) = (data.Runtime.FileInspectionCache, data.Runtime.FileInspections);
         await cache.SaveAsync(new BlendFileInspectionSnapshot
         {
             Fingerprint = inspections.CreateFingerprint(current.FilePath, scanner),
@@ -62,7 +54,7 @@ public sealed class SearchIndexTests : IDisposable
         await cache.SaveAsync(new BlendFileInspectionSnapshot { Fingerprint = inspections.CreateFingerprint(stale.FilePath, scanner) });
         File.AppendAllText(stale.FilePath, " saved again");
 
-        var documents = await new ProjectSearchIndexService(cache, inspections, 4).BuildAsync(registry, [scanner], [current.FilePath]);
+        var documents = await data.Runtime.ProjectSearchIndex.BuildAsync(registry, [scanner], [current.FilePath]);
 
         Assert.Equal(
             [ProjectSearchDocumentKind.Group, ProjectSearchDocumentKind.File, ProjectSearchDocumentKind.File, ProjectSearchDocumentKind.File, ProjectSearchDocumentKind.File],
@@ -83,8 +75,7 @@ public sealed class SearchIndexTests : IDisposable
     [Fact]
     public async Task AssetSearchIndexStampsCachedAssetsAndCountsEveryFile()
     {
-        var cache = new BlendAssetIndexCache(paths.AssetIndexCacheRoot);
-        var indexer = new BlendAssetIndexService();
+        var (cache, indexer) = (data.Runtime.AssetIndexCache, data.Runtime.AssetIndexService);
         await cache.SaveAsync(new BlendAssetIndexSnapshot
         {
             Fingerprint = indexer.CreateFingerprint(current.FilePath, scanner),
@@ -98,7 +89,7 @@ public sealed class SearchIndexTests : IDisposable
         });
         File.AppendAllText(stale.FilePath, " saved again");
 
-        var index = await new ProjectAssetSearchIndexService(cache, indexer, 4).BuildAsync(registry, [scanner]);
+        var index = await data.Runtime.ProjectAssetSearchIndex.BuildAsync(registry, [scanner]);
 
         Assert.Equal(
             (4, 1, 1, 2, 1, 1, 1),
@@ -109,11 +100,13 @@ public sealed class SearchIndexTests : IDisposable
         Assert.All(index.Assets, asset => Assert.Equal("Robot", asset.ProjectName));
     }
 
-    public void Dispose() => folder.Dispose();
+    public Task InitializeAsync() => data.InitializeAsync();
+
+    public Task DisposeAsync() => data.DisposeAsync();
 
     private ProjectFileEntry Blend(string name, BlenderVersion version, Guid? groupId = null)
     {
-        var entry = new ProjectFileEntry { FilePath = folder.PathOf(name), ManualGroupId = groupId, ResolvedCreatedVersion = version };
+        var entry = new ProjectFileEntry { FilePath = data.Folder.PathOf(name), ManualGroupId = groupId, ResolvedCreatedVersion = version };
         File.WriteAllText(entry.FilePath, "BLENDER-v402");
         return entry;
     }

@@ -3,38 +3,23 @@ using System.Text;
 using BlendDock.Core.Inspection;
 using BlendDock.Core.Models;
 using BlendDock.Core.Studio;
-using BlendDock.Infrastructure.Blender;
-using BlendDock.Infrastructure.BlendFiles;
-using BlendDock.Infrastructure.Health;
-using BlendDock.Infrastructure.Persistence;
 using BlendDock.Infrastructure.Projects;
-using BlendDock.Infrastructure.Runtime;
 using BlendDock.Infrastructure.Studio;
 
 namespace BlendDock.Tests.Studio;
 
-public sealed class ProjectEnvironmentServiceTests : IDisposable
+public sealed class ProjectEnvironmentServiceTests : IAsyncLifetime
 {
-    private readonly TestFolder folder = new();
+    private readonly TestServices data = new();
     private readonly ProjectRegistryDocument document = new();
-    private readonly ProjectRegistryService projects;
-    private readonly BlendFileInspectionCache cache;
+    private readonly TestFolder folder;
     private readonly ProjectEnvironmentService service;
 
-    public ProjectEnvironmentServiceTests()
-    {
-        // Built as BlendDockRuntime builds them, with all data in the temp folder.
-        var paths = AppPaths.Create(folder.PathOf("app"), forcePortable: true);
-        paths.EnsureDirectories();
-        projects = new ProjectRegistryService(
-            new AtomicJsonStore<ProjectRegistryDocument>(paths.ProjectsFile, static () => new ProjectRegistryDocument()),
-            new BlendFileMetadataReader(),
-            new VersionResolver());
-        cache = new BlendFileInspectionCache(paths.InspectionCacheRoot);
-        service = new ProjectEnvironmentService(cache, new ProjectHealthService(cache), projects, [new ClassicBlendProjectProvider()]);
-    }
+    public ProjectEnvironmentServiceTests() => (folder, service) = (data.Folder, data.Runtime.ProjectEnvironments);
 
-    public void Dispose() => folder.Dispose();
+    public Task InitializeAsync() => data.InitializeAsync();
+
+    public Task DisposeAsync() => data.DisposeAsync();
 
     [Fact]
     public async Task ExportThenImportAsNewProjectGivesTheSameSetup()
@@ -47,7 +32,7 @@ public sealed class ProjectEnvironmentServiceTests : IDisposable
 
         Assert.NotEqual(project.Id, copy.Id);
         Assert.Equal(new ProjectEnvironmentImportResult(1, 2, 0, 0, 1), result);
-        var saved = (await projects.LoadAsync()).Projects.Single(candidate => candidate.Id == copy.Id);
+        var saved = (await data.Projects.LoadAsync()).Projects.Single(candidate => candidate.Id == copy.Id);
         Assert.Equal(Describe(project), Describe(saved));
     }
 
@@ -58,8 +43,8 @@ public sealed class ProjectEnvironmentServiceTests : IDisposable
         var package = await service.CreateAsync(project);
         var moved = WriteBlend("Moved", "scene.blend");
         File.Delete(folder.PathOf("Shot", "props", "chair.blend"));
-        var target = await projects.AddProjectAsync(document, "Moved");
-        await projects.AddFilesAsync(document, target.Id, [moved], []);
+        var target = await data.Projects.AddProjectAsync(document, "Moved");
+        await data.Projects.AddFilesAsync(document, target.Id, [moved], []);
 
         var result = await service.ImportAsync(document, target.Id, package);
 
@@ -142,13 +127,13 @@ public sealed class ProjectEnvironmentServiceTests : IDisposable
     /// </summary>
     private async Task<ProjectGroup> RegisterProjectAsync()
     {
-        var project = await projects.AddProjectAsync(document, "Shot");
-        var files = await projects.AddFilesAsync(
+        var project = await data.Projects.AddProjectAsync(document, "Shot");
+        var files = await data.Projects.AddFilesAsync(
             document, project.Id, [WriteBlend("Shot", "scene.blend"), WriteBlend("Shot", "props", "chair.blend")], []);
-        var group = await projects.CreateFileGroupAsync(document, project.Id, "Props", [files[1].Id]);
-        await projects.UpdateFileGroupRemarkAsync(document, project.Id, group.Id, "Final props");
+        var group = await data.Projects.CreateFileGroupAsync(document, project.Id, "Props", [files[1].Id]);
+        await data.Projects.UpdateFileGroupRemarkAsync(document, project.Id, group.Id, "Final props");
         files[1].Remark = "Approved";
-        await projects.SetSharedLibraryAsync(document, project.Id, null, "Textures", folder.PathOf("lib"));
+        await data.Projects.SetSharedLibraryAsync(document, project.Id, null, "Textures", folder.PathOf("lib"));
         return project;
     }
 
@@ -164,7 +149,7 @@ public sealed class ProjectEnvironmentServiceTests : IDisposable
         return path;
     }
 
-    private Task SaveSnapshotAsync(string dependencyPath, BlendFileDependencyAvailability availability) => cache.SaveAsync(new BlendFileInspectionSnapshot
+    private Task SaveSnapshotAsync(string dependencyPath, BlendFileDependencyAvailability availability) => data.Runtime.FileInspectionCache.SaveAsync(new BlendFileInspectionSnapshot
     {
         Fingerprint = new BlendFileInspectionFingerprint
         {

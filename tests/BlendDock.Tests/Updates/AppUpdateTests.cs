@@ -3,14 +3,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using BlendDock.Infrastructure.Runtime;
 using BlendDock.Infrastructure.Updates;
 
 namespace BlendDock.Tests.Updates;
 
-public sealed class AppUpdateTests : IDisposable
+public sealed class AppUpdateTests : IAsyncLifetime
 {
-    private readonly TestFolder folder = new();
+    private readonly TestServices data = new();
     private readonly HttpListener server = new();
     private readonly Dictionary<string, byte[]> served = [];
     private readonly HttpClient http = new();
@@ -26,8 +25,7 @@ public sealed class AppUpdateTests : IDisposable
         server.Prefixes.Add(root.AbsoluteUri);
         server.Start();
         _ = ServeAsync();
-        // Built as BlendDockRuntime builds it, whose licence service is not there yet on this branch.
-        installer = new AppUpdateInstaller(http, AppPaths.Create(folder.Root, forcePortable: true));
+        installer = data.Runtime.AppUpdateInstaller;
     }
 
     [Theory]
@@ -66,7 +64,7 @@ public sealed class AppUpdateTests : IDisposable
     public async Task ApplierReplacesFilesOrKeepsOldOnes(bool blocked)
     {
         var script = await installer.PrepareAsync((await Publish("1.0.0").CheckAsync())!, null);
-        var app = folder.PathOf("app");
+        var app = data.Folder.PathOf("app");
         Directory.CreateDirectory(app);
         File.WriteAllText(Path.Combine(app, "a.txt"), "old");
         // A folder where the package has a file makes the copy fail after a.txt was replaced.
@@ -117,10 +115,12 @@ public sealed class AppUpdateTests : IDisposable
         }
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => data.InitializeAsync();
+
+    public Task DisposeAsync()
     {
         server.Close();
         http.Dispose();
-        folder.Dispose();
+        return data.DisposeAsync();
     }
 }
