@@ -579,8 +579,7 @@ public partial class MainWindow : Window
                         change.ProjectFileId,
                         change.SessionPath,
                         change.OriginalPath,
-                        addToManualGroup: true,
-                        source: appSettings.BlenderModificationSaveDestination == BlenderModificationSaveDestination.NewFile);
+                        addToManualGroup: true);
                     changed = true;
                     SetMainToolbarStatus(result.CreatedFragment
                         ? $"Added {result.File.Name} to a group for a modified Blender session file"

@@ -228,7 +228,7 @@ public partial class MainWindow
             .Select(project =>
             {
                 var memberIds = ResolveProjectViewMemberIds(
-                    project.FilesSortCriterion, project.Files, appSettings.FilesViewMode);
+                    project.FilesSortCriterion, project.Files);
                 // The favourite flag is read from the first file that is a member of the project's
                 // current view.
                 var fileFavorite = project.Files.FirstOrDefault(file => memberIds.Contains(file.Id))?.IsFavorite == true;

@@ -336,18 +336,22 @@ public partial class MainWindow : Window
                     break;
 
                 case PendingConfirmation.ResetUserData:
+                case PendingConfirmation.RestoreUserData:
                     CancellationTokenSource cancellation = new();
                     deleteUserDataCancellation = cancellation;
                     SetUserDataBusy(true);
                     SetUserDataStatus(pendingUserDataBackupPath is null
-                        ? "Removing BlenDock data..." : "Backing up and removing data...", false);
+                        ? "Backing up and removing data..." : "Backing up and restoring data...", false);
                     try
                     {
-                        await runtime.UserData.DeleteAsync(
-                            pendingUserDataBackupPath, cancellation.Token);
+                        // Both write a safety backup first and then stop further writes, so
+                        // BlenDock closes after either, as the dialog said it would.
+                        await (pendingUserDataBackupPath is { } backupPath
+                            ? runtime.DataBackups.RestoreAsync(backupPath, cancellation.Token)
+                            : runtime.DataBackups.ResetAsync(cancellation.Token));
                         deleteUserDataCancellation = null;
                         CloseConfirmation();
-                        SetMainToolbarStatus("User data deleted. Restart BlenDock to continue.", false);
+                        Application.Current.Shutdown();
                     }
                     finally
                     {
@@ -404,9 +408,10 @@ public partial class MainWindow : Window
             }
         }
         catch (Exception exception)
-            when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+            when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
+                or InvalidDataException)
         {
-            if (pendingConfirmation == PendingConfirmation.ResetUserData)
+            if (pendingConfirmation is PendingConfirmation.ResetUserData or PendingConfirmation.RestoreUserData)
             {
                 SetUserDataBusy(false);
                 SetUserDataStatus(exception.Message, true);

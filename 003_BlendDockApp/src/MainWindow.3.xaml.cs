@@ -65,10 +65,9 @@ public partial class MainWindow : Window
 
         if (currentSection == NavigationSection.Installs)
         {
-            // The install is found by matching the detail view's Tag against item paths. A Tag
-            // that is not a string becomes null here.
+            // The install is found by the selection key of the selected row.
             var install = allInstallItems
-                .FirstOrDefault(item => item.Path == DetailView.Tag as string)?.Install;
+                .FirstOrDefault(item => item.SelectionKey == selectedInstallKey)?.Install;
             if (install is not null)
             {
                 ShowInstalledBlenderInspector(install);
@@ -85,7 +84,7 @@ public partial class MainWindow : Window
         if (currentSection == NavigationSection.Downloads)
         {
             var selectedVersion = allDownloadItems
-                .FirstOrDefault(item => item.Caption == DetailView.Tag as string)?.Artifact;
+                .FirstOrDefault(item => item.SelectionKey == selectedDownloadKey)?.Artifact;
             if (selectedVersion is null)
             {
                 ShowSecondaryInspectorEmpty("Nothing selected", "Select an official package for source context.");
@@ -108,9 +107,8 @@ public partial class MainWindow : Window
 
         if (currentSection == NavigationSection.Favorites)
         {
-            var selectedTag = DetailView.Tag as string;
             var selectedFavorite = BuildFavoriteItems()
-                .FirstOrDefault(item => item.Tag == selectedTag);
+                .FirstOrDefault(item => item.SelectionKey == selectedFavoriteKey);
             if (selectedFavorite is null)
             {
                 ShowSecondaryInspectorEmpty(

@@ -13,6 +13,16 @@ namespace BlendDock.App;
 public partial class MainWindow
 {
     /// <summary>
+    /// The vendor's site, where Pro and Studio are bought.
+    /// </summary>
+    private const string PlansUrl = "https://solvovio.com";
+
+    /// <summary>
+    /// The first-run tour in the tutorial catalog.
+    /// </summary>
+    private const string GettingStartedTutorialId = "getting-started";
+
+    /// <summary>
     /// Shows at most one plan notice: the ending reminder while a trial runs, or the one-time ended
     /// notice afterwards.
     /// </summary>
@@ -526,7 +536,7 @@ public partial class MainWindow
         }
         else if (currentSection != NavigationSection.Downloads)
         {
-            await ShowDownloadsAsync();
+            await ShowDownloadsAsync(null);
         }
         else
         {

@@ -414,6 +414,38 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Runs the action of the notice on show. The notice is closed first, so the download progress
+    /// or a failure notice can take its place, and an update offer is taken out of the pending slot
+    /// before that, so closing does not bring the same offer back.
+    /// </summary>
+    private async void ViewUpdateNotification_Click(object sender, RoutedEventArgs e)
+    {
+        switch (notificationAction)
+        {
+            case NotificationAction.AppUpdate when pendingAppUpdate is { } update:
+                pendingAppUpdate = null;
+                DismissNotification();
+                await RunAppUpdateActionAsync(update);
+                break;
+            case NotificationAction.AppUpdateRestart:
+                DismissNotification();
+                await RestartIntoAppUpdateAsync();
+                break;
+            case NotificationAction.AppUpdatePage when failedAppUpdate is { } failed:
+                failedAppUpdate = null;
+                DismissNotification();
+                OpenAppUpdatePage(failed);
+                break;
+            case NotificationAction.Downloads:
+                DismissNotification();
+                await ShowDownloadsAsync(null);
+                break;
+        }
+    }
+
+    private void DismissUpdateNotification_Click(object sender, RoutedEventArgs e) => DismissNotification();
+
     private async void CheckForUpdates_Click(object sender, RoutedEventArgs e)
     {
         await CheckForUpdatesNowAsync();

@@ -157,172 +157,69 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The order here matters. Language is settled before texts are applied, data is loaded before
-    /// open-file states are restored, and the startup view is presented before the damaged-data
-    /// notice, so that notice appears over the loaded window.
+    /// The order here matters. Settings are loaded before anything reads them, data is loaded
+    /// before open-file states are restored, and the startup view is presented before the
+    /// damaged-data notice, so that notice appears over the loaded window.
     /// </summary>
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         CloseGlobalSearchFilters();
-        var usingDefaultLanguageBeforeLoad = false;
+        RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
+        // Capture mode stages its own preview projects and panels, so no stored data is loaded
+        // over them.
+        if (isCaptureMode)
+        {
+            return;
+        }
+
+        // Started before any loading, so the time spent loading counts toward the startup view's
+        // minimum duration.
+        var startupElapsed = Stopwatch.StartNew();
         try
         {
-            RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
-            // The native handle exists by Loaded. The window is made layered at full alpha, 255 of
-            // 255.
-            IntPtr handle = new WindowInteropHelper(this).Handle;
-            SetWindowLong(handle, GWL_EXSTYLE, GetWindowLong(handle, GWL_EXSTYLE) | WS_EX_LAYERED);
-            SetLayeredWindowAttributes(handle, 0, 255, LWA_ALPHA);
-            // Started before any loading, so the time spent loading counts toward the startup
-            // view's minimum duration.
-            var startupElapsed = Stopwatch.StartNew();
-            systemPrimaryLanguage = PrimaryCulture(CultureInfo.CurrentCulture);
-            await EnsureTutorialAssignmentAsync();
-            runtime.Notifications.NotificationQueueChanged += Notifications_NotificationQueueChanged;
-            usingDefaultLanguageBeforeLoad = runtime.Settings.Language == "en";
-            runtime.Settings.Language = runtime.Localization.HasTranslation(CurrentPrimaryLanguage) ?
-                CurrentPrimaryLanguage :
-                "en";
-            runtime.Favorites.Changed += FavoritesService_Changed;
-            runtime.FavoritePreviewGenerationFaulted += FavoritesService_PreviewGenerationFaulted;
-            runtime.FavoritePreviewRegenerationFinished += FavoritesService_PreviewRegenerationFinished;
-            runtime.FavoritePreviewWorker.Start();
-            // The freshly loaded project list is queued and flushed as an autosave backup before
-            // anything later in startup changes it.
-            projectDocument = runtime.Projects.Load();
-            runtime.Backups.Enqueue(BackupEvents.ProjectAutosave(projectDocument));
-            runtime.Backups.Flush();
-            await LoadProjectDataIntoMemoryAsync();
-            usingDefaultLanguageBeforeLoad = usingDefaultLanguageBeforeLoad && !entireProjectDataLoaded;
-            runtime.Settings.Load();
-            appSettings = runtime.Settings.Snapshot();
-            windowMode = runtime.WindowState.LoadMode();
-            browserState = runtime.Filesystem.Browser.Load();
-            (language, appTheme) = runtime.Localization.EnsureLanguagePackages(
-                appSettings.Language,
-                runtime.Settings.Theme);
-            // Theme and language come back from EnsureLanguagePackages and are written back to
-            // settings, so settings match what is shown.
-            DarkModeToggle.IsChecked = appTheme == AppTheme.Dark;
-            runtime.Settings.Theme = appTheme == AppTheme.Dark ? "dark" : "light";
-            runtime.Settings.Language = language;
-
-            // Without a translations file the dictionary starts empty, and CompleteTranslations
-            // fills the missing entries from the fallback language.
-            var localizedText = BlendDock.Infrastructure.Filesystem.Files.Exists(runtime.Paths.TranslationsPath) ?
-                runtime.Localization.LoadLanguage(runtime.Settings.Language) :
-                new Dictionary<string, string>();
-            runtime.Localization.CompleteTranslations(localizedText, LanguageSettings.FallbackLanguage);
-            // Open pop-overs are closed before their texts are replaced.
-            CloseTransientPopOversForLanguageChange();
-            SetLocalizedText(localizedText);
-            ApplyTheme(AppTime.Local);
-            RefreshThemeToggle();
-            RefreshSettingsMenu();
-            DisconnectedContextMenu.ItemsSource = RefreshCustomMenuItems(DisconnectedCustomMenuItems());
-            CreateFileContextMenu.ItemsSource = RefreshCustomMenuItems(MainAddCustomMenuItems());
-            RefreshAddMenus();
+            BeginStartupAnimation();
+            appSettings = await runtime.Settings.LoadAsync();
+            // A damaged project list is kept aside as DamagedCopyPath and loads as an empty list;
+            // ShowDamagedDataNotice tells the user below.
+            projectDocument = await runtime.Projects.LoadAsync();
+            // Files may have been saved, moved or deleted and Blender installed or removed since
+            // the last run, so every file is read again against the installs found now.
+            var installs = await GetInstalledBlenderBuildsAsync();
+            cachedReleases ??= await runtime.Catalog.LoadCachedAsync();
+            await runtime.Projects.RefreshAsync(projectDocument, installs, cachedReleases);
+            ReloadProjects();
             await RestoreOpenFileStatusesAsync();
-            UpdateCount();
-            // This collects whether the window state needs committing. The damaged-data notice can
-            // also set it, and both lead to a single CommitWindowState call.
-            var windowStateCommitDue = ApplyWindowMode(
-                windowMode,
-                persist: runtime.RuntimeOptions.EnableWindowStatePersistence);
-            MotionPreferences.Configure(
-                appSettings.Animations,
-                reduceAnimationsInBackground: appSettings.WindowReduceAnimationsInBackground,
-                fpsLimitEnabled: appSettings.FpsLimitEnabled,
-                fpsLimit: appSettings.FpsLimit,
-                clientAreaAnimation: appSettings.ClientAreaAnimation);
-            RefreshWindowAnimationPreferences();
-            RefreshUpdateState();
+            await LoadPlanAsync();
             UpdateNotification.Visibility = Visibility.Collapsed;
-            UpdateNotificationButton.IsEnabled = true;
+            UpdateNotificationAction.IsEnabled = true;
             DismissNotificationButton.IsEnabled = true;
-            await PresentStartupViewAsync(startupElapsed);
-            windowStateCommitDue |= ShowDamagedDataNotice();
-            if (usingDefaultLanguageBeforeLoad)
+            await CompleteStartupAnimationAsync(startupElapsed);
+            // The notices share one dialog, so at most one is shown: a damaged project list first,
+            // then the result of an update restart, then a due trial notice.
+            if (!ShowDamagedDataNotice() && !ShowAppUpdateResult())
             {
-                runtime.Settings.Language = TextFor(LanguageSettings.FallbackLanguage);
-                runtime.Localization.ResetTranslationsToDefault();
-                await PresentStartupViewAsync(TimeSpan.Zero);
-                SetMainToolbarStatus(
-                    TextFor("Language pack download failed. Only some parts of BlenDock are shown in your system language. Go to Settings → Language to try downloading it again."),
-                    isError: true);
+                await ShowTrialNoticeIfDueAsync();
             }
 
-            if (windowStateCommitDue)
-            {
-                CommitWindowState();
-            }
-
-            // -1 means no row is selected in either details list.
-            itemDetailsSelectedIndex = processDetailsSelectedIndex = -1;
-            ShowProjectInspector();
-            FocusSelectedContent();
-
-            // When the unattended run reports true, the window closes before the tutorial engine
-            // is created. The Closed handler is attached first so cleanup still runs.
-            if (runtime.RuntimeOptions.IsUnattendedMode)
-            {
-                if (runtime.RuntimeOptions.RunUnattended())
-                {
-                    Closed += MainWindow_Closed;
-                    Close();
-                    return;
-                }
-            }
-
-            tutorialEngine = new TutorialEngine(runtime.Paths, appDataDirectory, assetDbPath, projectDocument)
-            {
-                SettingsProvider = () => appSettings,
-                LanguageProvider = () => language,
-                TextProvider = TextFor,
-                CloseTransientMenus = CloseTransientMenusForTutorial,
-                ChooseProjectFile = TutorialChooseProjectFile,
-                ChooseMultipleProjectFiles = TutorialChooseMultipleProjectFiles,
-                ChooseAssociationFile = TutorialChooseAssociationFile,
-                ChooseTargetBlenderFiles = TutorialChooseTargetBlenderFiles,
-                ResolveFileDialogUpdate = TutorialResolveFileDialogUpdate,
-                ChooseProjectForFile = TutorialChooseProjectForFile,
-                RestartMotion = RefreshWindowAnimationPreferences
-            };
-            // Removing the handler before adding it keeps it attached exactly once, even if the
-            // unattended branch already attached it.
-            Closed -= MainWindow_Closed;
-            Closed += MainWindow_Closed;
-            tutorialEngine.StatusChanged += (_, _) => RefreshTutorialUi();
-            if (tutorialEngine.ShouldOfferStart)
-            {
-                RefreshTutorialUi();
-                var decision = await PromptAsync(
-                    TextFor("Tutorial"),
-                    TextFor(
-                        "New to BlenDock? A short tutorial opens the app around you: " +
-                        "add a project, create and open a file, and see where settings and data live — " +
-                        "and you can leave it any time."),
-                    TextFor("Start Tutorial"),
-                    PromptActionStyle.Primary,
-                    TextFor("Maybe Later"));
-                // Any answer other than Primary, including dismissing the prompt, counts as
-                // skipping the offer.
-                if (decision == PromptDecision.Primary)
-                {
-                    await tutorialEngine.StartAsync(TutorialSteps.All);
-                }
-                else
-                {
-                    tutorialEngine.SkipOffering();
-                }
-            }
+            RefreshInspectorTarget();
+            ProjectList.Focus();
+            // Builds the tutorial engine, and starts the first-run tutorial when it is due.
+            await InitializeOnboardingAsync();
+            await CheckForAppUpdateAsync();
+            await CheckForBlenderUpdatesAsync();
         }
         catch (Exception exception)
         {
             // Any startup failure is logged and shown in the toolbar, and the window stays open in
             // whatever state it reached.
-            runtime.Diagnostics.WriteException(exception);
-            SetMainToolbarStatus(string.Format(CultureInfo.CurrentCulture, "{0}: {1}", TextFor("Unexpected error"), exception.Message), true);
+            runtime.CrashLogs.TryWrite(exception, nameof(MainWindow_Loaded), isTerminating: false);
+            // The startup view would otherwise stay over the window.
+            if (StartupOverlay.Visibility == Visibility.Visible)
+            {
+                await CompleteStartupAnimationAsync(startupElapsed, waitForMinimum: false);
+            }
+
+            SetMainToolbarStatus(string.Format(CultureInfo.CurrentCulture, "{0}: {1}", "Unexpected error", exception.Message), true);
         }
     }
 
@@ -375,6 +272,16 @@ public partial class MainWindow
         runtime.IncrementalSaves.Clear();
         DisposeInspector();
     }
+
+    /// <summary>
+    /// The startup logo starts at this scale and grows from it; the company line fades in to the
+    /// same value as its opacity.
+    /// </summary>
+    private const double StartupInitialScale = 0.6;
+    /// <summary>
+    /// After one time constant the growing logo has reached about its natural size (0.6 + 0.417).
+    /// </summary>
+    private const double StartupGrowthTimeConstantSeconds = 1.2;
 
     /// <summary>
     /// Every animated property first gets BeginAnimation(null). A held animation value overrides a

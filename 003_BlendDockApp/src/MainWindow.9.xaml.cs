@@ -651,4 +651,31 @@ public partial class MainWindow : Window
         InstallSettingsMenu.Visibility = Visibility.Collapsed;
         await LoadInstallsPanelAsync(force: true).ConfigureAwait(true);
     }
+
+    /// <summary>
+    /// The chosen folder joins the saved scan folders, so this scan and every later one looks in
+    /// it, and the Settings list shows it.
+    /// </summary>
+    private async void LocateInstallFolder_Click(object sender, RoutedEventArgs e)
+    {
+        InstallSettingsMenu.Visibility = Visibility.Collapsed;
+        var folder = ChooseSettingsFolder("Locate a Blender folder", null);
+        if (folder is null)
+        {
+            return;
+        }
+
+        if (!appSettings.BlenderScanRoots.Contains(folder, StringComparer.OrdinalIgnoreCase))
+        {
+            appSettings.BlenderScanRoots.Add(folder);
+            await SaveSettingsAsync();
+            if (settingsPanelInitialized && !SettingsScanRoots.Contains(folder, StringComparer.OrdinalIgnoreCase))
+            {
+                SettingsScanRoots.Add(folder);
+                UpdateSettingsScanRootsEmptyState();
+            }
+        }
+
+        await LoadInstallsPanelAsync(force: true);
+    }
 }

@@ -170,12 +170,12 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            var generatedFreshThumbnail = await runtime.Thumbnails.RefreshAfterVerifiedSaveAsync(
-                projectId,
-                fileId,
-                new BlenderExecutableLocator(App.PortablePaths.BlenderInstallsRoot),
-                runtime.Settings.LoadBlenderPath(),
-                CancellationToken.None);
+            // Blender writes the embedded preview into the .blend as it saves, so once the saved
+            // file reads with one, the thumbnail shown can be refreshed from it.
+            var filePath = projectDocument.Projects.FirstOrDefault(project => project.Id == projectId)?
+                .Files.FirstOrDefault(file => file.Id == fileId)?.FilePath;
+            var generatedFreshThumbnail = filePath is not null &&
+                await runtime.FileThumbnails.ReadAsync(filePath, CancellationToken.None) is not null;
             // Without waitForEmbeddedPreview the first attempt ends the loop whatever it returned.
             // With it, only a freshly generated thumbnail ends the loop early.
             if (!waitForEmbeddedPreview || generatedFreshThumbnail)

@@ -635,6 +635,20 @@ public partial class MainWindow
         ResetUserDataButton.IsEnabled = enabled;
     }
 
+    /// <summary>
+    /// While user data is reset or restored, the dialog's buttons and the recovery buttons are held
+    /// off, so neither can be started twice or cancelled half way.
+    /// </summary>
+    private void SetUserDataBusy(bool busy)
+    {
+        ConfirmActionButton.IsEnabled = !busy;
+        CancelConfirmationButton.IsEnabled = !busy;
+        SetDataRecoveryButtonsEnabled(!busy);
+    }
+
+    private void SetUserDataStatus(string message, bool isError) =>
+        SetSettingsStatus(message, isError ? "DangerBrush" : "QuietTextBrush");
+
     private void UpdateSettingsScanRootsEmptyState()
     {
         SettingsScanRootsEmpty.Visibility = SettingsScanRoots.Count == 0

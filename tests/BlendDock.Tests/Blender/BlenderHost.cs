@@ -10,7 +10,7 @@ namespace BlendDock.Tests.Blender;
 /// </summary>
 internal static class BlenderHost
 {
-    private static readonly string RepoRoot = FindRepoRoot(AppContext.BaseDirectory);
+    internal static readonly string RepoRoot = FindRepoRoot(AppContext.BaseDirectory);
 
     public static string Wrapper { get; } = Path.Combine(RepoRoot, "stubs", "blender", "blender.exe");
 

@@ -1,5 +1,7 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using BlendDock.Core.Tutorials;
+using BlendDock.Tests.Blender;
 
 namespace BlendDock.Tests.Core;
 
@@ -13,6 +15,20 @@ public class TutorialTests
         Assert.Equal("getting-started", Assert.Single(tutorials, tutorial => tutorial.IsFirstRun).Id);
         Assert.Subset(tutorials.Select(tutorial => tutorial.Id).ToHashSet(),
             new HashSet<string> { "projects-basics", "installs-basics", "downloads-basics", "favorites-basics", "search-basics", "blender-detection" });
+    }
+
+    [Fact]
+    public void Every_step_spotlights_an_element_the_window_tags_and_runs_actions_the_app_registers()
+    {
+        var app = Path.Combine(BlenderHost.RepoRoot, "003_BlendDockApp", "src");
+        var tagged = Matches(Path.Combine(app, "MainWindow.xaml"), "TutorialTarget\\.Id=\"([^\"]+)\"");
+        var registered = Matches(Path.Combine(app, "MainWindow.5.xaml.cs"), "tutorialActions\\.Register\\(\"([^\"]+)\"");
+        var tutorials = TutorialCatalog.LoadDefault();
+
+        Assert.All(tutorials.SelectMany(tutorial => tutorial.Steps), step => Assert.Contains(step.TargetId!, tagged));
+        Assert.Subset(registered, tutorials
+            .SelectMany(tutorial => tutorial.Steps.Select(step => step.ActionId).Append(tutorial.StartActionId).Append(tutorial.EndActionId))
+            .OfType<string>().ToHashSet());
     }
 
     [Fact]
@@ -59,6 +75,9 @@ public class TutorialTests
 
         Assert.ThrowsAny<ArgumentException>(() => new TutorialNavigator(tutorial, start));
     }
+
+    private static HashSet<string> Matches(string file, string pattern) =>
+        Regex.Matches(File.ReadAllText(file), pattern).Select(match => match.Groups[1].Value).ToHashSet();
 
     private static IReadOnlyList<TutorialDefinition> Load(string json) =>
         TutorialCatalog.Load(new MemoryStream(Encoding.UTF8.GetBytes(json)));
