@@ -653,8 +653,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Adds a chosen folder to the saved Blender scan locations and scans again, so a build
-    /// outside the usual places is found now and on later scans.
+    /// The chosen folder joins the saved scan folders, so this scan and every later one looks in
+    /// it, and the Settings list shows it.
     /// </summary>
     private async void LocateInstallFolder_Click(object sender, RoutedEventArgs e)
     {
@@ -669,6 +669,11 @@ public partial class MainWindow : Window
         {
             appSettings.BlenderScanRoots.Add(folder);
             await SaveSettingsAsync().ConfigureAwait(true);
+            if (settingsPanelInitialized && !SettingsScanRoots.Contains(folder, StringComparer.OrdinalIgnoreCase))
+            {
+                SettingsScanRoots.Add(folder);
+                UpdateSettingsScanRootsEmptyState();
+            }
         }
         var installs = await RefreshBlenderInstallsAsync().ConfigureAwait(true);
         var prefix = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
