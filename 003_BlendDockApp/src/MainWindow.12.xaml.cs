@@ -108,8 +108,7 @@ public partial class MainWindow
         // The inspector is rebuilt only when the refreshed file is part of the current selection.
         if (selectedFileIds.Contains(file.Id))
         {
-            SelectedInspectorFile = file;
-            UpdateInspectorPanel();
+            RefreshInspectorTarget();
         }
     }
 

@@ -27,13 +27,13 @@ public partial class MainWindow : Window
 
         if (InspectorView.Target is { Kind: InspectorTargetKind.Group, ProjectId: { } projectId, ItemId: { } groupId })
         {
-            await HandleGroupInspectorActionAsync(projectId, groupId, e);
+            await HandleInspectorActionAsync(projectId, groupId, e);
             return;
         }
 
         if (InspectorView.Target is { Kind: InspectorTargetKind.Project, ProjectId: { } selectedProjectId })
         {
-            await HandleProjectInspectorActionAsync(InspectorView.Target, selectedProjectId, e);
+            await HandleInspectorActionAsync(selectedProjectId, InspectorView.Target, e);
             return;
         }
 
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             case InspectorAction.HistoryRestoreAsCopy:
                 if (selectedHistoryFile is not null)
                 {
-                    await RestoreHistorySaveAsCopyAsync(group, file, selectedHistoryFile);
+                    await RestoreFileHistoryVersionAsync(selectedHistoryFile, group, file);
                 }
 
                 break;

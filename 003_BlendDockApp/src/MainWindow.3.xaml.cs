@@ -65,10 +65,9 @@ public partial class MainWindow : Window
 
         if (currentSection == NavigationSection.Installs)
         {
-            // The install is found by matching the detail view's Tag against item paths. A Tag
-            // that is not a string becomes null here.
+            // The install is found by the selection key SetSecondarySelection recorded.
             var install = allInstallItems
-                .FirstOrDefault(item => item.Path == DetailView.Tag as string)?.Install;
+                .FirstOrDefault(item => item.SelectionKey == selectedInstallKey)?.Install;
             if (install is not null)
             {
                 ShowInstalledBlenderInspector(install);
@@ -85,7 +84,7 @@ public partial class MainWindow : Window
         if (currentSection == NavigationSection.Downloads)
         {
             var selectedVersion = allDownloadItems
-                .FirstOrDefault(item => item.Caption == DetailView.Tag as string)?.Artifact;
+                .FirstOrDefault(item => item.SelectionKey == selectedDownloadKey)?.Artifact;
             if (selectedVersion is null)
             {
                 ShowSecondaryInspectorEmpty("Nothing selected", "Select an official package for source context.");
@@ -108,9 +107,8 @@ public partial class MainWindow : Window
 
         if (currentSection == NavigationSection.Favorites)
         {
-            var selectedTag = DetailView.Tag as string;
             var selectedFavorite = BuildFavoriteItems()
-                .FirstOrDefault(item => item.Tag == selectedTag);
+                .FirstOrDefault(item => item.SelectionKey == selectedFavoriteKey);
             if (selectedFavorite is null)
             {
                 ShowSecondaryInspectorEmpty(
@@ -223,7 +221,7 @@ public partial class MainWindow : Window
             inspectorCoordinator.SetTarget(target);
             // Counts selected files that have a group. For example, 3 selected with 2 grouped
             // shows "2 selected files belong to a group". 0 or all 3 use the fixed wording.
-            var groupCount = project.Files.Count(file => selectedIds.Contains(file.Id) && file.FileGroupId is not null);
+            var groupCount = project.Files.Count(file => selectedIds.Contains(file.Id) && file.ManualGroupId is not null);
             InspectorView.ApplyState(new InspectorViewState
             {
                 Target = target,
@@ -316,10 +314,10 @@ public partial class MainWindow : Window
         inspectorMetadataCancellation = new CancellationTokenSource();
         // Fire-and-forget: the inspector shows the synchronous health state at once, and the load
         // runs afterwards.
-        _ = LoadProjectInspectorCacheAsync(
+        _ = ShowProjectInspectorAsync(
+            project.Id,
             target,
             generation,
-            project.Id,
             sourceResolved,
             inspectorMetadataCancellation.Token);
     }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             // Keep the current selection; fall back to the changed project when nothing is
             // selected.
             ReloadProjects(selectedProject?.Id ?? project.Id, refreshRuntime: true);
-            await RefreshInspectorThumbnailAfterSaveAsync(project.Id, file.Id, showEmbeddedPreview: true);
+            await RefreshInspectorThumbnailAfterSaveAsync(project.Id, file.Id, waitForEmbeddedPreview: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {

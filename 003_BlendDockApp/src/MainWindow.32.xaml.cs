@@ -48,7 +48,7 @@ public partial class MainWindow : Window
 		if (historyRestoreCancellation is not null)
 			return;
 		var snapshot = runtime.FileHistory.Build(project, selectedFile.Id);
-		var target = snapshot?.Entries.FirstOrDefault(entry => entry.Id == historyFile.Id);
+		var target = snapshot?.Entries.FirstOrDefault(entry => entry.FileId == historyFile.Id);
 		// Only a recorded, still-present earlier save can be copied; other history entries are
 		// refused with a message.
 		if (target is null || target.Relation != FileHistoryRelation.Prior || !target.IsAvailable)

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         ProjectHealthSummary? health = null)
     {
         // Without cached health, health is computed directly from the current members.
-        health ??= ProjectHealthEvaluator.Evaluate(members);
+        health ??= ProjectHealthEvaluator.Evaluate(members, preferredVersion: null);
         var checks = new List<InspectorHealthCheckView>
         {
             new(
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
 
         // Re-reads the project, group and members after the await, so the shown counts match the
         // current membership rather than the one captured before.
-        var state = app.Projects.Groups.Single(project => project.Id == projectId);
+        var state = projectDocument.Projects.Single(project => project.Id == projectId);
         var group = state.FileGroups.Single(group => group.Id == groupId);
         var members = state.Files.Where(file => file.ManualGroupId == groupId).ToArray();
         InspectorView.ApplyState(BuildGroupInspectorState(target, group, members, health));
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
 
         // The project or file may have been removed while the background work ran; in that case
         // nothing is applied.
-        var latestProject = app.Projects.Groups.SingleOrDefault(candidate => candidate.Id == projectId);
+        var latestProject = projectDocument.Projects.SingleOrDefault(candidate => candidate.Id == projectId);
         var latestFile = latestProject?.Files.SingleOrDefault(candidate => candidate.Id == fileId);
         if (latestProject is null || latestFile is null)
         {
@@ -233,6 +233,9 @@ public partial class MainWindow : Window
             inspectorHealth.Checks,
             metadata.Thumbnail,
             latestHistory));
+        // The saved analysis is read after the basic details are shown, as ShowFileInspectorAsync
+        // does, so the analysis section does not stay at its placeholder.
+        await LoadInspectorAnalysisStateAsync(target, generation, latestFile, metadata.Exists, cancellationToken);
     }
 
     private static InspectorViewState BuildFileInspectorState(
@@ -299,7 +302,7 @@ public partial class MainWindow : Window
                 .Where(file => file.Id != selectedFileId
                     && !runtime.FileHistory.HasReliableAutomaticFamily(project, file.Id)
                     && (selected.ManualHistoryFamilyId is null || file.ManualHistoryFamilyId is null))
-                .OrderByDescending(file => file.DateAdded)
+                .OrderByDescending(file => file.LastActivityUtc)
                 .ThenBy(file => file.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(file => new InspectorHistoryLinkCandidateView(
                     file.Id,
@@ -617,10 +620,8 @@ public partial class MainWindow : Window
         ProjectFileEntry file,
         CancellationToken cancellationToken)
     {
-        // Scanning installs can touch the disk, so it runs off the UI thread.
-        var installs = await Task.Run(
-            () => runtime.BlenderInstalls.Scan(runtime.Settings.Settings.BlenderRoots),
-            cancellationToken);
+        var installs = await GetInstalledBlenderBuildsAsync();
+        cancellationToken.ThrowIfCancellationRequested();
         // An exact version uses the matching install if present, else a placeholder for it. With
         // no known version, the first available install is used, and null means none is available.
         var effectiveVersion = ResolveLightweightMetadataVersion(file, installs);
@@ -630,14 +631,14 @@ public partial class MainWindow : Window
                 ?? CreatePlaceholderInspectionScanner(exactVersion);
         }
 
-        // A file made by a version newer than the supported maximum still gets a placeholder
+        // A file made by a version newer than every installed Blender still gets a placeholder
         // scanner for that version.
-        if (TryGetFutureBlenderVersion(file, BlenderFileMetadataCache.MaximumSupportedBlenderCreationSequence) is { } futureVersion)
+        if (TryGetFutureBlenderVersion(file, installs) is { } futureVersion)
         {
             return CreatePlaceholderInspectionScanner(futureVersion);
         }
 
-        return installs.FirstOrDefault(install => install.IsAvailable);
+        return installs.FirstOrDefault();
     }
 
     private static InspectorAnalysisViewState BuildAnalysisState(

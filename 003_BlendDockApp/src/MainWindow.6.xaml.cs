@@ -644,6 +644,7 @@ public partial class MainWindow : Window
     private int sidebarAnimationGeneration;
 
     private bool isInspectorOpen;
+    private int inspectorAnimationGeneration;
     private bool isDisposingInspector;
     private bool isRefreshingInspectorFile;
     private Guid? activeInspectorGroupId;

@@ -171,12 +171,11 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            var generatedFreshThumbnail = await runtime.Thumbnails.RefreshAfterVerifiedSaveAsync(
-                projectId,
-                fileId,
-                new BlenderExecutableLocator(App.PortablePaths.BlenderInstallsRoot),
-                runtime.Settings.LoadBlenderPath(),
-                CancellationToken.None);
+            var filePath = projectDocument.Projects.FirstOrDefault(project => project.Id == projectId)?
+                .Files.FirstOrDefault(file => file.Id == fileId)?.FilePath;
+            // A fresh thumbnail is the viewport thumbnail stored for this save, written at or after
+            // the file itself.
+            var generatedFreshThumbnail = filePath is not null && FindCurrentViewportThumbnail(filePath) is not null;
             // Without waitForEmbeddedPreview the first attempt ends the loop whatever it returned.
             // With it, only a freshly generated thumbnail ends the loop early.
             if (!waitForEmbeddedPreview || generatedFreshThumbnail)
