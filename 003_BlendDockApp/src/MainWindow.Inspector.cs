@@ -221,37 +221,6 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Acts on the installed build the target names. Uninstall goes through the same confirmation
-    /// as the Installs list, and a build with no uninstaller has its folder shown instead.
-    /// </summary>
-    private void HandleBlenderInstallInspectorAction(InspectorTarget target, InspectorActionEventArgs e)
-    {
-        var install = installedBlenderBuilds?.FirstOrDefault(candidate => candidate.Id == target.SelectionKey)
-            ?? allInstallItems.FirstOrDefault(item => item.Install.Id == target.SelectionKey)?.Install;
-        if (install is null)
-        {
-            return;
-        }
-
-        switch (e.Action)
-        {
-            case InspectorAction.CopyPath:
-                CopyInspectorText(install.ExecutablePath, "Executable path copied");
-                break;
-            case InspectorAction.Reveal:
-            case InspectorAction.Secondary when BlenderUninstallService.GetKind(install) == UninstallKind.NotAvailable:
-                RevealPathInFolder(install.ExecutablePath, "Blender installation folder is unavailable.", SetInspectorContextStatus);
-                break;
-            case InspectorAction.Secondary:
-                RequestBlenderUninstall(install);
-                break;
-            case InspectorAction.Primary:
-                LaunchBlenderInstall(install);
-                break;
-        }
-    }
-
-    /// <summary>
     /// Reloads the open inspector when it shows this file, so details and analysis follow a
     /// change on disk. Any other target is left alone.
     /// </summary>
