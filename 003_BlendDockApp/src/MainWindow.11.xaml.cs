@@ -262,7 +262,7 @@ public partial class MainWindow : Window
             var hasGroups = group?.FileGroups.Count > 0;
             var moveLabel = actionIds.Count > 1 ? "Move selected to group..." : "Move to group...";
             // Shown when any file in the project is grouped, not only when this one is.
-            var removeVisibility = group?.Files.Any(candidate => candidate.ProjectFileGroupId is not null) == true
+            var removeVisibility = group?.Files.Any(candidate => candidate.ManualGroupId is not null) == true
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             ContextGroupSelectedFilesButton.IsEnabled = hasSelection;
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var fileGroup = group?.FileGroups.FirstOrDefault(candidate => candidate.Id == entry?.ProjectFileGroupId);
+            var fileGroup = group?.FileGroups.FirstOrDefault(candidate => candidate.Id == entry?.ManualGroupId);
             DetachIncrementalFileButton.Visibility = entry is not null && !entry.IsIncrementalGroupingExcluded && fileGroup?.IsIncrementalGroup == true
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -298,11 +298,11 @@ public partial class MainWindow : Window
 
         private async void FileVersion_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The flag blocks re-entry while this handler runs, including across the await below.
-            if (sender is ComboBox { DataContext: PreviewFile file } combo &&
-                combo.SelectedItem is string item && !file.IsUpdatingVersionSelection)
+            // The disabled combo blocks re-entry while this handler runs, including across the
+            // await below.
+            if (sender is ComboBox { DataContext: PreviewFile file, IsEnabled: true } combo &&
+                combo.SelectedItem is string item)
             {
-                file.IsUpdatingVersionSelection = true;
                 // Disabled so the user cannot change the selection while an await is pending.
                 combo.IsEnabled = false;
                 try
@@ -337,7 +337,6 @@ public partial class MainWindow : Window
                 }
                 finally
                 {
-                    file.IsUpdatingVersionSelection = false;
                     combo.IsEnabled = true;
                 }
             }
@@ -386,9 +385,9 @@ public partial class MainWindow : Window
 
             var group = FindSelectedProjectGroup();
             var manualGroup = group?.FileGroups.FirstOrDefault(item => item.Id == manualGroupId);
-            // For a known group the value compared is its stored remark after normalizing, and the
-            // write is skipped when nothing would change.
-            var remark = manualGroup is null ? file.GroupRemark : NormalizeRemark(manualGroup.Remark);
+            // The typed remark is normalized and compared with the stored one, and the write is
+            // skipped when nothing would change.
+            var remark = NormalizeRemark(file.Remark);
             if (group is not null &&
                 (manualGroup is null || !string.Equals(manualGroup.Remark, remark, StringComparison.Ordinal)))
             {
@@ -527,33 +526,25 @@ public partial class MainWindow : Window
 
         private async void OpenFileStatusTimer_Tick(object? sender, EventArgs e)
         {
-            var sessions = await runtime.BlendFileSessions.ScanAsync();
-            // Session files not linked to a project file are ignored.
-            var openFileIds = sessions
-                .SelectMany(session => session.Files)
-                .Where(file => file.ProjectFileId is not null)
-                .Select(file => file.ProjectFileId!.Value)
+            var sessions = await runtime.Launcher.RefreshOpenSessionsAsync();
+            // Running launches are matched to project files by path, ignoring case.
+            var openPaths = sessions.ActiveLaunches
+                .Select(launch => PathForCompare(launch.FilePath))
                 .ToHashSet();
-            // Full paths give the importer one canonical form of each session and original path.
-            var changes = sessions
-                .SelectMany(session => session.Files
-                    .Where(file => file.IsModified && file.ProjectFileId is not null)
-                    .Select(file => new BlenderFileSessionChange(
-                        file.ProjectFileId!.Value,
-                        Path.GetFullPath(file.SessionPath),
-                        Path.GetFullPath(file.OriginalPath))))
-                .ToArray();
-            // Modifications are imported before exited files are cleared, so a session that ended
-            // since the last scan still has its changes applied.
-            var changed = await ApplyBlenderSessionChangesAsync(changes);
+            var openFileIds = projectDocument.Projects
+                .SelectMany(project => project.Files)
+                .Where(file => openPaths.Contains(PathForCompare(file.FilePath)))
+                .Select(file => file.Id)
+                .ToHashSet();
+            // Saves and renames are applied before exited files are cleared, so a session that
+            // ended since the last scan still has its changes applied.
+            var changed = await ApplyBlenderSessionChangesAsync(sessions.Changes);
             // Any tracked file not found in this scan counts as exited.
             var exitedIds = projectLaunchStates.Keys.Except(openFileIds).ToArray();
             foreach (var fileId in exitedIds)
             {
-                ClearBlenderChangedImageContents(fileId);
                 SetProjectLaunchState(fileId, ProjectLaunchState.None);
             }
-            UpdateProjectLaunchStatuses();
             RefreshProjectFiles(selectedProject);
             if (changed)
             {
@@ -566,34 +557,23 @@ public partial class MainWindow : Window
             }
         }
 
+        /// <summary>
+        /// Saves in place, saves under a new name and embedded previews are sorted out against the
+        /// projects by RefreshChangedTrackedFilesAsync. A failure is reported and the caller goes
+        /// on. The result is true when a file's open state changed.
+        /// </summary>
         private async Task<bool> ApplyBlenderSessionChangesAsync(IReadOnlyList<BlenderFileSessionChange> changes)
         {
-            var changed = false;
-            foreach (var change in changes)
+            try
             {
-                // A failed import is reported and skipped, and the remaining changes are still
-                // applied. The result is true if at least one import succeeded.
-                try
-                {
-                    var result = await runtime.ProjectIngestion.ImportBlenderModificationAsync(
-                        change.ProjectFileId,
-                        change.SessionPath,
-                        change.OriginalPath,
-                        addToManualGroup: true,
-                        source: appSettings.BlenderModificationSaveDestination == BlenderModificationSaveDestination.NewFile);
-                    changed = true;
-                    SetMainToolbarStatus(result.CreatedFragment
-                        ? $"Added {result.File.Name} to a group for a modified Blender session file"
-                        : $"Added {result.File.Name} as a new version in its existing group");
-                }
-                catch (Exception exception) when (exception is IOException
-                    or UnauthorizedAccessException or JsonException or InvalidOperationException)
-                {
-                    SetMainToolbarStatus($"Could not group modified file: {exception.Message}", true);
-                }
+                return await RefreshChangedTrackedFilesAsync(changes);
             }
-
-            return changed;
+            catch (Exception exception) when (exception is IOException
+                or UnauthorizedAccessException or JsonException or InvalidOperationException or InvalidDataException)
+            {
+                SetMainToolbarStatus($"Could not update a file saved in Blender: {exception.Message}", true);
+                return false;
+            }
         }
 
         /// <summary>
@@ -604,5 +584,5 @@ public partial class MainWindow : Window
             Dispatcher.InvokeAsync(() => AddIncrementalSaveAsync(e)).Task.Unwrap();
 
         private void IncrementalSaves_FileChanged(object? sender, TrackedBlendFileChangedEventArgs e) =>
-            Dispatcher.InvokeAsync(() => RefreshSavedFileAsync(e)).Task.Unwrap();
+            Dispatcher.InvokeAsync(() => ApplyIncrementalProjectFileWriteAsync(e)).Task.Unwrap();
 }

@@ -58,7 +58,10 @@ public partial class MainWindow
                 await runtime.Projects.UpdateFileAsync(projectDocument);
             }
 
-            await runtime.Launcher.UpdateOpenFilePathAsync(detected.Launch, detected.FilePath);
+            if (detected.Launch is { } launch)
+            {
+                await runtime.Launcher.UpdateOpenFilePathAsync(launch, detected.FilePath);
+            }
 
             // This is looked up after the add, by the previous path. Dropping its launch state
             // leaves only the new save marked open.
@@ -92,10 +95,10 @@ public partial class MainWindow
     {
         var project = projectDocument.Projects.FirstOrDefault(
             candidate => candidate.Id == changed.ProjectId);
-        var file = project?.Files.FirstOrDefault(candidate => candidate.Id == changed.FileId);
-        // Events for a file or project that is no longer tracked, or events without a save time,
-        // are ignored.
-        if (project is null || file is null || changed.LastSavedUtc is null)
+        var file = project?.Files.FirstOrDefault(candidate => string.Equals(
+            PathForCompare(candidate.FilePath), PathForCompare(changed.FilePath), StringComparison.Ordinal));
+        // Events for a file or project that is no longer tracked are ignored.
+        if (project is null || file is null)
         {
             return;
         }
@@ -104,12 +107,12 @@ public partial class MainWindow
             projectDocument,
             project.Id,
             file.Id,
-            changed.LastSavedUtc.Value);
+            await GetInstalledBlenderBuildsAsync(),
+            cachedReleases);
         // The inspector is rebuilt only when the refreshed file is part of the current selection.
         if (selectedFileIds.Contains(file.Id))
         {
-            SelectedInspectorFile = file;
-            UpdateInspectorPanel();
+            RefreshInspectorTarget();
         }
     }
 
@@ -225,33 +228,13 @@ public partial class MainWindow
         var items = new List<FavoriteItem>();
         items.AddRange(projectDocument.Projects
             .Where(project => project.IsFavorite)
-            .Select(project =>
-            {
-                var memberIds = ResolveProjectViewMemberIds(
-                    project.FilesSortCriterion, project.Files, appSettings.FilesViewMode);
-                // The favourite flag is read from the first file that is a member of the project's
-                // current view.
-                var fileFavorite = project.Files.FirstOrDefault(file => memberIds.Contains(file.Id))?.IsFavorite == true;
-                // The project name is used when the view shows every file. Otherwise the name
-                // depends on that member's favourite flag.
-                var name = memberIds.Count == project.Files.Count
-                    ? project.Name
-                    : fileFavorite ? project.Files[0].Name : project.Name + " Group";
-                return new FavoriteItem(
-                    name,
-                    "Project - " + FormatDate(project.CreatedAtUtc),
-                    fileFavorite ? "FileGroupMonoIcon" : "FolderIcon",
-                    name,
-                    FormatDate(project.CreatedAtUtc),
-                    0,
-                    FavoriteKind.Project,
-                    project.Id,
-                    null,
-                    null);
-            }));
+            .Select(project => FavoriteItem.Project(
+                project.Id,
+                project.Name,
+                "Created " + FormatDate(project.CreatedUtc))));
 
         // One entry is produced per favourite file. A group with several favourite members
-        // therefore appears once for each of them.
+        // therefore appears once for each of them, with the size of the whole group.
         foreach (var project in projectDocument.Projects)
         {
             items.AddRange(project.Files
@@ -260,22 +243,14 @@ public partial class MainWindow
                 {
                     var groupedIds = ExpandGroupMemberIds(file.Id);
                     var group = groupedIds.Count > 1;
-                    var name = group ? file.Name + " Group" : file.Name;
-                    var groupedFiles = project.Files.Where(candidate => groupedIds.Contains(candidate.Id)).ToArray();
-                    var path = group ? string.Join(Environment.NewLine, groupedFiles.Select(candidate => candidate.FilePath)) : file.FilePath;
-                    var size = group ? groupedFiles.Sum(candidate => candidate.FileSizeBytes) : file.FileSizeBytes;
-                    return new FavoriteItem(
-                        name,
-                        project.Name,
-                        group ? "FileGroupMonoIcon" : "BlenderIcon",
-                        path,
-                        FormatDate(file.LastModifiedUtc),
-                        size,
-                        FavoriteKind.File,
+                    var size = project.Files
+                        .Where(candidate => groupedIds.Contains(candidate.Id))
+                        .Sum(candidate => ReadFileSize(candidate.FilePath));
+                    return FavoriteItem.File(
                         project.Id,
                         file.Id,
-                        null,
-                        group ? groupedIds.OrderBy(id => project.Files.First(candidate => candidate.Id == id).Name, StringComparer.Create(culture, true)).ToArray() : null);
+                        group ? file.Name + " Group" : file.Name,
+                        $"{project.Name} - {FormatDate(file.LastActivityUtc ?? file.Metadata?.LastModifiedUtc)} - {FormatFileSize(size)}");
                 }));
         }
 
@@ -284,17 +259,7 @@ public partial class MainWindow
         items.AddRange(appSettings.FavoriteBlenderVersions
             .Select(item => BlenderVersion.TryParse(item, out var version) ? (BlenderVersion?)version : null)
             .Where(item => item is not null)
-            .Select(version => new FavoriteItem(
-                $"Blender {version}",
-                "Blender " + version!.Value.ReleaseFamily,
-                "GoToIcon",
-                version.ToString(),
-                "",
-                0,
-                FavoriteKind.Version,
-                null,
-                null,
-                version)));
+            .Select(Blender));
 
         // Entries are grouped by the declaration order of FavoriteKind, then sorted by name within
         // each kind.
@@ -558,7 +523,7 @@ public partial class MainWindow
             "Enter a new project name.",
             selectedProject.Name,
             "Rename",
-            initials: selectedProject.CustomInitials);
+            initialCustomInitials: selectedProject.CustomInitials);
     }
 
     private void OpenProjectFolderMenu_Click(object sender, RoutedEventArgs e)
@@ -593,10 +558,18 @@ public partial class MainWindow
         try
         {
             SetMainToolbarStatus("Scanning Blender builds...");
-            await runtime.Installer.RescanAsync(cachedCatalogVersions, CancellationToken.None);
-            installerSnapshot = await runtime.Installer.GetSnapshotAsync(cachedCatalogVersions, CancellationToken.None);
-            await RefreshProjectsAsync();
-            SetMainToolbarStatus($"Blender scan complete. {installerSnapshot.Installations.Count} builds found.");
+            // A fresh discovery finds builds installed since the last one; the file is then read
+            // again and its build hash looked up, so an exact version can be settled.
+            installedBlenderBuilds = null;
+            var installs = await GetInstalledBlenderBuildsAsync();
+            if (FindSelectedProjectGroup() is { } project
+                && project.Files.FirstOrDefault(file => file.Id == activeFileMenuId) is { } file)
+            {
+                await runtime.Projects.RefreshFileAsync(projectDocument, project.Id, file.Id, installs, cachedReleases);
+                await EnrichExactVersionsAsync([file], installs);
+                ReloadProjects(project.Id, preserveSelection: true);
+            }
+            SetMainToolbarStatus($"Blender scan complete. {installs.Count} builds found.");
         }
         catch (Exception exception)
         {
@@ -672,32 +645,11 @@ public partial class MainWindow
         }
     }
 
-    private async void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e)
-    {
-        ActionMenu.Visibility = Visibility.Collapsed;
-        if (activeFileMenuId is null)
-        {
-            return;
-        }
-        var dialog = new OpenFileDialog
-        {
-            Title = "Choose moved Blender file",
-            Filter = "Blender files (*.blend*)|*.blend*|All files (*.*)|*.*",
-            CheckFileExists = true
-        };
-        // Cancelling the dialog leaves the entry unchanged.
-        if (dialog.ShowDialog(this) != true)
-        {
-            return;
-        }
-
-        await runtime.Projects.RelinkFileAsync(projectDocument, activeFileMenuId.Value,
-            dialog.FileName);
-        ReloadProjects(selectedProject?.Id, true);
-        // After the reload, the file menu is reopened for the relinked entry so its items reflect
-        // the new state.
-        FileAction_Click(FindFilePanelMenuButton(activeFileMenuId.Value), new RoutedEventArgs());
-    }
+    /// <summary>
+    /// File_ActionMenu_Click asks for the moved file, relinks it against the installed builds and
+    /// reports a failure.
+    /// </summary>
+    private void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e) => File_ActionMenu_Click(sender, e);
 
     private IReadOnlyList<Guid> GetMenuFileIds()
     {

@@ -299,8 +299,8 @@ public partial class MainWindow : Window
                 case PendingConfirmation.RemoveProject:
                     if (selectedProject is not null)
                     {
-                        await projectManagementService.RemoveLoadedProjectAsync(
-                            selectedProject.Id);
+                        await runtime.Projects.RemoveProjectAsync(
+                            projectDocument, selectedProject.Id);
                         // Cleared before reloading so the removed project is not kept as the
                         // selection.
                         selectedProject = null;
@@ -313,8 +313,8 @@ public partial class MainWindow : Window
                     if (FindSelectedProjectGroup() is { } project
                         && activeFileMenuId is { } fileId)
                     {
-                        await projectManagementService.RemoveFileAsync(
-                            project.Id, fileId);
+                        await runtime.Projects.RemoveFileAsync(
+                            projectDocument, project.Id, fileId);
                         ReloadProjects(project.Id,
                             preserveSearch: true);
                         SetMainToolbarStatus("File removed from project", false);
@@ -326,8 +326,8 @@ public partial class MainWindow : Window
                     if (FindSelectedProjectGroup() is { } removalProject
                         && activeFileGroupMenuId is { } groupId)
                     {
-                        await projectManagementService
-                            .RemoveManualGroupAsync(removalProject.Id, groupId);
+                        await runtime.Projects
+                            .RemoveFileGroupAsync(projectDocument, removalProject.Id, groupId);
                         ReloadProjects(removalProject.Id,
                             preserveSearch: true);
                         SetMainToolbarStatus("Group removed", false);
@@ -338,13 +338,12 @@ public partial class MainWindow : Window
                 case PendingConfirmation.ResetUserData:
                     CancellationTokenSource cancellation = new();
                     deleteUserDataCancellation = cancellation;
-                    SetUserDataBusy(true);
-                    SetUserDataStatus(pendingUserDataBackupPath is null
-                        ? "Removing BlenDock data..." : "Backing up and removing data...", false);
+                    SetDataRecoveryButtonsEnabled(false);
+                    SetSettingsStatus(pendingUserDataBackupPath is null
+                        ? "Removing BlenDock data..." : "Backing up and removing data...");
                     try
                     {
-                        await runtime.UserData.DeleteAsync(
-                            pendingUserDataBackupPath, cancellation.Token);
+                        await runtime.DataBackups.ResetAsync(cancellation.Token);
                         deleteUserDataCancellation = null;
                         CloseConfirmation();
                         SetMainToolbarStatus("User data deleted. Restart BlenDock to continue.", false);
@@ -362,7 +361,7 @@ public partial class MainWindow : Window
                         // CloseConfirmation has already hidden it.
                         if (ConfirmationOverlay.Visibility == Visibility.Visible)
                         {
-                            SetUserDataBusy(false);
+                            SetDataRecoveryButtonsEnabled(true);
                         }
                     }
 
@@ -378,11 +377,11 @@ public partial class MainWindow : Window
                     // Disabled while the uninstaller is requested so a second click cannot start
                     // another request.
                     ConfirmActionButton.IsEnabled = false;
-                    if (await localBuildService.TryUninstallAsync(
-                            pendingUninstall))
+                    if (runtime.Uninstaller.Start(pendingUninstall, (await runtime.Settings.LoadAsync()).InstallRoot ?? string.Empty)
+                            is not null)
                     {
                         CloseConfirmation();
-                        await RefreshBlenderInstallsAsync();
+                        await LoadInstallsPanelAsync(force: true);
                         SetInstallsStatus("Blender uninstaller opened. Refresh after Windows removes the installation.", false);
                     }
                     else
@@ -408,8 +407,8 @@ public partial class MainWindow : Window
         {
             if (pendingConfirmation == PendingConfirmation.ResetUserData)
             {
-                SetUserDataBusy(false);
-                SetUserDataStatus(exception.Message, true);
+                SetDataRecoveryButtonsEnabled(true);
+                SetSettingsStatus(exception.Message, "DangerBrush");
                 return;
             }
             // Other actions keep the dialog and their pending ids on error, so the message shows

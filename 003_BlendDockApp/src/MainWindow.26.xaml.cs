@@ -56,7 +56,7 @@ public partial class MainWindow : Window
                             StringComparison.OrdinalIgnoreCase)));
                     if (saveProject is not null)
                     {
-                        await RefreshSavedFileAsync(new TrackedBlendFileChangedEventArgs(
+                        await ApplyIncrementalProjectFileWriteAsync(new TrackedBlendFileChangedEventArgs(
                             saveProject.Id,
                             change.CurrentFilePath));
                     }
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                         StringComparison.OrdinalIgnoreCase)));
                 if (saveProject is not null)
                 {
-                    await RefreshSavedFileAsync(new TrackedBlendFileChangedEventArgs(
+                    await ApplyIncrementalProjectFileWriteAsync(new TrackedBlendFileChangedEventArgs(
                         saveProject.Id,
                         change.CurrentFilePath));
                 }
@@ -93,18 +93,18 @@ public partial class MainWindow : Window
             runtime.IncrementalSaves.Untrack(change.Launch);
             var originProject = projectDocument.Projects.FirstOrDefault(project =>
                 project.Id == change.Launch.OriginProjectId);
-            var originFile = originProject?.Files.FirstOrDefault(file => file.Id == change.Launch.OriginFileId);
+            // The launch does not name its file, so the origin file is the one at the path it left.
+            var originFile = originProject?.Files.FirstOrDefault(file =>
+                PathForCompare(file.FilePath) == PathForCompare(change.PreviousFilePath));
             if (originFile is not null)
             {
                 anyRegistered |= projectLaunchStates.Remove(originFile.Id);
             }
 
-            // These comparisons are exact and case-sensitive, unlike the ones above. They match
-            // only when OriginProjectPath and CurrentFilePath are already in PathForCompare form.
-            var project = projectDocument.Projects.FirstOrDefault(project =>
-                PathForCompare(project.FilePath) == change.Launch.OriginProjectPath);
+            // The new path counts as registered only when it is a file of the origin project.
+            var project = originProject;
             var candidate = project?.Files.FirstOrDefault(file =>
-                    PathForCompare(file.FilePath) == change.CurrentFilePath);
+                    PathForCompare(file.FilePath) == PathForCompare(change.CurrentFilePath));
             if (project is null || candidate is null)
             {
                 // A new path that is not a file of the origin project is reported, not added.

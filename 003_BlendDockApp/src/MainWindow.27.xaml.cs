@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                         // The group's file IDs are collected before the group is removed and then
                         // passed to the reflow animation.
                         var removedFileIds = removableGroup.Files
-                            .Where(file => file.GroupId == groupId)
+                            .Where(file => file.ManualGroupId == groupId)
                             .Select(file => file.Id)
                             .ToArray();
                         await runtime.Projects.RemoveFileGroupAsync(projectDocument, removableGroup.Id, groupId);

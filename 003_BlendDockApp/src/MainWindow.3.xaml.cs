@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             inspectorCoordinator.SetTarget(target);
             // Counts selected files that have a group. For example, 3 selected with 2 grouped
             // shows "2 selected files belong to a group". 0 or all 3 use the fixed wording.
-            var groupCount = project.Files.Count(file => selectedIds.Contains(file.Id) && file.FileGroupId is not null);
+            var groupCount = project.Files.Count(file => selectedIds.Contains(file.Id) && file.ManualGroupId is not null);
             InspectorView.ApplyState(new InspectorViewState
             {
                 Target = target,

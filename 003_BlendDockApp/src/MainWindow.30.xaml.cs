@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             var project = projectDocument.Projects.FirstOrDefault(candidate => candidate.Id == projectId);
             var group = project?.FileGroups.FirstOrDefault(candidate => candidate.Id == groupId);
             if (project is null || group is null) return;
-            var files = project.Files.Where(candidate => candidate.FileGroupId == group.Id).ToArray();
+            var files = project.Files.Where(candidate => candidate.ManualGroupId == group.Id).ToArray();
             var health = await runtime.ProjectHealth.EvaluateGroupAsync(project, group.Id, cancellationToken);
             if (!inspectorCoordinator.IsCurrent(target, generation)) return;
             InspectorView.ApplyState(BuildGroupInspectorState(target, group, files, health));

@@ -59,7 +59,8 @@ public partial class MainWindow : Window
         try
         {
             var project = projectDocument.Projects.FirstOrDefault(candidate => candidate.Id == changed.ProjectId);
-            var file = project?.Files.FirstOrDefault(candidate => candidate.Id == changed.ItemId);
+            var file = project?.Files.FirstOrDefault(candidate =>
+                PathForCompare(candidate.FilePath) == PathForCompare(changed.FilePath));
             if (project is null || file is null)
                 return;
 
@@ -69,7 +70,7 @@ public partial class MainWindow : Window
             // Keep the current selection; fall back to the changed project when nothing is
             // selected.
             ReloadProjects(selectedProject?.Id ?? project.Id, refreshRuntime: true);
-            await RefreshInspectorThumbnailAfterSaveAsync(project.Id, file.Id, showEmbeddedPreview: true);
+            await RefreshInspectorThumbnailAfterSaveAsync(project.Id, file.Id, waitForEmbeddedPreview: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
@@ -109,7 +110,7 @@ public partial class MainWindow : Window
             cachedReleases ??= await runtime.Catalog.LoadCachedAsync();
             await runtime.Projects.RelinkFileAsync(projectDocument, project.Id, file.Id, dialog.FileName, installedBuilds, cachedReleases);
             ReloadProjects(project.Id, refreshRuntime: true);
-            PingProjectFiles(file.Id);
+            PingProjectFiles([file.Id]);
             SetMainToolbarStatus($"Relinked {Path.GetFileName(dialog.FileName)}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)

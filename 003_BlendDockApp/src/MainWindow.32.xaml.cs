@@ -135,7 +135,7 @@ public partial class MainWindow : Window
 	private async Task AnimateIncrementalToggleAsync(bool incremental, bool expanded, int durationMilliseconds)
 	{
 		var project = selectedProject;
-		var preview = project?.Files.FirstOrDefault(file => file.IsIncremental == incremental);
+		var preview = project?.Files.FirstOrDefault(file => file.IsManualGroupHeader && file.IsIncrementalGroupHeader == incremental);
 		Guid? groupId = preview?.ManualGroupId;
 		// Nothing happens when no file of this kind exists or it has no manual group.
 		if (preview is null || groupId is not Guid parent)

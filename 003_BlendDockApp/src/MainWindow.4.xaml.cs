@@ -134,7 +134,7 @@ public partial class MainWindow : Window
 
         // Re-reads the project, group and members after the await, so the shown counts match the
         // current membership rather than the one captured before.
-        var state = app.Projects.Groups.Single(project => project.Id == projectId);
+        var state = projectDocument.Projects.Single(project => project.Id == projectId);
         var group = state.FileGroups.Single(group => group.Id == groupId);
         var members = state.Files.Where(file => file.ManualGroupId == groupId).ToArray();
         InspectorView.ApplyState(BuildGroupInspectorState(target, group, members, health));
@@ -204,18 +204,14 @@ public partial class MainWindow : Window
 
         // The project or file may have been removed while the background work ran; in that case
         // nothing is applied.
-        var latestProject = app.Projects.Groups.SingleOrDefault(candidate => candidate.Id == projectId);
+        var latestProject = projectDocument.Projects.SingleOrDefault(candidate => candidate.Id == projectId);
         var latestFile = latestProject?.Files.SingleOrDefault(candidate => candidate.Id == fileId);
         if (latestProject is null || latestFile is null)
         {
             return;
         }
 
-        // Falls back to the panel's current source kind when the target carries no selection key.
-        var selected = string.IsNullOrWhiteSpace(target.SelectionKey)
-            ? SelectedSourceKind
-            : target.SelectionKey;
-        var latestPreview = ToPreviewFile(latestFile, selected);
+        var latestPreview = ToPreviewFile(latestFile, latestProject.PreferredBlenderVersion);
         var latestHistory = BuildInspectorFileHistory(
             latestProject,
             fileId,
@@ -299,7 +295,7 @@ public partial class MainWindow : Window
                 .Where(file => file.Id != selectedFileId
                     && !runtime.FileHistory.HasReliableAutomaticFamily(project, file.Id)
                     && (selected.ManualHistoryFamilyId is null || file.ManualHistoryFamilyId is null))
-                .OrderByDescending(file => file.DateAdded)
+                .OrderByDescending(file => file.LastActivityUtc ?? file.Metadata?.LastModifiedUtc)
                 .ThenBy(file => file.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(file => new InspectorHistoryLinkCandidateView(
                     file.Id,

@@ -478,7 +478,7 @@ public partial class MainWindow
         {
             // The reload is not awaited; the tutorial moves on while projects load. In capture
             // mode the demo projects stay in place.
-            _ = ReloadProjects(preferredSelectionId: null, triggerMetadataRefresh: true);
+            ReloadProjects(null, triggerMetadataRefresh: true);
         }
         return Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded).Task;
     }

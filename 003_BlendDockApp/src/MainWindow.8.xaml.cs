@@ -345,16 +345,7 @@ public partial class MainWindow
         // layout pass.
         _ = Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
         {
-            var selectedButton = currentSection switch
-            {
-                NavigationSection.Assets => AssetsNavButton,
-                NavigationSection.Installs => InstallsNavButton,
-                NavigationSection.Downloads => DownloadsNavButton,
-                NavigationSection.Favorites => FavoritesNavButton,
-                NavigationSection.Settings => SettingsNavButton,
-                NavigationSection.Help => HelpNavButton,
-                _ => ProjectsNavButton
-            };
+            var selectedButton = GetActiveNavigationButton();
 
             if (!selectedButton.IsVisible || selectedButton.ActualWidth <= 0
                 || TopNavigationPanel.ActualWidth <= 0)

@@ -353,7 +353,7 @@ public partial class MainWindow
             or InvalidDataException or ArgumentException or NotSupportedException
             or InvalidOperationException or KeyNotFoundException)
         {
-            SetMainToolbarStatus($"Could not import project setup: {ex.Message}", error: true);
+            SetMainToolbarStatus($"Could not import project setup: {ex.Message}", isError: true);
         }
         finally
         {

@@ -21,7 +21,7 @@ public partial class MainWindow
             : selectedFileIds.FirstOrDefault();
         var projectGroup = FindSelectedProjectGroup();
         var selectedEntry = projectGroup?.Files.FirstOrDefault(file => file.Id == selectedId);
-        var selectedGroup = projectGroup?.FileGroups.FirstOrDefault(group => group.Id == selectedEntry?.GroupId);
+        var selectedGroup = projectGroup?.FileGroups.FirstOrDefault(group => group.Id == selectedEntry?.ManualGroupId);
         // A collapsed group hides the entry. The group is expanded, the list reloaded and the
         // expanded state saved before scrolling.
         if (selectedGroup is not null && !selectedGroup.IsExpanded)

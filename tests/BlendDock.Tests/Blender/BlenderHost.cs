@@ -21,7 +21,7 @@ internal static class BlenderHost
         // The app build copies the bridge script next to the program.
         var script = Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py");
         Directory.CreateDirectory(Path.GetDirectoryName(script)!);
-        File.Copy(Path.Combine(RepoRoot, "003_BlendDockApp", "src", "Assets", "Blender", "blendock_bridge.py"), script);
+        File.Copy(Path.Combine(RepoRoot, "003_BlendDockApp", "Assets", "Blender", "blendock_bridge.py"), script);
         return paths;
     }
 

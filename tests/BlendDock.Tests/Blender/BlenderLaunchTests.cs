@@ -76,6 +76,53 @@ public sealed class BlenderLaunchTests
         }
     }
 
+    [Fact]
+    public async Task ASaveUnderANewNameInRunningBlenderReachesTheLauncherAsAChange()
+    {
+        using var folder = new TestFolder();
+        var paths = BlenderHost.CreatePaths(folder);
+        var original = folder.PathOf("shot.blend");
+        var renamed = folder.PathOf("shot_final.blend");
+        var bridge = CreateBridge(paths);
+        var tracker = new RunningProjectTracker(new AtomicJsonStore<LaunchRegistryDocument>(paths.LaunchesFile, static () => new LaunchRegistryDocument()), bridge);
+        var launcher = new BlenderLaunchService(tracker, bridge);
+        var startInfo = new ProcessStartInfo(BlenderHost.Wrapper) { UseShellExecute = false };
+        startInfo.ArgumentList.Add("--background");
+        startInfo.ArgumentList.Add("--factory-startup");
+        var session = bridge.PrepareLaunch(startInfo)!;
+        startInfo.ArgumentList.Add("--python-expr");
+        // Blender stays open after the save, as it does while the user works on.
+        startInfo.ArgumentList.Add($"import bpy, time; bpy.ops.wm.save_as_mainfile(filepath='{renamed}'); time.sleep(60)");
+        using var process = Process.Start(startInfo)!;
+        try
+        {
+            await tracker.TrackAsync(new LaunchRecord
+            {
+                FilePath = original,
+                ProcessId = process.Id,
+                ProcessStartUtc = process.StartTime.ToUniversalTime(),
+                BridgeSessionId = session.SessionId,
+                BridgeToken = session.Token,
+            });
+            BlenderSessionRefresh refresh;
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            do
+            {
+                await Task.Delay(200);
+                refresh = await launcher.RefreshOpenSessionsAsync();
+            }
+            while (refresh.Changes.Count == 0 && DateTime.UtcNow < deadline);
+
+            var change = Assert.Single(refresh.Changes);
+            Assert.Equal((original, renamed, true), (change.PreviousFilePath, change.CurrentFilePath, change.IsSave));
+            Assert.Equal(renamed, Assert.Single(refresh.ActiveLaunches).FilePath);
+        }
+        finally
+        {
+            process.Kill();
+        }
+    }
+
     private static BlenderSessionBridge CreateBridge(AppPaths paths) =>
         new(paths.BlenderSessionRoot, Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py"));
 }
