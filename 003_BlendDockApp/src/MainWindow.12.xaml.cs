@@ -58,7 +58,10 @@ public partial class MainWindow
                 await runtime.Projects.UpdateFileAsync(projectDocument);
             }
 
-            await runtime.Launcher.UpdateOpenFilePathAsync(detected.Launch, detected.FilePath);
+            if (detected.Launch is { } launch)
+            {
+                await runtime.Launcher.UpdateOpenFilePathAsync(launch, detected.FilePath);
+            }
 
             // This is looked up after the add, by the previous path. Dropping its launch state
             // leaves only the new save marked open.
@@ -92,10 +95,10 @@ public partial class MainWindow
     {
         var project = projectDocument.Projects.FirstOrDefault(
             candidate => candidate.Id == changed.ProjectId);
-        var file = project?.Files.FirstOrDefault(candidate => candidate.Id == changed.FileId);
-        // Events for a file or project that is no longer tracked, or events without a save time,
-        // are ignored.
-        if (project is null || file is null || changed.LastSavedUtc is null)
+        var file = project?.Files.FirstOrDefault(candidate => string.Equals(
+            PathForCompare(candidate.FilePath), PathForCompare(changed.FilePath), StringComparison.Ordinal));
+        // Events for a file or project that is no longer tracked are ignored.
+        if (project is null || file is null)
         {
             return;
         }
@@ -104,7 +107,8 @@ public partial class MainWindow
             projectDocument,
             project.Id,
             file.Id,
-            changed.LastSavedUtc.Value);
+            await GetInstalledBlenderBuildsAsync(),
+            cachedReleases);
         // The inspector is rebuilt only when the refreshed file is part of the current selection.
         if (selectedFileIds.Contains(file.Id))
         {
@@ -246,7 +250,7 @@ public partial class MainWindow
             .Select(project => FavoriteItem.Project(project.Id, project.Name, project.FolderPath)));
 
         // One entry is produced per favourite file. A group with several favourite members
-        // therefore appears once for each of them.
+        // therefore appears once for each of them, with the size of the whole group.
         foreach (var project in projectDocument.Projects)
         {
             items.AddRange(project.Files
@@ -517,7 +521,7 @@ public partial class MainWindow
             "Enter a new project name.",
             selectedProject.Name,
             "Rename",
-            initials: selectedProject.CustomInitials);
+            initialCustomInitials: selectedProject.CustomInitials);
     }
 
     private void OpenProjectFolderMenu_Click(object sender, RoutedEventArgs e)
@@ -552,8 +556,17 @@ public partial class MainWindow
         try
         {
             SetMainToolbarStatus("Scanning Blender builds...");
-            var installs = await RefreshBlenderInstallsAsync();
-            await RefreshProjectsAsync();
+            // A fresh discovery finds builds installed since the last one; the file is then read
+            // again and its build hash looked up, so an exact version can be settled.
+            installedBlenderBuilds = null;
+            var installs = await GetInstalledBlenderBuildsAsync();
+            if (FindSelectedProjectGroup() is { } project
+                && project.Files.FirstOrDefault(file => file.Id == activeFileMenuId) is { } file)
+            {
+                await runtime.Projects.RefreshFileAsync(projectDocument, project.Id, file.Id, installs, cachedReleases);
+                await EnrichExactVersionsAsync([file], installs);
+                ReloadProjects(project.Id, preserveSelection: true);
+            }
             SetMainToolbarStatus($"Blender scan complete. {installs.Count} builds found.");
         }
         catch (Exception exception)
@@ -630,32 +643,11 @@ public partial class MainWindow
         }
     }
 
-    private async void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e)
-    {
-        ActionMenu.Visibility = Visibility.Collapsed;
-        if (activeFileMenuId is null)
-        {
-            return;
-        }
-        var dialog = new OpenFileDialog
-        {
-            Title = "Choose moved Blender file",
-            Filter = "Blender files (*.blend*)|*.blend*|All files (*.*)|*.*",
-            CheckFileExists = true
-        };
-        // Cancelling the dialog leaves the entry unchanged.
-        if (dialog.ShowDialog(this) != true)
-        {
-            return;
-        }
-
-        await runtime.Projects.RelinkFileAsync(projectDocument, activeFileMenuId.Value,
-            dialog.FileName);
-        ReloadProjects(selectedProject?.Id, true);
-        // After the reload, the file menu is reopened for the relinked entry so its items reflect
-        // the new state.
-        FileAction_Click(FindFilePanelMenuButton(activeFileMenuId.Value), new RoutedEventArgs());
-    }
+    /// <summary>
+    /// File_ActionMenu_Click asks for the moved file, relinks it against the installed builds and
+    /// reports a failure.
+    /// </summary>
+    private void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e) => File_ActionMenu_Click(sender, e);
 
     private IReadOnlyList<Guid> GetMenuFileIds()
     {

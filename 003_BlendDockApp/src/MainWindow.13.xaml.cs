@@ -331,8 +331,8 @@ public partial class MainWindow : Window
                 case PendingConfirmation.RemoveProject:
                     if (selectedProject is not null)
                     {
-                        await projectManagementService.RemoveLoadedProjectAsync(
-                            selectedProject.Id);
+                        await runtime.Projects.RemoveProjectAsync(
+                            projectDocument, selectedProject.Id);
                         // Cleared before reloading so the removed project is not kept as the
                         // selection.
                         selectedProject = null;
@@ -345,8 +345,8 @@ public partial class MainWindow : Window
                     if (FindSelectedProjectGroup() is { } project
                         && activeFileMenuId is { } fileId)
                     {
-                        await projectManagementService.RemoveFileAsync(
-                            project.Id, fileId);
+                        await runtime.Projects.RemoveFileAsync(
+                            projectDocument, project.Id, fileId);
                         ReloadProjects(project.Id,
                             preserveSearch: true);
                         SetMainToolbarStatus("File removed from project", false);
@@ -358,8 +358,8 @@ public partial class MainWindow : Window
                     if (FindSelectedProjectGroup() is { } removalProject
                         && activeFileGroupMenuId is { } groupId)
                     {
-                        await projectManagementService
-                            .RemoveManualGroupAsync(removalProject.Id, groupId);
+                        await runtime.Projects
+                            .RemoveFileGroupAsync(projectDocument, removalProject.Id, groupId);
                         ReloadProjects(removalProject.Id,
                             preserveSearch: true);
                         SetMainToolbarStatus("Group removed", false);
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
                         // CloseConfirmation has already hidden it.
                         if (ConfirmationOverlay.Visibility == Visibility.Visible)
                         {
-                            SetUserDataBusy(false);
+                            SetDataRecoveryButtonsEnabled(true);
                         }
                     }
 
@@ -450,8 +450,8 @@ public partial class MainWindow : Window
         {
             if (pendingConfirmation is PendingConfirmation.ResetUserData or PendingConfirmation.RestoreUserData)
             {
-                SetUserDataBusy(false);
-                SetUserDataStatus(exception.Message, true);
+                SetDataRecoveryButtonsEnabled(true);
+                SetSettingsStatus(exception.Message, "DangerBrush");
                 return;
             }
             // Other actions keep the dialog and their pending ids on error, so the message shows

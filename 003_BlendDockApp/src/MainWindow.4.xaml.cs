@@ -211,11 +211,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Falls back to the panel's current source kind when the target carries no selection key.
-        var selected = string.IsNullOrWhiteSpace(target.SelectionKey)
-            ? SelectedSourceKind
-            : target.SelectionKey;
-        var latestPreview = ToPreviewFile(latestFile, selected);
+        var latestPreview = ToPreviewFile(latestFile, latestProject.PreferredBlenderVersion);
         var latestHistory = BuildInspectorFileHistory(
             latestProject,
             fileId,
@@ -302,7 +298,7 @@ public partial class MainWindow : Window
                 .Where(file => file.Id != selectedFileId
                     && !runtime.FileHistory.HasReliableAutomaticFamily(project, file.Id)
                     && (selected.ManualHistoryFamilyId is null || file.ManualHistoryFamilyId is null))
-                .OrderByDescending(file => file.LastActivityUtc)
+                .OrderByDescending(file => file.LastActivityUtc ?? file.Metadata?.LastModifiedUtc)
                 .ThenBy(file => file.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(file => new InspectorHistoryLinkCandidateView(
                     file.Id,

@@ -15,12 +15,13 @@ public sealed class BlenderLaunchTests
     {
         using var data = await TestServices.StartAsync();
         BlenderHost.CopyBridgeScript(data.Paths);
-        // Stands in for the user: the Blender opened with the bridge saves its file and stays open.
+        // Stands in for the user: the Blender opened with the bridge saves its file under a new name
+        // and stays open.
         var executable = data.Folder.PathOf("blender.exe");
         BlenderHost.WriteScript(executable, $"""
             #!/bin/sh
             [ -z "$BLENDDOCK_SESSION_PATH" ] && exec "{BlenderHost.Wrapper}" "$@"
-            exec "{BlenderHost.Wrapper}" --background "$@" --python-expr "import bpy, time; bpy.ops.wm.save_mainfile(); time.sleep(60)"
+            exec "{BlenderHost.Wrapper}" --background "$@" --python-expr "import bpy, time; bpy.ops.wm.save_as_mainfile(filepath=bpy.data.filepath.replace('.blend', '_final.blend')); time.sleep(60)"
             """);
         var install = new BlenderInstall("3.4.1", new BlenderVersion(3, 4, 1), executable, "", BuildChannel.Stable, CpuArchitecture.X64, false);
         var document = await data.Projects.LoadAsync();
@@ -38,7 +39,10 @@ public sealed class BlenderLaunchTests
                 change = (await data.Runtime.Launcher.RefreshOpenSessionsAsync()).Changes.SingleOrDefault();
             }
             Assert.NotNull(change);
-            Assert.Equal((true, entry.FilePath, 1L), (change.IsSave, change.CurrentFilePath, change.Launch.BridgeSequence));
+            var renamed = data.Folder.PathOf("scene_final.blend");
+            Assert.Equal((true, entry.FilePath, renamed, 1L), (change.IsSave, change.PreviousFilePath, change.CurrentFilePath, change.Launch.BridgeSequence));
+            // The launch follows the file to its new name.
+            Assert.Equal(renamed, Assert.Single((await data.Runtime.Launcher.RefreshOpenSessionsAsync()).ActiveLaunches).FilePath);
         }
         finally
         {
