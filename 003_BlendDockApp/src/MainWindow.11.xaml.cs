@@ -176,6 +176,21 @@ public partial class MainWindow : Window
         /// Opens a collapsed sidebar with the default animation and puts the caret in the project
         /// search once the sidebar has its full width.
         /// </summary>
+        /// <summary>
+        /// A click on the search box of the collapsed sidebar opens the sidebar and puts the caret
+        /// in the box; an open sidebar leaves the click to the box.
+        /// </summary>
+        private async void SidebarSearch_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (!isSidebarCollapsed)
+            {
+                return;
+            }
+
+            e.Handled = true;
+            await ExpandSidebarAndFocusSearchAsync();
+        }
+
         public async Task ExpandSidebarAndFocusSearchAsync()
         {
             if (isSidebarCollapsed)

@@ -14,10 +14,6 @@ namespace BlendDock.App;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// The width of a closed rail, shared by the inspector and the collapsed sidebar.
-    /// </summary>
-    private const double InspectorCollapsedWidth = 58;
     private const double InspectorMinimumWidth = 280;
     private const double InspectorMaximumWidth = 420;
     /// <summary>

@@ -37,17 +37,6 @@ public partial class MainWindow
         runtime.Projects.UpdateFileGroupRemarkAsync(projectDocument, projectId, groupId, remark);
 
     /// <summary>
-    /// The file and the other members of its group; a file in no group stands alone.
-    /// </summary>
-    private IReadOnlyList<Guid> ExpandGroupMemberIds(Guid fileId)
-    {
-        var project = projectDocument.Projects.FirstOrDefault(candidate => candidate.Files.Any(file => file.Id == fileId));
-        return project?.Files.First(file => file.Id == fileId).ManualGroupId is { } groupId
-            ? project.Files.Where(file => file.ManualGroupId == groupId).Select(file => file.Id).ToList()
-            : [fileId];
-    }
-
-    /// <summary>
     /// Saves into one project add up in a single notice, which names the latest.
     /// </summary>
     private void QueueIncrementalNotification(Guid projectId, Guid fileId, string fileName)

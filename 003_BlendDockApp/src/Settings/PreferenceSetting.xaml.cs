@@ -2,10 +2,15 @@ namespace BlendDock.App.Settings;
 
 /// <summary>
 /// One row of the settings panel: a title and description on the left and the setting's control
-/// on the right.
+/// on the right. Its look is the template in PreferenceSetting.xaml.
 /// </summary>
-public partial class PreferenceSetting : UserControl
+public class PreferenceSetting : Control
 {
+    private static readonly ResourceDictionary TemplateResources = new()
+    {
+        Source = new Uri("/BlendDock.App;component/Settings/PreferenceSetting.xaml", UriKind.Relative)
+    };
+
     public static readonly DependencyProperty SettingTitleProperty =
         DependencyProperty.Register(nameof(SettingTitle), typeof(string), typeof(PreferenceSetting), new PropertyMetadata(string.Empty));
 
@@ -20,7 +25,7 @@ public partial class PreferenceSetting : UserControl
 
     public PreferenceSetting()
     {
-        InitializeComponent();
+        Template = (ControlTemplate)TemplateResources["PreferenceSettingTemplate"];
     }
 
     public string SettingTitle
