@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             // The disabled combo blocks re-entry while this handler runs, including across the
             // await below.
             if (sender is ComboBox { DataContext: PreviewFile file, IsEnabled: true } combo &&
-                combo.SelectedItem is string item)
+                combo.SelectedItem is VersionOption { Label: var item })
             {
                 // Disabled so the user cannot change the selection while an await is pending.
                 combo.IsEnabled = false;

@@ -132,14 +132,15 @@ public partial class MainWindow
 
     private async void ToggleFileFavorite_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { DataContext: FileItem activeFile })
+        if (sender is not FrameworkElement { DataContext: PreviewFile preview }
+            || FindSelectedProjectGroup()?.Files.FirstOrDefault(file => file.Id == preview.Id) is not { } activeFile)
         {
             return;
         }
         // The new state comes from the clicked file once and is applied to every group member. A
         // group with mixed flags therefore ends up uniform rather than each member being flipped.
-        var updatedState = !activeFile.Entry.IsFavorite;
-        var groupedIds = ExpandGroupMemberIds(activeFile.Entry.Id);
+        var updatedState = !activeFile.IsFavorite;
+        var groupedIds = ExpandGroupMemberIds(activeFile.Id);
         foreach (var fileId in groupedIds)
         {
             // Every project is searched for each member id. Ids that are no longer present are

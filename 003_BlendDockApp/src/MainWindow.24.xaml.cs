@@ -59,11 +59,6 @@ public partial class MainWindow
                 false);
     }
 
-    /// <summary>
-    /// A row that stands for one registered file.
-    /// </summary>
-    private sealed record FileItem(ProjectFileEntry Entry);
-
     private sealed record PendingIncrementalNotice(Guid ProjectId, Guid FileId, string FileName, int Count);
 
     private sealed record PendingUnregisteredFileNotice(
