@@ -24,6 +24,86 @@ public partial class MainWindow
     private const long FileDragAutoScrollIdleMilliseconds = 200;
     private double fileDragAutoScrollVelocity;
     private long lastFileDragOverTicks;
+    /// <summary>
+    /// The file row a left press landed on and where, until the press ends or becomes a drag.
+    /// </summary>
+    private (Guid FileId, Point Position)? filePressOrigin;
+
+    /// <summary>
+    /// A press on a file row selects it, Shift and Ctrl extending the selection, except a plain
+    /// press on one file of a multi-selection, which keeps the set for a drag. Presses on the
+    /// row's own buttons, boxes and lists are left to them.
+    /// </summary>
+    private void ProjectFilesList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        filePressOrigin = null;
+        for (var element = e.OriginalSource as DependencyObject; element is not null and not ItemsControl;
+             element = element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element))
+        {
+            if (element is ButtonBase or TextBoxBase or ComboBox)
+            {
+                return;
+            }
+        }
+
+        if (FindFileRow(e.OriginalSource as DependencyObject) is not { DataContext: PreviewFile { IsManualGroupHeader: false } file })
+        {
+            return;
+        }
+
+        filePressOrigin = (file.Id, e.GetPosition(ProjectFilesList));
+        if (!ShouldPreserveFileSelectionForPotentialDrag(file.Id, Keyboard.Modifiers))
+        {
+            UpdateFileSelection(file.Id, Keyboard.Modifiers);
+        }
+    }
+
+    /// <summary>
+    /// A press released without a drag on a file of a multi-selection selects that file alone.
+    /// </summary>
+    private void ProjectFilesList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (filePressOrigin is { } press && ShouldPreserveFileSelectionForPotentialDrag(press.FileId, Keyboard.Modifiers))
+        {
+            UpdateFileSelection(press.FileId, ModifierKeys.None);
+        }
+
+        filePressOrigin = null;
+    }
+
+    /// <summary>
+    /// Once a pressed row moves past the system drag distance, the selected rows (or the pressed
+    /// one alone) are dragged as a FileDragPayload, which the file list and the sidebar accept.
+    /// </summary>
+    private void ProjectFilesList_MouseMove(object sender, MouseEventArgs e)
+    {
+        if (filePressOrigin is not { } press || e.LeftButton != MouseButtonState.Pressed || selectedProject is null)
+        {
+            return;
+        }
+
+        var offset = e.GetPosition(ProjectFilesList) - press.Position;
+        if (Math.Abs(offset.X) < SystemParameters.MinimumHorizontalDragDistance &&
+            Math.Abs(offset.Y) < SystemParameters.MinimumVerticalDragDistance)
+        {
+            return;
+        }
+
+        filePressOrigin = null;
+        var fileIds = GetFileDragIds(press.FileId);
+        SetGrabbedFileRows(fileIds, active: true);
+        try
+        {
+            DragDrop.DoDragDrop(
+                ProjectFilesList,
+                new DataObject(typeof(FileDragPayload).FullName!, new FileDragPayload(selectedProject.Id, fileIds)),
+                DragDropEffects.Move);
+        }
+        finally
+        {
+            SetGrabbedFileRows([], active: false);
+        }
+    }
 
     /// <summary>
     /// Rows dragged inside the app carry a FileDragPayload under its type name.
