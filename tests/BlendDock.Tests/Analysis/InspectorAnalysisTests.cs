@@ -2,8 +2,6 @@ using BlendDock.Core.Inspection;
 using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.BlendFiles;
-using BlendDock.Infrastructure.Health;
-using BlendDock.Tests.Infrastructure;
 
 namespace BlendDock.Tests.Analysis;
 
@@ -23,9 +21,9 @@ public sealed class InspectorAnalysisTests
     [Fact]
     public async Task GroupHealthCountsOnlyItsMembersSavedAnalyses()
     {
-        using var services = new TestServices();
+        using var services = await TestServices.StartAsync();
         var (_, project) = await services.ProjectWithFilesAsync("hero.blend", "set.blend");
-        var cache = new BlendFileInspectionCache(services.Paths.InspectionCacheRoot);
+        var cache = services.Runtime.FileInspectionCache;
         var member = project.Files[0];
         member.ManualGroupId = Guid.NewGuid();
         foreach (var file in project.Files)
@@ -40,7 +38,7 @@ public sealed class InspectorAnalysisTests
             });
         }
 
-        var health = await new ProjectHealthService(cache).EvaluateGroupAsync(project, member.ManualGroupId.Value);
+        var health = await services.Runtime.ProjectHealth.EvaluateGroupAsync(project, member.ManualGroupId.Value);
 
         Assert.Equal((1, 1, 1), (health.TotalFiles, health.AnalyzedFiles, health.MissingDependencies));
         Assert.Equal([member.Id], health.IssueFileIds);
