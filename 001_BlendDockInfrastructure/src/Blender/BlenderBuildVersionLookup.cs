@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text.RegularExpressions;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.Catalog;
 
@@ -10,7 +8,7 @@ namespace BlendDock.Infrastructure.Blender;
 /// build hash ("blender-4.2.1-stable+v42.396f546c9d82-windows.amd64-release.zip"), so the current
 /// and archived build listings on the official builder are searched for a link with that hash.
 /// </summary>
-public sealed partial class BlenderBuildVersionLookup(HttpClient httpClient)
+public sealed class BlenderBuildVersionLookup(HttpClient httpClient)
 {
     private static readonly Uri[] ListingUris =
     [
@@ -42,35 +40,14 @@ public sealed partial class BlenderBuildVersionLookup(HttpClient httpClient)
                 return null;
             }
 
-            foreach (Match match in HrefPattern().Matches(html))
+            var match = ReleaseCatalogClient.ParseArtifactLinks(parser, listing, html).FirstOrDefault(artifact =>
+                artifact.Version.Family == formatVersion.Family && VersionResolver.HashMatches(buildHash, artifact.BuildHash));
+            if (match is not null)
             {
-                if (Uri.TryCreate(listing, WebUtility.HtmlDecode(match.Groups["href"].Value), out var uri)
-                    && parser.TryParse(uri, out var artifact)
-                    && artifact!.Version.Family == formatVersion.Family
-                    && VersionResolver.HashMatches(buildHash, artifact.BuildHash)
-                    && IsOfficial(uri))
-                {
-                    return artifact.Version;
-                }
+                return match.Version;
             }
         }
 
         return null;
     }
-
-    private static bool IsOfficial(Uri uri)
-    {
-        try
-        {
-            OfficialUriPolicy.EnsureAllowed(uri);
-            return true;
-        }
-        catch (InvalidOperationException)
-        {
-            return false;
-        }
-    }
-
-    [GeneratedRegex("href\\s*=\\s*[\"'](?<href>[^\"'#]+)[\"']", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex HrefPattern();
 }

@@ -43,7 +43,7 @@ public sealed partial class ReleaseCatalogClient
         var html = await GetStringAsync(DailyUri, cancellationToken).ConfigureAwait(false);
         // Stable and Lts are always kept. The other channels depend on the settings. Because
         // && binds tighter than ||, each setting only gates its own channels.
-        var artifacts = ParseArtifactLinks(DailyUri, html)
+        var artifacts = ParseArtifactLinks(_parser, DailyUri, html)
             .Where(artifact =>
                 artifact.Channel is BuildChannel.Stable or BuildChannel.Lts ||
                 settings.IncludeDailyBuilds && artifact.Channel == BuildChannel.Daily ||
@@ -66,7 +66,7 @@ public sealed partial class ReleaseCatalogClient
         await Task.WhenAll(familyHtmlTask, ltsHtmlTask).ConfigureAwait(false);
         var support = ParseLtsSupport(await ltsHtmlTask.ConfigureAwait(false));
         var html = await familyHtmlTask.ConfigureAwait(false);
-        var artifacts = ParseArtifactLinks(familyUri, html)
+        var artifacts = ParseArtifactLinks(_parser, familyUri, html)
             .Where(artifact => artifact.Version.Family == version.Family)
             .Select(artifact => ApplyOfficialArchiveChannel(artifact, support.AllFamilies))
             .ToList();
@@ -87,7 +87,7 @@ public sealed partial class ReleaseCatalogClient
                 return (family, familyUri, html: await GetStringAsync(familyUri, cancellationToken).ConfigureAwait(false));
             })).ConfigureAwait(false);
         var artifacts = familyPages
-            .SelectMany(page => ParseArtifactLinks(page.familyUri, page.html)
+            .SelectMany(page => ParseArtifactLinks(_parser, page.familyUri, page.html)
                 .Where(artifact => artifact.Version.Family == page.family.Family)
                 .Select(artifact => ApplyOfficialArchiveChannel(artifact, support.AllFamilies)))
             .ToList();
@@ -150,7 +150,7 @@ public sealed partial class ReleaseCatalogClient
         return select;
     }
 
-    private IEnumerable<ReleaseArtifact> ParseArtifactLinks(Uri pageUri, string html)
+    internal static IEnumerable<ReleaseArtifact> ParseArtifactLinks(ReleaseArtifactParser parser, Uri pageUri, string html)
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Match match in HrefPattern().Matches(html))
@@ -158,7 +158,7 @@ public sealed partial class ReleaseCatalogClient
             var href = WebUtility.HtmlDecode(match.Groups["href"].Value);
             // Relative links are resolved against the listing page. The same absolute URL is
             // handled once, and links the parser does not recognize are skipped.
-            if (!Uri.TryCreate(pageUri, href, out var uri) || !seen.Add(uri.AbsoluteUri) || !_parser.TryParse(uri, out var artifact) || artifact is null)
+            if (!Uri.TryCreate(pageUri, href, out var uri) || !seen.Add(uri.AbsoluteUri) || !parser.TryParse(uri, out var artifact) || artifact is null)
             {
                 continue;
             }
