@@ -45,14 +45,14 @@ public sealed class BlendAssetIndexCache : IBlendAssetIndexCache
         CancellationToken cancellationToken = default)
     {
         var cacheFile = GetCacheFilePath(filePath);
-        // An oversized file is reported as Missing before any read, so the same limit the save
+        // An oversized file is reported as NotIndexed before any read, so the same limit the save
         // enforces also caps what is parsed.
         if (!File.Exists(cacheFile) || new FileInfo(cacheFile).Length > MaximumCacheBytes)
         {
             return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.NotIndexed, null);
         }
 
-        // Only malformed JSON is reported as Missing; I/O errors and cancellation reach the
+        // Only malformed JSON is reported as NotIndexed; I/O errors and cancellation reach the
         // caller.
         try
         {
@@ -69,13 +69,13 @@ public sealed class BlendAssetIndexCache : IBlendAssetIndexCache
                 JsonOptions,
                 cancellationToken).ConfigureAwait(false);
             // A file that parses but lacks a fingerprint or asset list, or holds more than 25,000
-            // assets, counts as Missing rather than Stale.
+            // assets, counts as NotIndexed rather than Stale.
             if (snapshot?.Fingerprint is null || snapshot.Assets is null || snapshot.Assets.Count > MaximumAssetCount)
             {
                 return new(BlendDock.Core.Assets.BlendAssetIndexFreshness.NotIndexed, null);
             }
 
-            // Without an expected fingerprint a valid snapshot is always Stale, never Fresh.
+            // Without an expected fingerprint a valid snapshot is always Stale, never Current.
             var freshness = expectedFingerprint is not null && Matches(snapshot.Fingerprint, expectedFingerprint)
                 ? BlendDock.Core.Assets.BlendAssetIndexFreshness.Current
                 : BlendDock.Core.Assets.BlendAssetIndexFreshness.Stale;

@@ -98,8 +98,8 @@ public sealed class ProjectAssetSearchIndexService
         IReadOnlyList<BlenderInstall> installs,
         CancellationToken cancellationToken)
     {
-        // A recorded Missing status short-circuits the disk probe. A missing file gets no scanner
-        // and no fingerprint.
+        // A recorded FileMissing status short-circuits the disk probe. A missing file gets no
+        // scanner and no fingerprint.
         bool fileExists = item.File.Status != ProjectFileStatus.FileMissing && File.Exists(item.File.FilePath);
         BlenderInstall? scanner = fileExists
             ? BlendAssetScannerResolver.Resolve(item.File, installs)

@@ -1274,8 +1274,8 @@ public sealed class ProjectRegistryService
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            // Existence is checked again, so a file deleted during the read is reported as Missing
-            // rather than damaged.
+            // Existence is checked again, so a file deleted during the read is reported as
+            // FileMissing rather than UnreadableFile.
             file.Status = File.Exists(file.FilePath)
                 ? ProjectFileStatus.UnreadableFile
                 : ProjectFileStatus.FileMissing;
