@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using BlendDock.Core.Licensing;
 using BlendDock.Infrastructure.Runtime;
+using BlendDock.Tests.Blender;
 
 namespace BlendDock.Tests.Licensing;
 
@@ -84,12 +85,9 @@ public sealed class LicenseServiceTests : IDisposable
 
     private string StartStandIn()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "BlendDock.sln")))
-            root = Path.GetDirectoryName(root)!;
         standIn = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(root, "stubs", "license-server", "license_server.py") },
+            ArgumentList = { Path.Combine(BlenderHost.RepoRoot, "stubs", "license-server", "license_server.py") },
             RedirectStandardOutput = true
         })!;
         return standIn.StandardOutput.ReadLine()!;

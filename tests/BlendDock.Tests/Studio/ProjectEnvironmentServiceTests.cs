@@ -5,6 +5,7 @@ using BlendDock.Core.Models;
 using BlendDock.Core.Studio;
 using BlendDock.Infrastructure.Projects;
 using BlendDock.Infrastructure.Studio;
+using BlendDock.Tests.Infrastructure;
 
 namespace BlendDock.Tests.Studio;
 
@@ -137,17 +138,8 @@ public sealed class ProjectEnvironmentServiceTests : IAsyncLifetime
         return project;
     }
 
-    /// <summary>
-    /// The smallest file the metadata reader accepts: a 4.2 header and the end block.
-    /// </summary>
-    private string WriteBlend(params string[] parts)
-    {
-        var path = folder.PathOf(parts);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        byte[] bytes = [.. "BLENDER-v402ENDB"u8, .. new byte[20]];
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
+    /// <summary>A small 4.2 .blend file at the path given.</summary>
+    private string WriteBlend(params string[] parts) => BlendFileWriter.Write(folder.PathOf(parts), 402);
 
     private Task SaveSnapshotAsync(string dependencyPath, BlendFileDependencyAvailability availability) => data.Runtime.FileInspectionCache.SaveAsync(new BlendFileInspectionSnapshot
     {
