@@ -1,4 +1,5 @@
 using BlendDock.Core.Inspection;
+using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.BlendFiles;
 
 namespace BlendDock.Tests.Analysis;
@@ -31,15 +32,25 @@ public sealed class FileAnalysisTests(BlendFileFixture blend)
         Assert.Equal(BlendFileInspectionFreshness.Stale, stale.Freshness);
     }
 
-    [Fact]
-    public async Task AnalysisOfAFileBlenderCannotOpenFails()
+    /// <summary>
+    /// A file Blender cannot open, and a scanner that is not installed, such as the one the inspector
+    /// stands in for a file whose version is missing.
+    /// </summary>
+    [Theory]
+    [InlineData(true, "not supported")]
+    [InlineData(false, "Blender 9.9.0 could not be started")]
+    public async Task AnalysisFailsWhenBlenderCannotOpenTheFileOrCannotRun(bool installed, string message)
     {
         using var data = await TestServices.StartAsync();
         var path = data.Folder.PathOf("notes.blend");
         await File.WriteAllTextAsync(path, "not a blend file");
+        var scanner = installed ? BlendFileFixture.Scanner : BlendFileFixture.Scanner with
+        {
+            Version = BlenderVersion.Parse("9.9.0"), ExecutablePath = data.Folder.PathOf("Blender 9.9.0", "blender.exe")
+        };
 
         var error = await Assert.ThrowsAsync<BlenderInspectionException>(
-            () => data.Runtime.FileInspections.InspectAsync(path, BlendFileFixture.Scanner));
-        Assert.Contains("not supported", error.Message);
+            () => data.Runtime.FileInspections.InspectAsync(path, scanner));
+        Assert.Contains(message, error.Message);
     }
 }
