@@ -25,13 +25,14 @@ public sealed class TrialService(AtomicJsonStore<TrialDocument> store, ITrialMar
 
     /// <summary>
     /// Starts the trial now on the first launch; later launches only bring the file and the marker
-    /// back to the same start.
+    /// back to the same start. A start later than now (an edited file, or a clock set back) starts
+    /// the trial now, so no stored date lengthens it past 14 days.
     /// </summary>
     public async Task EnsureStartedAsync(CancellationToken cancellationToken = default)
     {
         var loaded = await store.LoadAsync(cancellationToken).ConfigureAwait(false);
         var marked = marker.Read();
-        var startedAt = new[] { loaded.StartedAt, marked }.Min() ?? Now;
+        var startedAt = new[] { loaded.StartedAt, marked, Now }.Min()!.Value;
         if (marked != startedAt)
         {
             marker.Write(startedAt);

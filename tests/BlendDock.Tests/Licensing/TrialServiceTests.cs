@@ -46,9 +46,10 @@ public sealed class TrialServiceTests
     }
 
     [Theory]
-    [InlineData(13.5, true, null)]
-    [InlineData(14, false, EditionRules.BasicProjectLimit)]
-    public async Task PlanFollowsTheTrialThenFallsBackToBasic(double daysElapsed, bool isTrial, int? projectLimit)
+    [InlineData(13.5, true, null, 1)]
+    [InlineData(14, false, EditionRules.BasicProjectLimit, 0)]
+    [InlineData(-30, true, null, 14)]
+    public async Task PlanFollowsTheTrialThenFallsBackToBasic(double daysElapsed, bool isTrial, int? projectLimit, int daysLeft)
     {
         using var data = await TestServices.StartAsync(trialStartedDaysAgo: daysElapsed);
 
@@ -56,6 +57,7 @@ public sealed class TrialServiceTests
 
         Assert.Equal(isTrial, access.IsTrial);
         Assert.Equal(projectLimit, access.ProjectLimit);
+        Assert.Equal(daysLeft, access.TrialDaysLeft);
     }
 
     private sealed class MemoryMarker : ITrialMarker
