@@ -14,20 +14,21 @@ public enum BlendLayout { Legacy64, Legacy32, Current }
 
 /// <summary>
 /// Writes a small little-endian .blend file as Blender lays it out: header, REND, an optional TEST
-/// preview (width, height, bottom-up RGBA rows), GLOB (sub-version at 4, build hash at 64), ENDB.
+/// preview two pixels wide (width, height, bottom-up RGBA rows), GLOB (sub-version at 4, build hash
+/// at 64), ENDB.
 /// </summary>
 public static class BlendFileWriter
 {
     public const string BuildHash = "a1b2c3d4e5f6";
     public const short SubVersion = 7;
+    private const int PreviewWidth = 2;
 
     public static string Write(
         string path,
         int version = 405,
         BlendCompression compression = BlendCompression.None,
         BlendLayout layout = BlendLayout.Legacy64,
-        byte[]? previewRgba = null,
-        int previewWidth = 2)
+        byte[]? previewRgba = null)
     {
         var body = new MemoryStream();
         body.Write(Encoding.ASCII.GetBytes(layout switch
@@ -40,8 +41,8 @@ public static class BlendFileWriter
         if (previewRgba is not null)
         {
             var preview = new byte[8 + previewRgba.Length];
-            BinaryPrimitives.WriteInt32LittleEndian(preview, previewWidth);
-            BinaryPrimitives.WriteInt32LittleEndian(preview.AsSpan(4), previewRgba.Length / 4 / previewWidth);
+            BinaryPrimitives.WriteInt32LittleEndian(preview, PreviewWidth);
+            BinaryPrimitives.WriteInt32LittleEndian(preview.AsSpan(4), previewRgba.Length / 4 / PreviewWidth);
             previewRgba.CopyTo(preview, 8);
             Block(body, layout, "TEST", preview);
         }
