@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             activeInspectorGroupId = groupId;
             RefreshInspectorTarget();
             e.Handled = true;
-            await ToggleManualGroupAsync(groupId);
+            await ToggleProjectFileGroupAsync(groupId);
             RefreshInspectorTarget();
             return;
         }

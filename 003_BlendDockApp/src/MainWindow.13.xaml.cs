@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         // A collapsed group is expanded first so its selected files are visible.
         if (group is { IsExpanded: false })
         {
-            await ToggleManualGroupAsync(groupId);
+            await ToggleProjectFileGroupAsync(groupId);
         }
 
         // Looked up again rather than reusing the reference taken before the await, which may be

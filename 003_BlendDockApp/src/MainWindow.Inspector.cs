@@ -22,12 +22,6 @@ public partial class MainWindow
     private const double InspectorMainColumnMinimumWidth = 320;
 
     /// <summary>
-    /// The source a file selected in the current section is reached through: the project
-    /// selection in Projects, otherwise a resolved source such as a favorite or an asset.
-    /// </summary>
-    private string SelectedSourceKind => currentSection == NavigationSection.Projects ? "projects" : "favorite";
-
-    /// <summary>
     /// Wires the panel to the window. The section states and width are taken from appSettings as
     /// they stand, and every later change is saved back to it.
     /// </summary>
@@ -670,7 +664,7 @@ public partial class MainWindow
 
         if (e.Action == InspectorAction.ToggleGroup)
         {
-            await ToggleManualGroupAsync(groupId);
+            await ToggleProjectFileGroupAsync(groupId);
             // Refreshed so the inspector shows the group's toggled state.
             RefreshInspectorTarget();
             return;

@@ -31,8 +31,6 @@ public partial class MainWindow
         FlashWindowEx(ref info);
     }
 
-    private Task ToggleManualGroupAsync(Guid groupId) => ToggleProjectFileGroupAsync(groupId);
-
     private Task SetManualGroupRemarkAsync(Guid projectId, Guid groupId, string remark) =>
         runtime.Projects.UpdateFileGroupRemarkAsync(projectDocument, projectId, groupId, remark);
 
