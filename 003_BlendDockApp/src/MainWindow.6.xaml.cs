@@ -417,7 +417,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Runs the action of the notice on show. The notice is closed first, so the download progress
     /// or a failure notice can take its place, and an update offer is taken out of the pending slot
-    /// before that, so closing does not bring the same offer back.
+    /// before that, so closing does not bring the same offer back. An incremental-save notice shows
+    /// its file in its project the way a search result is shown.
     /// </summary>
     private async void ViewUpdateNotification_Click(object sender, RoutedEventArgs e)
     {
@@ -441,6 +442,21 @@ public partial class MainWindow : Window
                 DismissNotification();
                 await ShowDownloadsAsync(null);
                 break;
+            case NotificationAction.IncrementalFile when pendingIncrementalNotice is { } notice:
+            {
+                DismissNotification();
+                var project = projectDocument.Projects.FirstOrDefault(candidate => candidate.Id == notice.ProjectId);
+                await RevealGlobalSearchTargetAsync(new ProjectSearchDocument
+                {
+                    Kind = ProjectSearchDocumentKind.File,
+                    ProjectId = notice.ProjectId,
+                    ProjectName = project?.Name ?? string.Empty,
+                    GroupId = project?.Files.FirstOrDefault(file => file.Id == notice.FileId)?.ManualGroupId,
+                    FileId = notice.FileId,
+                    Name = notice.FileName
+                });
+                break;
+            }
         }
     }
 
