@@ -179,6 +179,8 @@ public partial class MainWindow
         {
             BeginStartupAnimation();
             appSettings = await runtime.Settings.LoadAsync();
+            inspectorRequestedWidth = appSettings.InspectorWidth;
+            InspectorView.RestoreSectionStates(appSettings.InspectorSectionStates);
             // A damaged project list is kept aside as DamagedCopyPath and loads as an empty list;
             // ShowDamagedDataNotice tells the user below.
             projectDocument = await runtime.Projects.LoadAsync();

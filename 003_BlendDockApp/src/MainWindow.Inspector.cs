@@ -22,8 +22,8 @@ public partial class MainWindow
     private const double InspectorMainColumnMinimumWidth = 320;
 
     /// <summary>
-    /// Wires the panel to the window. The section states and width are taken from appSettings as
-    /// they stand, and every later change is saved back to it.
+    /// Wires the panel to the window. Every change of the section states or width is saved to
+    /// appSettings; the saved ones are applied once MainWindow_Loaded has loaded the settings.
     /// </summary>
     private void InitializeInspector()
     {
@@ -33,8 +33,6 @@ public partial class MainWindow
         InspectorView.ToggleRequested += (_, _) => SetInspectorOpen(!isInspectorOpen);
         inspectorFileRefreshTimer.Interval = TimeSpan.FromSeconds(1);
         inspectorFileRefreshTimer.Tick += InspectorFileRefreshTimer_Tick;
-        inspectorRequestedWidth = appSettings.InspectorWidth;
-        InspectorView.RestoreSectionStates(appSettings.InspectorSectionStates);
         // The column starts as the closed rail; the animated width only writes it on a change.
         InspectorColumn.Width = new GridLength(AnimatedInspectorWidth);
     }
