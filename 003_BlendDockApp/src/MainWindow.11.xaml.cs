@@ -173,10 +173,6 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Opens a collapsed sidebar with the default animation and puts the caret in the project
-        /// search once the sidebar has its full width.
-        /// </summary>
-        /// <summary>
         /// A click on the search box of the collapsed sidebar opens the sidebar and puts the caret
         /// in the box; an open sidebar leaves the click to the box.
         /// </summary>
@@ -191,6 +187,10 @@ public partial class MainWindow : Window
             await ExpandSidebarAndFocusSearchAsync();
         }
 
+        /// <summary>
+        /// Opens a collapsed sidebar with the default animation and puts the caret in the project
+        /// search once the sidebar has its full width.
+        /// </summary>
         public async Task ExpandSidebarAndFocusSearchAsync()
         {
             if (isSidebarCollapsed)

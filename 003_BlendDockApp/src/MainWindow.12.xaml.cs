@@ -251,7 +251,7 @@ public partial class MainWindow
             .Select(project => FavoriteItem.Project(project.Id, project.Name, project.FolderPath)));
 
         // One entry is produced per favourite file. A group with several favourite members
-        // therefore appears once for each of them, with the size of the whole group.
+        // therefore appears once for each of them.
         foreach (var project in projectDocument.Projects)
         {
             items.AddRange(project.Files

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                     artifact.PackageKind is PackageKind.Zip &&
                     (artifact.Channel is BuildChannel.Lts or BuildChannel.Stable ||
                         (settings.IncludeDailyBuilds && artifact.Channel is BuildChannel.Daily) ||
-                        (settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Experimental or BuildChannel.ReleaseCandidate or BuildChannel.Experimental)) &&
+                        (settings.IncludeExperimentalBuilds && artifact.Channel is BuildChannel.Experimental or BuildChannel.ReleaseCandidate)) &&
                     (requestedVersion is null || artifact.Version.Family == requestedVersion.Value.Family))
                 .GroupBy(artifact => (artifact.Version, artifact.Channel))
                 .Select(group => group.First())

@@ -370,7 +370,6 @@ public partial class MainWindow : Window
                 ProjectFileStatus.FileMissing
                 or ProjectFileStatus.UnreadableFile
                 or ProjectFileStatus.ExactVersionMissing
-                or ProjectFileStatus.ExactVersionMissing
                 or ProjectFileStatus.VersionFamilyMissing)
         {
             return false;
@@ -415,7 +414,7 @@ public partial class MainWindow : Window
 
     private static string FormatHistoryLinkDetail(ProjectFileEntry file)
     {
-        // FileUnavailable is also shown as "Missing" here.
+        // UnreadableFile is also shown as "Missing" here.
         var status = file.Status is ProjectFileStatus.FileMissing or ProjectFileStatus.UnreadableFile
             ? "Missing"
             : file.ManualHistoryFamilyId is null
@@ -685,7 +684,7 @@ public partial class MainWindow : Window
         BlendFileInspectionSnapshot? snapshot)
     {
         // A null snapshot counts as zero missing and zero unverified, giving "Analysis current"
-        // with Positive tone.
+        // with Healthy tone.
         var missing = snapshot?.Dependencies.Count(dependency =>
             dependency.Availability == BlendFileDependencyAvailability.Missing) ?? 0;
         var unverified = snapshot?.Dependencies.Count(dependency =>

@@ -428,7 +428,7 @@ public partial class MainWindow
     /// <summary>Coordinates one workspace-owned indexing pass and its progress area.</summary>
     private async Task StartAssetIndexingAsync(Guid? projectId, string scopeName)
     {
-        // Only one indexing pass runs at a time, and indexing also requires the ApiTools plan
+        // Only one indexing pass runs at a time, and indexing also requires the AssetSearch plan
         // feature.
         if (isAssetWorkspaceIndexing || !EnsurePlanIncludes(PremiumFeature.AssetSearch))
         {
@@ -636,7 +636,7 @@ public partial class MainWindow
         });
     }
 
-    /// <summary>Converts popup selections to explicit cache kinds, omitting unknown values and the Project kind.</summary>
+    /// <summary>Converts popup selections to explicit cache kinds, omitting unknown values.</summary>
     private static IReadOnlyList<BlendAssetKind> GetAssetFilterKinds(IEnumerable<string> filters)
     {
         // Unparsed names become Unknown and are dropped. Distinct removes repeated kinds.

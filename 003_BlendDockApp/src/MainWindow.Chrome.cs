@@ -9,7 +9,8 @@ namespace BlendDock.App;
 public partial class MainWindow
 {
     /// <summary>
-    /// The width the sidebar shrinks to when collapsed; it matches the sidebar column's MinWidth.
+    /// The width the sidebar and the closed inspector shrink to; it matches the sidebar column's
+    /// MinWidth.
     /// </summary>
     private const double InspectorCollapsedWidth = 44;
     /// <summary>

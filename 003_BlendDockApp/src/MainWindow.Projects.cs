@@ -86,7 +86,7 @@ public partial class MainWindow
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project
             || ProjectPreferredVersionChoice.SelectedItem is not PreferredVersionChoice choice) return;
-        // Only setting a version needs ProfessionalSeriesIsolation. Clearing the preference (null)
+        // Only setting a version needs PreferredBlenderVersion. Clearing the preference (null)
         // stays allowed on every plan.
         if (choice.Version is not null && !EnsurePlanIncludes(PremiumFeature.PreferredBlenderVersion)) return;
         try
@@ -315,7 +315,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Creates a new project instead of importing into the open one. It needs both a free project
-    /// slot and TeamProjectSetup. It uses its own busy flag and the main toolbar status, because
+    /// slot and ProjectSetupTransfer. It uses its own busy flag and the main toolbar status, because
     /// the project tools overlay is not involved, and it takes no cancellation token.
     /// </summary>
     private async void ImportProjectSetup_Click(object sender, RoutedEventArgs e)
@@ -395,8 +395,8 @@ public partial class MainWindow
     private async Task ExportProjectPackageAsync(ProjectPackageKind kind)
     {
         if (projectToolsBusy || GetProjectToolsProject() is not { } project) return;
-        // Git-ready packages need GitReadyPackage. Handoff packages share the
-        // ShareableProjectSummary entitlement with the Markdown summary.
+        // Git-ready packages need GitPackage. Handoff packages share the HandoffPackage
+        // entitlement with the Markdown summary.
         if (!EnsurePlanIncludes(kind == ProjectPackageKind.GitReady
             ? PremiumFeature.GitPackage
             : PremiumFeature.HandoffPackage)) return;

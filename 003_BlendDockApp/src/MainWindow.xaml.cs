@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         {
             if (isGlobalSearchActive)
             {
-                // Exit is always allowed; entry requires the SearchFiltering plan feature, and
+                // Exit is always allowed; entry requires the GlobalSearch plan feature, and
                 // nothing happens here when it is missing.
                 await ExitGlobalSearchAsync(navigateToSelection: false);
             }
