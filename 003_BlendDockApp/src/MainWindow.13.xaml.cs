@@ -398,7 +398,7 @@ public partial class MainWindow : Window
                         // CloseConfirmation has already hidden it.
                         if (ConfirmationOverlay.Visibility == Visibility.Visible)
                         {
-                            SetDataRecoveryButtonsEnabled(true);
+                            SetUserDataBusy(false);
                         }
                     }
 
@@ -450,8 +450,8 @@ public partial class MainWindow : Window
         {
             if (pendingConfirmation is PendingConfirmation.ResetUserData or PendingConfirmation.RestoreUserData)
             {
-                SetDataRecoveryButtonsEnabled(true);
-                SetSettingsStatus(exception.Message, "DangerBrush");
+                SetUserDataBusy(false);
+                SetUserDataStatus(exception.Message, true);
                 return;
             }
             // Other actions keep the dialog and their pending ids on error, so the message shows
