@@ -22,14 +22,8 @@ public partial class MainWindow
     private const double InspectorMainColumnMinimumWidth = 320;
 
     /// <summary>
-    /// The source a file selected in the current section is reached through: the project
-    /// selection in Projects, otherwise a resolved source such as a favorite or an asset.
-    /// </summary>
-    private string SelectedSourceKind => currentSection == NavigationSection.Projects ? "projects" : "favorite";
-
-    /// <summary>
-    /// Wires the panel to the window. The section states and width are taken from appSettings as
-    /// they stand, and every later change is saved back to it.
+    /// Wires the panel to the window. Every change of the section states or width is saved to
+    /// appSettings; the saved ones are applied once MainWindow_Loaded has loaded the settings.
     /// </summary>
     private void InitializeInspector()
     {
@@ -39,8 +33,6 @@ public partial class MainWindow
         InspectorView.ToggleRequested += (_, _) => SetInspectorOpen(!isInspectorOpen);
         inspectorFileRefreshTimer.Interval = TimeSpan.FromSeconds(1);
         inspectorFileRefreshTimer.Tick += InspectorFileRefreshTimer_Tick;
-        inspectorRequestedWidth = appSettings.InspectorWidth;
-        InspectorView.RestoreSectionStates(appSettings.InspectorSectionStates);
         // The column starts as the closed rail; the animated width only writes it on a change.
         InspectorColumn.Width = new GridLength(AnimatedInspectorWidth);
     }
@@ -670,7 +662,7 @@ public partial class MainWindow
 
         if (e.Action == InspectorAction.ToggleGroup)
         {
-            await ToggleManualGroupAsync(groupId);
+            await ToggleProjectFileGroupAsync(groupId);
             // Refreshed so the inspector shows the group's toggled state.
             RefreshInspectorTarget();
             return;
