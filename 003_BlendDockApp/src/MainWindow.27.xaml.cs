@@ -128,10 +128,11 @@ public partial class MainWindow : Window
                     break;
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or NotSupportedException
+            or InvalidDataException or Win32Exception)
         {
-            // Only these exception types are shown in the dialog. Any other type is not caught
-            // here and escapes this async void handler.
+            // These are shown in the dialog, among them a refused backup file (InvalidDataException)
+            // and a declined Windows uninstaller prompt (Win32Exception), and Confirm can be retried.
             SetLiveRegionText(ConfirmationError, ex.Message);
             ConfirmActionButton.IsEnabled = true;
         }

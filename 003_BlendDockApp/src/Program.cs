@@ -271,8 +271,6 @@ public partial class MainWindow
     private void SetHelpStatus(string message, bool isError = false)
     {
         SetLiveRegionText(HelpPanelStatus, message);
-        // A missing resource yields a null brush here, whereas SetSettingsStatus throws on a
-        // missing key.
         HelpPanelStatus.Foreground = FindResource(isError ? "DangerBrush" : "QuietTextBrush") as System.Windows.Media.Brush;
     }
 
