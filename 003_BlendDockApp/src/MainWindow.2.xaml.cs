@@ -28,9 +28,13 @@ public partial class MainWindow
         globalSearchProjectScopeId = projectId;
         globalSearchGroupScopeId = groupId;
         // The suppress flag keeps the checkbox handler from reacting while the box is set in code.
-        // The quick filter is then assigned directly, so Warnings becomes the only quick filter.
+        // The quick filter is then assigned directly, so Warnings becomes the only quick filter,
+        // and the other quick-filter boxes are cleared to match.
         suppressGlobalSearchFilterChanged = true;
-        GlobalFilterWarnings.IsChecked = true;
+        foreach (var filter in GlobalSearchFilterCheckBoxes().Where(filter => filter != GlobalFilterRecent))
+        {
+            filter.IsChecked = filter == GlobalFilterWarnings;
+        }
         suppressGlobalSearchFilterChanged = false;
         globalSearchQuickFilters = ProjectSearchQuickFilter.HealthWarnings;
         // Entering search builds the index. When search is already open, only a deferred
@@ -67,7 +71,7 @@ public partial class MainWindow
                 : "Issues in the selected project";
         var activeFilters = GlobalSearchFilterCheckBoxes()
             .Where(filter => filter.IsChecked == true)
-            .Select(filter => filter.Content?.ToString())
+            .Select(filter => filter.Content is TextBlock label ? label.Text : filter.Content?.ToString())
             .Concat(GlobalSearchAdvancedFilterNames())
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .ToArray();
