@@ -115,7 +115,9 @@ public partial class MainWindow : Window
                     {
                         await runtime.Projects.RemoveProjectAsync(projectDocument, selectedProject.Id);
                         CloseConfirmation();
-                        ReloadProjects(null, preserveListScroll: true);
+                        // The removed project is still the selection, so the first remaining one
+                        // takes its place.
+                        ReloadProjects(null, preserveListScroll: true, selectFirstWhenMissing: true);
                         SetMainToolbarStatus("Project removed from BlenDock", false);
                     }
                     else

@@ -25,14 +25,16 @@ public partial class MainWindow
     private double fileDragAutoScrollVelocity;
     private long lastFileDragOverTicks;
     /// <summary>
-    /// The file row a left press landed on and where, until the press ends or becomes a drag.
+    /// The file row or group header a left press landed on and where, until the press ends or
+    /// becomes a drag. A header's id is its group's id.
     /// </summary>
-    private (Guid FileId, Point Position)? filePressOrigin;
+    private (Guid FileId, Point Position, bool IsGroupHeader)? filePressOrigin;
 
     /// <summary>
     /// A press on a file row selects it, Shift and Ctrl extending the selection, except a plain
     /// press on one file of a multi-selection, which keeps the set for a drag. Presses on the
-    /// row's own buttons, boxes and lists are left to them.
+    /// row's own buttons, boxes and lists are left to them. A press on a group header waits:
+    /// released, it toggles the group; dragged, it moves the group.
     /// </summary>
     private void ProjectFilesList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
@@ -46,34 +48,44 @@ public partial class MainWindow
             }
         }
 
-        if (FindFileRow(e.OriginalSource as DependencyObject) is not { DataContext: PreviewFile { IsManualGroupHeader: false } file })
+        if (FindFileRow(e.OriginalSource as DependencyObject) is not { DataContext: PreviewFile file })
         {
             return;
         }
 
-        filePressOrigin = (file.Id, e.GetPosition(ProjectFilesList));
-        if (!ShouldPreserveFileSelectionForPotentialDrag(file.Id, Keyboard.Modifiers))
+        filePressOrigin = (file.Id, e.GetPosition(ProjectFilesList), file.IsManualGroupHeader);
+        if (!file.IsManualGroupHeader && !ShouldPreserveFileSelectionForPotentialDrag(file.Id, Keyboard.Modifiers))
         {
             UpdateFileSelection(file.Id, Keyboard.Modifiers);
         }
     }
 
     /// <summary>
-    /// A press released without a drag on a file of a multi-selection selects that file alone.
+    /// A press released without a drag on a file of a multi-selection selects that file alone;
+    /// on a group header it does what Enter does there.
     /// </summary>
-    private void ProjectFilesList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    private async void ProjectFilesList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if (filePressOrigin is { } press && ShouldPreserveFileSelectionForPotentialDrag(press.FileId, Keyboard.Modifiers))
+        var origin = filePressOrigin;
+        filePressOrigin = null;
+        if (origin is { IsGroupHeader: true } header)
+        {
+            activeInspectorGroupId = header.FileId;
+            RefreshInspectorTarget();
+            await ToggleProjectFileGroupAsync(header.FileId);
+            RefreshInspectorTarget();
+        }
+        else if (origin is { } press && ShouldPreserveFileSelectionForPotentialDrag(press.FileId, Keyboard.Modifiers))
         {
             UpdateFileSelection(press.FileId, ModifierKeys.None);
         }
-
-        filePressOrigin = null;
     }
 
     /// <summary>
     /// Once a pressed row moves past the system drag distance, the selected rows (or the pressed
-    /// one alone) are dragged as a FileDragPayload, which the file list and the sidebar accept.
+    /// one alone) are dragged as a FileDragPayload, which the file list and the sidebar accept. A
+    /// dragged group header carries its group id, with its own id and its files' ids as the rows
+    /// grabbed, and only another project in the sidebar takes it.
     /// </summary>
     private void ProjectFilesList_MouseMove(object sender, MouseEventArgs e)
     {
@@ -90,13 +102,15 @@ public partial class MainWindow
         }
 
         filePressOrigin = null;
-        var fileIds = GetFileDragIds(press.FileId);
+        IReadOnlyList<Guid> fileIds = press.IsGroupHeader
+            ? [press.FileId, .. FindSelectedProjectGroup()?.Files.Where(file => file.ManualGroupId == press.FileId).Select(file => file.Id) ?? []]
+            : GetFileDragIds(press.FileId);
         SetGrabbedFileRows(fileIds, active: true);
         try
         {
             DragDrop.DoDragDrop(
                 ProjectFilesList,
-                new DataObject(typeof(FileDragPayload).FullName!, new FileDragPayload(selectedProject.Id, fileIds)),
+                new DataObject(typeof(FileDragPayload).FullName!, new FileDragPayload(selectedProject.Id, fileIds, press.IsGroupHeader ? press.FileId : null)),
                 DragDropEffects.Move);
         }
         finally
