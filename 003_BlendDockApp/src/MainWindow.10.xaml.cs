@@ -391,11 +391,8 @@ public partial class MainWindow : Window
             && headerRow.DataContext is PreviewFile { IsManualGroupHeader: true } header
             && header.ManualGroupId is Guid groupId)
         {
-            activeInspectorGroupId = groupId;
-            RefreshInspectorTarget();
             e.Handled = true;
-            await ToggleProjectFileGroupAsync(groupId);
-            RefreshInspectorTarget();
+            await InspectAndToggleProjectFileGroupAsync(groupId);
             return;
         }
 
@@ -422,6 +419,18 @@ public partial class MainWindow : Window
             BeginGroupSelectedFiles();
             e.Handled = true;
         }
+    }
+
+    /// <summary>
+    /// Enter or Space on a group header, or a click on it: the inspector shows the group, which
+    /// then expands or collapses.
+    /// </summary>
+    private async Task InspectAndToggleProjectFileGroupAsync(Guid groupId)
+    {
+        activeInspectorGroupId = groupId;
+        RefreshInspectorTarget();
+        await ToggleProjectFileGroupAsync(groupId);
+        RefreshInspectorTarget();
     }
 
     private void SecondaryList_PreviewKeyDown(object sender, KeyEventArgs e)

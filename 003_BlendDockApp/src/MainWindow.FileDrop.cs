@@ -70,10 +70,7 @@ public partial class MainWindow
         filePressOrigin = null;
         if (origin is { IsGroupHeader: true } header)
         {
-            activeInspectorGroupId = header.FileId;
-            RefreshInspectorTarget();
-            await ToggleProjectFileGroupAsync(header.FileId);
-            RefreshInspectorTarget();
+            await InspectAndToggleProjectFileGroupAsync(header.FileId);
         }
         else if (origin is { } press && ShouldPreserveFileSelectionForPotentialDrag(press.FileId, Keyboard.Modifiers))
         {
