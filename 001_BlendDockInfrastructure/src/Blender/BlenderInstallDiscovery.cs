@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.Versioning;
+using System.Security;
 using BlendDock.Core.Models;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.Runtime;
@@ -265,25 +266,32 @@ public sealed class BlenderInstallDiscovery(BlenderExecutableProbe probe, AppPat
 
                     foreach (var child in uninstall.GetSubKeyNames())
                     {
-                        using var key = uninstall.OpenSubKey(child);
-                        var displayName = key?.GetValue("DisplayName") as string;
-                        if (displayName?.StartsWith("Blender", StringComparison.OrdinalIgnoreCase) != true)
+                        // A subkey that cannot be opened or read is skipped, and the rest are still read.
+                        try
                         {
-                            continue;
+                            using var key = uninstall.OpenSubKey(child);
+                            var displayName = key?.GetValue("DisplayName") as string;
+                            if (displayName?.StartsWith("Blender", StringComparison.OrdinalIgnoreCase) != true)
+                            {
+                                continue;
+                            }
+                            var installLocation = key?.GetValue("InstallLocation") as string;
+                            var displayIcon = key?.GetValue("DisplayIcon") as string;
+                            // The quiet uninstall command is preferred, with the interactive one as
+                            // fallback.
+                            var uninstallCommand = key?.GetValue("QuietUninstallString") as string ?? key?.GetValue("UninstallString") as string;
+                            var executable = ResolveRegisteredExecutable(installLocation, displayIcon);
+                            if (executable is not null)
+                            {
+                                AddCandidate(candidates, executable, false, uninstallCommand);
+                            }
                         }
-                        var installLocation = key?.GetValue("InstallLocation") as string;
-                        var displayIcon = key?.GetValue("DisplayIcon") as string;
-                        // The quiet uninstall command is preferred, with the interactive one as
-                        // fallback.
-                        var uninstallCommand = key?.GetValue("QuietUninstallString") as string ?? key?.GetValue("UninstallString") as string;
-                        var executable = ResolveRegisteredExecutable(installLocation, displayIcon);
-                        if (executable is not null)
+                        catch (Exception exception) when (exception is UnauthorizedAccessException or IOException or SecurityException)
                         {
-                            AddCandidate(candidates, executable, false, uninstallCommand);
                         }
                     }
                 }
-                catch (Exception exception) when (exception is UnauthorizedAccessException or IOException)
+                catch (Exception exception) when (exception is UnauthorizedAccessException or IOException or SecurityException)
                 {
                 }
             }
