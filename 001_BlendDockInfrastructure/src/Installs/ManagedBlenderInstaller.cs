@@ -46,7 +46,7 @@ public sealed class ManagedBlenderInstaller
     {
         if (!install.IsManaged) throw new InvalidOperationException("BlenDock cannot remove an external Blender installation.");
         var root = FindManagedRoot(install.ExecutablePath, installRoot) ?? throw new InvalidOperationException("The managed-install manifest is missing.");
-        if (!string.Equals(Directory.GetParent(root)?.FullName, Path.GetFullPath(installRoot), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("The managed installation is not a direct child of the install root.");
+        if (!string.Equals(Directory.GetParent(root)?.FullName.TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(installRoot).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("The managed installation is not a direct child of the install root.");
         var trash = Path.Combine(Path.GetFullPath(installRoot), ".trash");
         Directory.CreateDirectory(trash);
         var target = Path.Combine(trash, $"{Path.GetFileName(root)}-{DateTime.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}");

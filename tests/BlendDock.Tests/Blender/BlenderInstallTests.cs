@@ -27,14 +27,16 @@ public sealed class BlenderInstallTests
             (installs[0].Version, installs[0].IsManaged, installs[0].BuildHash, installs[0].Channel));
     }
 
-    [Fact]
-    public async Task UninstallMovesManagedInstallToTrash()
+    [Theory]
+    [InlineData("")]
+    [InlineData("/")]
+    public async Task UninstallMovesManagedInstallToTrash(string rootEnding)
     {
         using var data = await TestServices.StartAsync();
         BlenderHost.CreateManagedInstall(data.Paths);
         var install = Assert.Single(await data.Runtime.InstallDiscovery.DiscoverAsync(await data.Settings.LoadAsync()));
 
-        var result = data.Runtime.Uninstaller.Start(install, data.Paths.InstallRoot);
+        var result = data.Runtime.Uninstaller.Start(install, data.Paths.InstallRoot + rootEnding);
 
         Assert.Equal(UninstallKind.ManagedReversible, result.Kind);
         Assert.Equal(Path.Combine(data.Paths.InstallRoot, ".trash"), Path.GetDirectoryName(result.TrashPath));
