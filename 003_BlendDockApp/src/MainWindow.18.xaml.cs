@@ -388,6 +388,8 @@ public partial class MainWindow : Window
             IsGroupCollapse: true,
             ShadowContractHeight: collapseHeight,
             AccelerateActivityThickness: true);
+        // The clock is kept, as the timing system holds an unapplied clock only weakly.
+        _groupCollapseClock = animation.CreateClock();
     }
 
     private void SetPreviewGroupExpanded(bool incremental, bool expanded)

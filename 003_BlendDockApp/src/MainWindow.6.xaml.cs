@@ -678,6 +678,7 @@ public partial class MainWindow : Window
     private Border? activeFileDropTarget;
     private Guid? activeFileDropTargetGroupId;
     private GroupMotionAnimation? _groupMotionAnimation;
+    private AnimationClock? _groupCollapseClock;
     private int activeGroupMotionCount;
     private bool fileSelectionOutlineUpdatePending;
     private bool groupShadowBoundsUpdatePending;
