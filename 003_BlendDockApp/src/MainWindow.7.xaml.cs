@@ -609,7 +609,8 @@ public partial class MainWindow
                 if (appSettings.TrackIncrementalSaves)
                 {
                     var launch = sessions.ActiveLaunches.First(candidate =>
-                        string.Equals(candidate.FilePath, file.FilePath, StringComparison.OrdinalIgnoreCase));
+                        !string.IsNullOrWhiteSpace(candidate.FilePath) &&
+                        string.Equals(Path.GetFullPath(candidate.FilePath!), Path.GetFullPath(file.FilePath), StringComparison.OrdinalIgnoreCase));
                     runtime.IncrementalSaves.Track(project.Id, file.FilePath, launch);
                 }
             }
