@@ -137,15 +137,20 @@ public sealed class TutorialEngine
         if (navigator is null)
             return;
 
+        var current = navigator;
         changingStep = true;
         try
         {
             overlay.BeginTransition();
-            await actions.ExecuteAsync(navigator.Current.ActionId);
-            var target = await resolver.ResolveAsync(root, navigator.Current.TargetId);
-            overlay.ShowStep(navigator.Current, navigator.Index, navigator.Count, target);
+            await actions.ExecuteAsync(current.Current.ActionId);
+            if (navigator != current)
+                return;
+            var target = await resolver.ResolveAsync(root, current.Current.TargetId);
+            if (navigator != current)
+                return;
+            overlay.ShowStep(current.Current, current.Index, current.Count, target);
             if (persistProgress)
-                await progress.RecordStepAsync(navigator.Tutorial.Id, navigator.Index);
+                await progress.RecordStepAsync(current.Tutorial.Id, current.Index);
         }
         finally
         {
