@@ -103,6 +103,7 @@ public partial class TutorialOverlay : UserControl
             ? null
             : Brushes.Transparent;
         Visibility = Visibility.Visible;
+        isTransitioning = false;
         // Only later steps slide. The first step fades the callout in and grows the spotlight from
         // its centre.
         UpdateLayoutForStep(animate: hasShownStep);
@@ -139,7 +140,7 @@ public partial class TutorialOverlay : UserControl
 
     private void Target_LayoutUpdated(object? sender, EventArgs e)
     {
-        if (!isTransitioning)
+        if (!isTransitioning && GetTargetBounds() != displayedSpotlightBounds)
         {
             UpdateLayoutForStep();
         }
@@ -435,7 +436,7 @@ public partial class TutorialOverlay : UserControl
     {
         // Handling Enter in the preview phase keeps the focused Next button from also raising
         // Click.
-        if (e.Key is Key.Right or Key.Enter)
+        if (e.Key == Key.Right || (e.Key == Key.Enter && (e.OriginalSource is not Button focusedButton || focusedButton == NextButton)))
         {
             NextRequested?.Invoke(this, EventArgs.Empty);
         }
