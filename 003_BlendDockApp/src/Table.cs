@@ -144,9 +144,12 @@ public sealed class ColumnLayoutState : INotifyPropertyChanged
 
 public sealed class GridLengthAnimation : AnimationTimeline
 {
-    public GridLength From { get; set; }
-    public GridLength To { get; set; }
-    public IEasingFunction? EasingFunction { get; set; }
+    public GridLength From { get => (GridLength)GetValue(FromProperty); set => SetValue(FromProperty, value); }
+    public GridLength To { get => (GridLength)GetValue(ToProperty); set => SetValue(ToProperty, value); }
+    public IEasingFunction? EasingFunction { get => (IEasingFunction?)GetValue(EasingFunctionProperty); set => SetValue(EasingFunctionProperty, value); }
+    public static readonly DependencyProperty FromProperty = DependencyProperty.Register(nameof(From), typeof(GridLength), typeof(GridLengthAnimation));
+    public static readonly DependencyProperty ToProperty = DependencyProperty.Register(nameof(To), typeof(GridLength), typeof(GridLengthAnimation));
+    public static readonly DependencyProperty EasingFunctionProperty = DependencyProperty.Register(nameof(EasingFunction), typeof(IEasingFunction), typeof(GridLengthAnimation));
     public override Type TargetPropertyType => typeof(GridLength);
     protected override Freezable CreateInstanceCore() => new GridLengthAnimation();
 
