@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the BlenDock licence service (LicenseService in 001_BlendDockInfrastructure).
+"""Stand-in for the BlenDock licence service (LicenseService in BlendDock.Infrastructure).
 
 The real service can't be had, so this answers the same calls on 127.0.0.1 and refuses every one:
 no key is ever valid here. POST licenses/activate {licenseKey, instanceName} and

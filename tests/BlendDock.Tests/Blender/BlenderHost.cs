@@ -19,7 +19,7 @@ internal static class BlenderHost
     {
         var script = Path.Combine(paths.ApplicationRoot, "Assets", "Blender", "blendock_bridge.py");
         Directory.CreateDirectory(Path.GetDirectoryName(script)!);
-        File.Copy(Path.Combine(RepoRoot, "003_BlendDockApp", "Assets", "Blender", "blendock_bridge.py"), script);
+        File.Copy(Path.Combine(RepoRoot, "BlendDock.App", "Assets", "Blender", "blendock_bridge.py"), script);
     }
 
     /// <summary>Writes a shell script and makes it executable.</summary>

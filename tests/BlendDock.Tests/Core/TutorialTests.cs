@@ -20,7 +20,7 @@ public class TutorialTests
     [Fact]
     public void Every_step_spotlights_an_element_the_window_tags_and_runs_actions_the_app_registers()
     {
-        var app = Path.Combine(BlenderHost.RepoRoot, "003_BlendDockApp", "src");
+        var app = Path.Combine(BlenderHost.RepoRoot, "BlendDock.App", "src");
         var tagged = Matches(Path.Combine(app, "MainWindow.xaml"), "TutorialTarget\\.Id=\"([^\"]+)\"");
         var registered = Matches(Path.Combine(app, "MainWindow.5.xaml.cs"), "tutorialActions\\.Register\\(\"([^\"]+)\"");
         var tutorials = TutorialCatalog.LoadDefault();
