@@ -1,3 +1,4 @@
+using BlendDock.Core.Studio;
 using BlendDock.Core.Versioning;
 
 namespace BlendDock.Core.Models;
@@ -11,7 +12,7 @@ public sealed class ProjectGroup
     public bool IsExpanded { get; set; } = true;
     public bool IsFavorite { get; set; }
     public BlenderVersion? PreferredBlenderVersion { get; set; }
-    public string ProviderId { get; set; } = "classic";
+    public string ProviderId { get; set; } = ProjectProviderIds.Classic;
     public ProjectSortField SortField { get; set; } = ProjectSortField.Modified;
     public SortDirection SortDirection { get; set; } = SortDirection.Descending;
     public DateTimeOffset CreatedUtc { get; set; } = DateTimeOffset.UtcNow;

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using BlendDock.Core.History;
 using BlendDock.Core.Models;
+using BlendDock.Core.Studio;
 using BlendDock.Core.Versioning;
 using BlendDock.Infrastructure.Blender;
 using BlendDock.Infrastructure.BlendFiles;
@@ -67,7 +68,7 @@ public sealed class ProjectRegistryService
         if (document.Projects is null) { document.Projects = new List<ProjectGroup>(); changed = true; }
         foreach (var project in document.Projects)
         {
-            if (string.IsNullOrWhiteSpace(project.ProviderId)) { project.ProviderId = "classic"; changed = true; }
+            if (string.IsNullOrWhiteSpace(project.ProviderId)) { project.ProviderId = ProjectProviderIds.Classic; changed = true; }
             if (project.Files is null) { project.Files = new List<ProjectFileEntry>(); changed = true; }
             if (project.FileGroups is null) { project.FileGroups = new List<ProjectFileGroup>(); changed = true; }
             if (project.FileHistoryCurrentIds is null) { project.FileHistoryCurrentIds = new Dictionary<string, Guid>(); changed = true; }
@@ -494,7 +495,7 @@ public sealed class ProjectRegistryService
         CancellationToken cancellationToken = default)
     {
         var fullPath = Path.GetFullPath(filePath);
-        if (Path.GetExtension(fullPath) is var extension && !extension.Equals(".blend", StringComparison.OrdinalIgnoreCase))
+        if (!Path.GetExtension(fullPath).Equals(".blend", StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("Only .blend files can be added.");
         }

@@ -5,7 +5,7 @@ namespace BlendDock.Infrastructure.Studio;
 /// <summary>The classic-mode project environment provider.</summary>
 public sealed class ClassicBlendProjectProvider : IProjectEnvironmentProvider
 {
-    public string Id => "classic";
+    public string Id => ProjectProviderIds.Classic;
     public string DisplayName => "Classic Blender project";
 
     /// <summary>
