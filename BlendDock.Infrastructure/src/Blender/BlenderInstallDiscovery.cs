@@ -379,9 +379,9 @@ public sealed class BlenderInstallDiscovery(BlenderExecutableProbe probe, AppPat
         {
             // A separator is appended to both paths so that D:\Blend does not count as inside
             // D:\Blender. Equal paths count as inside, and an invalid path counts as not inside.
-            var parent = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            var directory = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return parent.StartsWith(directory, StringComparison.OrdinalIgnoreCase);
+            var candidatePath = Path.GetFullPath(candidate).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var rootPath = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return candidatePath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
         {

@@ -129,25 +129,25 @@ public sealed partial class ReleaseCatalogClient
         IEnumerable<ReleaseArtifact> artifacts,
         BlenderVersion? requestedVersion = null)
     {
-        var maintained = artifacts
+        var ltsVersions = artifacts
             .Where(artifact => artifact.Channel == BuildChannel.Lts)
             .Select(artifact => artifact.Version)
             .Distinct()
             .ToList();
 
-        var select = maintained
+        var selected = ltsVersions
             .GroupBy(version => version.Family)
             .Select(group => group.Max()!)
             .ToHashSet();
 
         // The requested version is added only if it is an LTS release itself. With LTS builds
         // 4.2.1 and 4.2.3, the result is {4.2.3}; asking for 4.2.1 yields {4.2.1, 4.2.3}.
-        if (requestedVersion is { } requested && maintained.Contains(requested))
+        if (requestedVersion is { } requested && ltsVersions.Contains(requested))
         {
-            select.Add(requested);
+            selected.Add(requested);
         }
 
-        return select;
+        return selected;
     }
 
     internal static IEnumerable<ReleaseArtifact> ParseArtifactLinks(ReleaseArtifactParser parser, Uri pageUri, string html)
