@@ -164,12 +164,12 @@ public partial class MainWindow : Window
         // FindPrepared yields no path when nothing valid is on disk for this update. In that case
         // the caller falls back to the available notice.
         if (!CanInstallAppUpdate(update)
-            || runtime.AppUpdateInstaller.FindPrepared(update) is not { } scriptPath)
+            || runtime.AppUpdateInstaller.FindPrepared(update) is not { } planPath)
         {
             return false;
         }
 
-        preparedAppUpdate = (update, scriptPath);
+        preparedAppUpdate = (update, planPath);
         ShowAppUpdateReady(update);
         return true;
     }
@@ -253,8 +253,8 @@ public partial class MainWindow : Window
         var progress = new Progress<double>(value => ShowAppUpdateProgress(update, value));
         try
         {
-            var scriptPath = await runtime.AppUpdateInstaller.PrepareAsync(update, progress);
-            preparedAppUpdate = (update, scriptPath);
+            var planPath = await runtime.AppUpdateInstaller.PrepareAsync(update, progress);
+            preparedAppUpdate = (update, planPath);
             // Cleared before the ready notice, so progress reports still queued on the UI thread
             // are dropped by ShowAppUpdateProgress and cannot overwrite "Restart now".
             appUpdateInProgress = false;
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
     {
         // This is set only by PrepareAsync or FindPrepared, so a restart without a prepared update
         // does nothing.
-        if (preparedAppUpdate is not (var update, var scriptPath))
+        if (preparedAppUpdate is not (var update, var planPath))
         {
             return;
         }
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
             // Settings are saved first, because a successful StartApply is followed by shutdown.
             await SaveSettingsAsync();
             runtime.AppUpdateInstaller.StartApply(
-                scriptPath,
+                planPath,
                 AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar),
                 ProductIdentity.InformationalVersion);
         }
@@ -645,7 +645,7 @@ public partial class MainWindow : Window
     private bool appUpdateProgressDismissed;
     private AppUpdateInfo? pendingAppUpdate;
     private AppUpdateInfo? failedAppUpdate;
-    private (AppUpdateInfo Update, string ScriptPath)? preparedAppUpdate;
+    private (AppUpdateInfo Update, string PlanPath)? preparedAppUpdate;
     private NotificationAction notificationAction;
     private PendingIncrementalNotice? pendingIncrementalNotice;
     private PendingUnregisteredFileNotice? pendingUnregisteredFileNotice;
