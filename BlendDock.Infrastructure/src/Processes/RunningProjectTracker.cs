@@ -86,8 +86,7 @@ public sealed class RunningProjectTracker
         LaunchRecord record,
         CancellationToken cancellationToken = default)
     {
-        var synchronized = await SynchronizeAsync(cancellationToken).ConfigureAwait(false);
-        var document = synchronized.Document;
+        var document = (await SynchronizeAsync(cancellationToken).ConfigureAwait(false)).Document;
         // Drops every record for the same process (start times within 2 s) and every record for
         // the same file, so the registry keeps at most one entry per process and per path. A blank
         // FilePath matches no other entry by path.
@@ -220,11 +219,9 @@ public sealed class RunningProjectTracker
         try
         {
             using var process = System.Diagnostics.Process.GetProcessById(record.ProcessId);
-            var exited = process.HasExited;
-            var startsMatch = !exited &&
+            return !process.HasExited &&
                 Math.Abs((process.StartTime.ToUniversalTime() -
                     record.ProcessStartUtc.UtcDateTime).TotalSeconds) < 2;
-            return startsMatch;
         }
         catch (Exception exception) when (
             exception is ArgumentException or

@@ -171,7 +171,7 @@ public sealed class ProjectSearchIndexService
         // Non-positive values become null rather than 0. HasTimeline needs FrameEnd above
         // FrameStart: 1..250 gives true, 1..1 gives false.
         var content = snapshot.Content ?? new BlendFileContentSummary();
-        var enriched = item.Document with
+        return item.Document with
         {
             Health = health,
             HealthText = healthText,
@@ -193,7 +193,6 @@ public sealed class ProjectSearchIndexService
                 .ToArray(),
             MissingExternalFileCount = missingCount
         };
-        return enriched;
     }
 
     private static ProjectSearchDocument CreateRegisteredDocument(
