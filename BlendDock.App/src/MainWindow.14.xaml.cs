@@ -62,7 +62,7 @@ public partial class MainWindow
         var normalIconColor = (Brush)FindResource("MutedTextBrush");
         // Settings and Help are left out of this loop because their inactive style is
         // TopUtilityButton rather than TopNavButton. They are styled below.
-        foreach (var item in new[]
+        foreach (var (button, icon, buttonSection) in new[]
         {
             (ProjectsNavButton, ProjectsNavIcon, NavigationSection.Projects),
             (AssetsNavButton, AssetsNavIcon, NavigationSection.Assets),
@@ -71,9 +71,9 @@ public partial class MainWindow
             (FavoritesNavButton, FavoritesNavIcon, NavigationSection.Favorites)
         })
         {
-            bool isActive = item.Item3 == section;
-            item.Item1.Style = isActive ? activeStyle : normalStyle;
-            item.Item2.Fill = isActive ? activeIconColor : normalIconColor;
+            bool isActive = buttonSection == section;
+            button.Style = isActive ? activeStyle : normalStyle;
+            icon.Fill = isActive ? activeIconColor : normalIconColor;
         }
         SettingsNavButton.Style = section == NavigationSection.Settings ? activeStyle : (Style)FindResource("TopUtilityButton");
         HelpNavButton.Style = section == NavigationSection.Help ? activeStyle : (Style)FindResource("TopUtilityButton");

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     public void ShowMultiFileGrabbedForCapture()
     {
         ShowManualGroupSelectionForCapture();
-        PreviewFile? file = Files.FirstOrDefault(file => !file.IsManualGroupHeader && selectedFileIds.Contains(file.Id));
+        PreviewFile? file = Files.FirstOrDefault(candidate => !candidate.IsManualGroupHeader && selectedFileIds.Contains(candidate.Id));
         // The selection is built first. The capture fails unless that selection would survive a
         // drag start with no modifier keys.
         if (file is null || !ShouldPreserveFileSelectionForPotentialDrag(file.Id, ModifierKeys.None))
@@ -148,9 +148,9 @@ public partial class MainWindow : Window
             .ToList();
         files.Insert(0, oldHeader);
         // The new group is appended at the end. The emptied old header is always at index 0, so
-        // header > 0 always holds.
-        int header = files.Count;
-        files.Insert(header, new PreviewFile(
+        // headerIndex > 0 always holds.
+        int headerIndex = files.Count;
+        files.Insert(headerIndex, new PreviewFile(
             "Selected review files", string.Empty, "Yesterday", "18:46", "Mixed",
             "Expanded", "#C78A5C", string.Empty, false, "#858585", "#E6E6E6")
         {
@@ -160,12 +160,12 @@ public partial class MainWindow : Window
             IsManualGroupHeader = true,
             IsManualGroupExpanded = true,
             ManualGroupFileCount = members.Count,
-            HasGroupTopSpacing = header > 0
+            HasGroupTopSpacing = headerIndex > 0
         });
         // Members keep their original order, and the first and last get the boundary flags.
         for (int i = 0; i < members.Count; i++)
         {
-            files.Insert(header + i + 1, members[i] with
+            files.Insert(headerIndex + i + 1, members[i] with
             {
                 ManualGroupId = groupedId,
                 IsManualGroupExpanded = true,
@@ -462,16 +462,16 @@ public partial class MainWindow : Window
         // The capture DPI comes from the environment, clamped to 96–384, and defaults to 96 when
         // missing or unparsable. At 144 DPI the scale is 1.5, so an 800-wide window renders 1200
         // px wide.
-        int point = int.TryParse(Environment.GetEnvironmentVariable("BLENDDOCK_CAPTURE_DPI"), out int dpi)
+        int captureDpi = int.TryParse(Environment.GetEnvironmentVariable("BLENDDOCK_CAPTURE_DPI"), out int dpi)
             ? Math.Clamp(dpi, 96, 384)
             : 96;
-        double scale = point / 96.0;
+        double scale = captureDpi / 96.0;
         // Each dimension is at least 1 px, so a zero-size window still yields a bitmap.
         var bitmap = new RenderTargetBitmap(
             Math.Max(1, (int)Math.Ceiling(ActualWidth * scale)),
             Math.Max(1, (int)Math.Ceiling(ActualHeight * scale)),
-            point,
-            point,
+            captureDpi,
+            captureDpi,
             PixelFormats.Pbgra32);
         bitmap.Render(this);
         var encoder = new PngBitmapEncoder();

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> RefreshChangedTrackedFilesAsync(IReadOnlyList<BlenderFileSessionChange> changes)
     {
-        var anyRegistered = false;
+        var openStateChanged = false;
         foreach (var change in changes)
         {
             // Thumbnails are stored only with premium access. A failed store is swallowed so the
@@ -98,14 +98,13 @@ public partial class MainWindow : Window
                 PathForCompare(file.FilePath) == PathForCompare(change.PreviousFilePath));
             if (originFile is not null)
             {
-                anyRegistered |= projectLaunchStates.Remove(originFile.Id);
+                openStateChanged |= projectLaunchStates.Remove(originFile.Id);
             }
 
             // The new path counts as registered only when it is a file of the origin project.
-            var project = originProject;
-            var candidate = project?.Files.FirstOrDefault(file =>
+            var candidate = originProject?.Files.FirstOrDefault(file =>
                     PathForCompare(file.FilePath) == PathForCompare(change.CurrentFilePath));
-            if (project is null || candidate is null)
+            if (originProject is null || candidate is null)
             {
                 // A new path that is not a file of the origin project is reported, not added.
                 QueueUnregisteredFileNotification(change, originProject?.Id ?? change.Launch.OriginProjectId);
@@ -113,22 +112,22 @@ public partial class MainWindow : Window
             }
 
             projectLaunchStates[candidate.Id] = ProjectLaunchState.Open;
-            anyRegistered = true;
+            openStateChanged = true;
             if (appSettings.TrackIncrementalSaves)
             {
-                runtime.IncrementalSaves.Track(project.Id, candidate.FilePath, change.Launch);
+                runtime.IncrementalSaves.Track(originProject.Id, candidate.FilePath, change.Launch);
             }
 
             // If persisting the opened mark fails, the in-memory open state stays set.
             try
             {
-                await runtime.Projects.MarkFileOpenedAsync(projectDocument, project.Id, candidate.Id);
+                await runtime.Projects.MarkFileOpenedAsync(projectDocument, originProject.Id, candidate.Id);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
             }
         }
 
-        return anyRegistered;
+        return openStateChanged;
     }
 }

@@ -83,9 +83,9 @@ public partial class MainWindow : Window
 
         if (currentSection == NavigationSection.Downloads)
         {
-            var selectedVersion = allDownloadItems
+            var selectedArtifact = allDownloadItems
                 .FirstOrDefault(item => item.SelectionKey == selectedDownloadKey)?.Artifact;
-            if (selectedVersion is null)
+            if (selectedArtifact is null)
             {
                 ShowSecondaryInspectorEmpty("Nothing selected", "Select an official package for source context.");
                 return;
@@ -93,14 +93,14 @@ public partial class MainWindow : Window
 
             // When the selected package is already installed, local build details replace the
             // catalog view.
-            var installed = FindInstalledBuild(selectedVersion.Version, selectedVersion.Architecture);
+            var installed = FindInstalledBuild(selectedArtifact.Version, selectedArtifact.Architecture);
             if (installed is not null)
             {
                 ShowInstalledBlenderInspector(installed);
             }
             else
             {
-                ShowDownloadInspector(selectedVersion);
+                ShowDownloadInspector(selectedArtifact);
             }
             return;
         }

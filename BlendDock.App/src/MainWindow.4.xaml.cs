@@ -134,9 +134,9 @@ public partial class MainWindow : Window
 
         // Re-reads the project, group and members after the await, so the shown counts match the
         // current membership rather than the one captured before.
-        var state = projectDocument.Projects.Single(project => project.Id == projectId);
-        var group = state.FileGroups.Single(group => group.Id == groupId);
-        var members = state.Files.Where(file => file.ManualGroupId == groupId).ToArray();
+        var project = projectDocument.Projects.Single(project => project.Id == projectId);
+        var group = project.FileGroups.Single(group => group.Id == groupId);
+        var members = project.Files.Where(file => file.ManualGroupId == groupId).ToArray();
         InspectorView.ApplyState(BuildGroupInspectorState(target, group, members, health));
     }
 

@@ -476,7 +476,7 @@ public partial class MainWindow
         StartupContentScale.ScaleY = previousScale;
         // The width ratio is used for both axes to keep the logo's proportions. For example, a 120
         // px header logo and a 300 px hero give 0.4.
-        var targetWidth = AppHeaderBrandImage.ActualWidth / StartupBrand.ActualWidth;
+        var targetScale = AppHeaderBrandImage.ActualWidth / StartupBrand.ActualWidth;
 
         var duration = TimeSpan.FromMilliseconds(900);
         var easing = new CubicEase { EasingMode = EasingMode.EaseInOut };
@@ -545,12 +545,12 @@ public partial class MainWindow
             EasingFunction = easing,
             FillBehavior = FillBehavior.HoldEnd
         });
-        StartupBrandScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(StartupBrandScale.ScaleX, targetWidth, duration)
+        StartupBrandScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(StartupBrandScale.ScaleX, targetScale, duration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.HoldEnd
         });
-        StartupBrandScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(StartupBrandScale.ScaleY, targetWidth, duration)
+        StartupBrandScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(StartupBrandScale.ScaleY, targetScale, duration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.HoldEnd

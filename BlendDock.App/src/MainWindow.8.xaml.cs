@@ -66,10 +66,8 @@ public partial class MainWindow
 
             // Reload both caches even when only one refresh succeeded. The other cache then keeps
             // its older contents.
-            var refreshedReleases = await runtime.Catalog.LoadCachedAsync();
-            cachedReleases = refreshedReleases;
-            var refreshedLtsSupport = await runtime.Catalog.LoadLtsSupportAsync();
-            ltsSupport = refreshedLtsSupport;
+            cachedReleases = await runtime.Catalog.LoadCachedAsync();
+            ltsSupport = await runtime.Catalog.LoadLtsSupportAsync();
             // The snapshot reads the ltsSupport field, so the field has to be reassigned before
             // this call.
             await UpdateCatalogNotificationSnapshotAsync(cachedReleases);
@@ -380,21 +378,21 @@ public partial class MainWindow
             // Open path that starts halfway up the left side, goes over the rounded top and ends
             // halfway down the right side. The vertical gradients fade both sides out by
             // fadeStart.
-            var highlightGeometry = new System.Windows.Media.PathFigure
+            var highlightFigure = new System.Windows.Media.PathFigure
             {
                 StartPoint = new System.Windows.Point(left, fadeStart),
                 IsClosed = false,
                 IsFilled = false
             };
-            highlightGeometry.Segments.Add(new System.Windows.Media.LineSegment(
+            highlightFigure.Segments.Add(new System.Windows.Media.LineSegment(
                 new System.Windows.Point(left, top + cornerRadius), isStroked: true));
-            highlightGeometry.Segments.Add(new System.Windows.Media.QuadraticBezierSegment(
+            highlightFigure.Segments.Add(new System.Windows.Media.QuadraticBezierSegment(
                 new System.Windows.Point(left, top), new System.Windows.Point(left + cornerRadius, top), isStroked: true));
-            highlightGeometry.Segments.Add(new System.Windows.Media.LineSegment(
+            highlightFigure.Segments.Add(new System.Windows.Media.LineSegment(
                 new System.Windows.Point(right - cornerRadius, top), isStroked: true));
-            highlightGeometry.Segments.Add(new System.Windows.Media.QuadraticBezierSegment(
+            highlightFigure.Segments.Add(new System.Windows.Media.QuadraticBezierSegment(
                 new System.Windows.Point(right, top), new System.Windows.Point(right, top + cornerRadius), isStroked: true));
-            highlightGeometry.Segments.Add(new System.Windows.Media.LineSegment(
+            highlightFigure.Segments.Add(new System.Windows.Media.LineSegment(
                 new System.Windows.Point(right, fadeStart), isStroked: true));
             var connectorColor = System.Windows.Media.Color.FromRgb(90, 134, 181);
             var connectorStartColor = System.Windows.Media.Color.FromArgb(
@@ -424,15 +422,15 @@ public partial class MainWindow
             shadowStroke.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb(64, 0, 0, 0), 0.50));
             shadowStroke.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Colors.Transparent, 1.00));
 
-            var highlightGeometryGroup = new System.Windows.Media.PathGeometry(new[] { highlightGeometry });
-            highlightGeometryGroup.Freeze();
+            var highlightGeometry = new System.Windows.Media.PathGeometry(new[] { highlightFigure });
+            highlightGeometry.Freeze();
             highlightStroke.Freeze();
             shadowStroke.Freeze();
 
-            ActiveTopNavGlow.Data = highlightGeometryGroup;
+            ActiveTopNavGlow.Data = highlightGeometry;
             ActiveTopNavGlow.Stroke = shadowStroke;
             ActiveTopNavGlow.Visibility = System.Windows.Visibility.Visible;
-            ActiveTopNavConnector.Data = highlightGeometryGroup;
+            ActiveTopNavConnector.Data = highlightGeometry;
             ActiveTopNavConnector.Stroke = highlightStroke;
             ActiveTopNavConnector.Visibility = System.Windows.Visibility.Visible;
         }));

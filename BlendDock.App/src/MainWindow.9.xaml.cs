@@ -484,7 +484,7 @@ public partial class MainWindow : Window
                 ToggleInstallSettingsMenu();
                 break;
             case NavigationSection.Downloads:
-                // forceRefresh reloads downloads for the currently requested version, not from
+                // refresh reloads downloads for the currently requested version, not from
                 // cached results.
                 await LoadDownloadsPanelAsync(requestedDownloadVersion, refresh: true).ConfigureAwait(true);
                 break;
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var menuRoot = currentSection switch
+        var listRoot = currentSection switch
         {
             NavigationSection.Installs => (DependencyObject)InstallsList,
             NavigationSection.Downloads => DownloadsList,
@@ -616,8 +616,8 @@ public partial class MainWindow : Window
         };
         // Clicks outside the current list, on a row, or on a scrollbar keep the selection. Only
         // blank space inside the list clears it.
-        if (menuRoot is null ||
-            !IsWithin(source, menuRoot) ||
+        if (listRoot is null ||
+            !IsWithin(source, listRoot) ||
             GetSecondaryItemKey(FindVisualParent<Border>(source!)?.DataContext) is not null ||
             FindVisualParent<ScrollBar>(source!) is not null)
         {

@@ -625,9 +625,9 @@ public partial class MainWindow
     /// </summary>
     private async Task HandleInspectorActionAsync(Guid projectId, Guid groupId, InspectorActionEventArgs e)
     {
-        var group = projectDocument.Projects.FirstOrDefault(candidate => candidate.Id == projectId);
-        var fileGroup = group?.FileGroups.FirstOrDefault(candidate => candidate.Id == groupId);
-        if (group is null || fileGroup is null)
+        var project = projectDocument.Projects.FirstOrDefault(candidate => candidate.Id == projectId);
+        var fileGroup = project?.FileGroups.FirstOrDefault(candidate => candidate.Id == groupId);
+        if (project is null || fileGroup is null)
         {
             return;
         }
@@ -640,8 +640,8 @@ public partial class MainWindow
                 return;
             }
 
-            await runtime.Projects.UpdateFileGroupRemarkAsync(projectDocument, group.Id, fileGroup.Id, e.Value);
-            ReloadProjects(group.Id, preserveFilters: true);
+            await runtime.Projects.UpdateFileGroupRemarkAsync(projectDocument, project.Id, fileGroup.Id, e.Value);
+            ReloadProjects(project.Id, preserveFilters: true);
             SetMainToolbarStatus("Group remark saved");
             return;
         }

@@ -50,7 +50,7 @@ public partial class MainWindow
         if (project.PreferredBlenderVersion is { } preferred) versions.Add(preferred);
         foreach (var file in project.Files)
         {
-            if (file.SelectedVersionOverride is { } isolated) versions.Add(isolated);
+            if (file.SelectedVersionOverride is { } chosen) versions.Add(chosen);
             if (file.ResolvedCreatedVersion is { } created) versions.Add(created);
         }
         // A failed scan of installed builds still leaves the versions the project already knows,

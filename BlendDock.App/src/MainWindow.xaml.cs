@@ -356,7 +356,7 @@ public partial class MainWindow : Window
                 checkBox.IsChecked = false;
             }
             GlobalFilterBlenderVersion.Text = "";
-            // Index 0 maps to Exact; only index 1 maps to AtLeast.
+            // Index 0 maps to Exact; only index 1 maps to Family.
             GlobalFilterVersionMatch.SelectedIndex = 0;
             GlobalFilterRenderEngine.Text = "";
             GlobalFilterFramesPerSecond.Text = "";

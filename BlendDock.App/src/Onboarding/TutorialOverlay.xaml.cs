@@ -66,7 +66,7 @@ public partial class TutorialOverlay : UserControl
         transitionGeneration++;
     }
 
-    public void ShowStep(TutorialStepDefinition value, int stepIndex, int stepCount, FrameworkElement? targetElement)
+    public void ShowStep(TutorialStepDefinition step, int stepIndex, int stepCount, FrameworkElement? targetElement)
     {
         // Detach from the old target first, or it would keep triggering relayouts for the new
         // step.
@@ -75,7 +75,7 @@ public partial class TutorialOverlay : UserControl
             target.LayoutUpdated -= Target_LayoutUpdated;
         }
 
-        this.step = value;
+        this.step = step;
         target = targetElement;
         index = stepIndex;
         count = stepCount;
