@@ -168,8 +168,7 @@ public partial class MainWindow
 
     public void ShowManualGroupSelectionForCapture()
     {
-        var projectFiles = selectedProject?.Files;
-        var header = projectFiles?.FirstOrDefault(file =>
+        var header = selectedProject?.Files.FirstOrDefault(file =>
             file.IsManualGroupHeader && !file.IsIncrementalGroupHeader);
         if (header is null)
         {
@@ -188,8 +187,7 @@ public partial class MainWindow
 
     public void ShowIncrementalGroupSelectionForCapture()
     {
-        var projectFiles = selectedProject?.Files;
-        var header = projectFiles?.FirstOrDefault(file =>
+        var header = selectedProject?.Files.FirstOrDefault(file =>
             file.IsManualGroupHeader && file.IsIncrementalGroupHeader);
         if (header is null)
         {
@@ -222,8 +220,7 @@ public partial class MainWindow
 
     public void ShowEmptyManualGroupForCapture()
     {
-        var projectFiles = selectedProject?.Files;
-        var header = projectFiles?.FirstOrDefault(file =>
+        var header = selectedProject?.Files.FirstOrDefault(file =>
             file.IsManualGroupHeader && !file.IsIncrementalGroupHeader);
         if (header is null)
         {
@@ -247,8 +244,7 @@ public partial class MainWindow
 
     public void ShowLongManualGroupForCapture()
     {
-        var projectFiles = selectedProject?.Files;
-        var header = projectFiles?.FirstOrDefault(file =>
+        var header = selectedProject?.Files.FirstOrDefault(file =>
             file.IsManualGroupHeader && !file.IsIncrementalGroupHeader);
         if (header is null)
         {

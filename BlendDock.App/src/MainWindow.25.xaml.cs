@@ -133,11 +133,7 @@ public partial class MainWindow : Window
         internal bool IsGroupMember(PreviewFile file)
         {
             if (!file.IsManualGroupHeader) {
-                Guid? id = file.ManualGroupId;
-                Guid gid = this.groupId;
-                if (!id.HasValue)
-                    return false;
-                return id.GetValueOrDefault() == gid;
+                return file.ManualGroupId == this.groupId;
             }
             return false;
         }
@@ -158,9 +154,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsNewer(KeyValuePair<string, string> pair)
         {
-            string value = default;
-            BlenderVersion oldVersion = default;
-            if (this.previous.TryGetValue(pair.Key, out value) && BlenderVersion.TryParse(value, out oldVersion))
+            if (this.previous.TryGetValue(pair.Key, out var value) && BlenderVersion.TryParse(value, out var oldVersion))
                 return BlenderVersion.Parse(pair.Value).CompareTo(oldVersion) > 0;
             return true;
         }
@@ -195,8 +189,8 @@ public partial class MainWindow : Window
             return new ProjectFileEntry {
                 Id = file.Item1,
                 FilePath = "D:\\Projects\\Solstice\\" + file.Item2,
-                ManualGroupId = new Guid?(this.groupId),
-                ResolvedCreatedVersion = new BlenderVersion?(new BlenderVersion(4, 5, 3, ""))
+                ManualGroupId = this.groupId,
+                ResolvedCreatedVersion = new BlenderVersion(4, 5, 3, "")
             };
         }
     }
@@ -242,11 +236,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsSelectedGroup(ProjectFileGroup group)
         {
-            Guid id = group.Id;
-            Guid? manualGroupId = this.selectedEntry?.ManualGroupId;
-            if (!manualGroupId.HasValue)
-                return false;
-            return id == manualGroupId.GetValueOrDefault();
+            return group.Id == this.selectedEntry?.ManualGroupId;
         }
 
         internal bool IsSelectedPreview(PreviewFile file)
@@ -291,11 +281,7 @@ public partial class MainWindow : Window
         internal bool IsGroupHeader(PreviewFile file)
         {
             if (file.IsManualGroupHeader) {
-                Guid? id = file.ManualGroupId;
-                Guid gid = this.groupId;
-                if (!id.HasValue)
-                    return false;
-                return id.GetValueOrDefault() == gid;
+                return file.ManualGroupId == this.groupId;
             }
             return false;
         }
@@ -306,10 +292,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal PreviewFile Expand(PreviewFile file)
         {
-            Guid? id = file.ManualGroupId;
-            Guid gid = this.groupId;
-            bool flag = id.HasValue && id.GetValueOrDefault() == gid;
-            if (!flag)
+            if (file.ManualGroupId != this.groupId)
                 return file;
             return file with {
                 IsManualGroupExpanded = true,
@@ -343,11 +326,7 @@ public partial class MainWindow : Window
         {
             if (project.Name.Equals(this.name, StringComparison.OrdinalIgnoreCase)) {
                 if (this.owner.pendingProjectAction == PendingProjectAction.RenameProject) {
-                    Guid id = project.Id;
-                    Guid? id2 = this.owner.selectedProject?.Id;
-                    if (!id2.HasValue)
-                        return true;
-                    return id != id2.GetValueOrDefault();
+                    return project.Id != this.owner.selectedProject?.Id;
                 }
                 return true;
             }
@@ -359,11 +338,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsActiveMenuFile(ProjectFileEntry candidate)
         {
-            Guid id = candidate.Id;
-            Guid? value = this.owner.activeFileMenuId;
-            if (!value.HasValue)
-                return false;
-            return id == value.GetValueOrDefault();
+            return candidate.Id == this.owner.activeFileMenuId;
         }
     }
 
@@ -390,13 +365,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsEmptyGroup(ProjectFileGroup group)
         {
-            return project.Files.All(file => {
-                Guid? id = file.ManualGroupId;
-                Guid gid = group.Id;
-                if (!id.HasValue)
-                    return true;
-                return id.GetValueOrDefault() != gid;
-            });
+            return project.Files.All(file => file.ManualGroupId != group.Id);
         }
     }
 
@@ -442,11 +411,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsEntryGroup(ProjectFileGroup group)
         {
-            Guid id = group.Id;
-            Guid? manualGroupId = this.entry?.ManualGroupId;
-            if (!manualGroupId.HasValue)
-                return false;
-            return id == manualGroupId.GetValueOrDefault();
+            return group.Id == this.entry?.ManualGroupId;
         }
     }
 
@@ -598,24 +563,10 @@ public partial class MainWindow : Window
         /// </summary>
         internal FavoriteItem CreateFavorite(ProjectFileEntry file)
         {
-            Guid id = this.project.Id;
-            Guid id2 = file.Id;
-            string name = file.Name;
-            string name2 = this.project.Name;
-            string text = "  |  ";
-            BlenderVersion? resolvedCreatedVersion = file.ResolvedCreatedVersion;
-            string text2;
-            if (!resolvedCreatedVersion.HasValue) {
-                text2 = null;
-            } else {
-                BlenderVersion valueOrDefault = resolvedCreatedVersion.GetValueOrDefault();
-                text2 = valueOrDefault.ToString();
-            }
             // Falls back from the resolved created version to the metadata's format text, and then
             // to "Unknown".
-            if (text2 == null)
-                text2 = file.Metadata?.FormatVersionText ?? "Unknown";
-            return FavoriteItem.File(id, id2, name, name2 + text + text2);
+            string version = file.ResolvedCreatedVersion?.ToString() ?? file.Metadata?.FormatVersionText ?? "Unknown";
+            return FavoriteItem.File(this.project.Id, file.Id, file.Name, this.project.Name + "  |  " + version);
         }
     }
 
@@ -628,20 +579,12 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool MatchesPreviewProject(PreviewProject project)
         {
-            Guid id = project.Id;
-            Guid? projectId = this.item.ProjectId;
-            if (!projectId.HasValue)
-                return false;
-            return id == projectId.GetValueOrDefault();
+            return project.Id == this.item.ProjectId;
         }
 
         internal bool MatchesProject(ProjectGroup candidate)
         {
-            Guid id = candidate.Id;
-            Guid? projectId = this.item.ProjectId;
-            if (!projectId.HasValue)
-                return false;
-            return id == projectId.GetValueOrDefault();
+            return candidate.Id == this.item.ProjectId;
         }
 
         /// <summary>
@@ -649,11 +592,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool MatchesFile(ProjectFileEntry candidate)
         {
-            Guid id = candidate.Id;
-            Guid? fileId = this.item.FileId;
-            if (!fileId.HasValue)
-                return false;
-            return id == fileId.GetValueOrDefault();
+            return candidate.Id == this.item.FileId;
         }
     }
 
@@ -686,11 +625,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsInGroup(ProjectFileEntry file)
         {
-            Guid? id = file.ManualGroupId;
-            Guid gid = this.groupId;
-            if (!id.HasValue)
-                return false;
-            return id.GetValueOrDefault() == gid;
+            return file.ManualGroupId == this.groupId;
         }
     }
 
@@ -702,11 +637,7 @@ public partial class MainWindow : Window
         internal bool IsGroupMember(PreviewFile file)
         {
             if (!file.IsManualGroupHeader) {
-                Guid? id = file.ManualGroupId;
-                Guid gid = this.groupId;
-                if (!id.HasValue)
-                    return false;
-                return id.GetValueOrDefault() == gid;
+                return file.ManualGroupId == this.groupId;
             }
             return false;
         }
@@ -725,22 +656,12 @@ public partial class MainWindow : Window
         /// </summary>
         internal PreviewFile Ungroup(PreviewFile file)
         {
-            Guid? id = file.ManualGroupId;
-            Guid gid = this.groupId;
-            bool flag = id.HasValue && id.GetValueOrDefault() == gid;
-            if (!flag)
+            if (file.ManualGroupId != this.groupId)
                 return file;
-            PreviewFile result = file with {
-            };
             // An ungrouped row has no header that could collapse it, so it is made visible and
             // loses its expanded and first/last member flags.
-            id = null;
-            bool flag2 = false;
-            bool flag3 = true;
-            bool flag4 = false;
-            bool flag5 = false;
-            return result with { ManualGroupId = id, IsManualGroupExpanded = flag2, IsManualGroupVisible = flag3,
-                IsFirstManualGroupMember = flag4, IsLastManualGroupMember = flag5 };
+            return file with { ManualGroupId = null, IsManualGroupExpanded = false, IsManualGroupVisible = true,
+                IsFirstManualGroupMember = false, IsLastManualGroupMember = false };
         }
     }
 

@@ -67,7 +67,7 @@ public partial class MainWindow : Window
 
         // With no item id, historyFileId is null and selectedHistoryFile stays null, so every
         // history action below does nothing.
-        var historyFileId = e.ItemId is { } selectedHistoryId ? selectedHistoryId : (Guid?)null;
+        var historyFileId = e.ItemId;
         var selectedHistoryFile = group.Files.FirstOrDefault(candidate => candidate.Id == historyFileId);
         switch (e.Action)
         {
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
     /// Runs after an outside save. A new fingerprint must be read on two calls in a row before the
     /// file is refreshed, so a save still being written is not parsed half-done.
     /// </summary>
-    private async void RefreshInspectorFileAfterExternalSaveAsync()
+    private async void RefreshInspectorFileAfterExternalSave()
     {
         // The flag blocks a second run while this one awaits. Returning before reading the
         // fingerprint leaves the pending value untouched.

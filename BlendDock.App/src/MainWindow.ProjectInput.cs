@@ -250,7 +250,7 @@ public partial class MainWindow
         ProjectNameOverlay.Visibility = Visibility.Visible;
         // Deferred so the overlay made visible above can take focus, because a collapsed element
         // cannot.
-        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, (Action)(() =>
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
         {
             if (ProjectNameInput.IsEnabled)
             {
@@ -261,7 +261,7 @@ public partial class MainWindow
             {
                 ConfirmProjectNameButton.Focus();
             }
-        }));
+        });
     }
 
     private async Task RenameFileAsync(ProjectGroup project, ProjectFileEntry file, string requestedName)

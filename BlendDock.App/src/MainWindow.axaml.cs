@@ -132,7 +132,7 @@ namespace BlendDock.App
                 return;
 
             groupShadowBoundsUpdatePending = true;
-            Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
             {
                 try
                 {
@@ -146,7 +146,7 @@ namespace BlendDock.App
                     // Reset in finally so an exception does not block every later update.
                     groupShadowBoundsUpdatePending = false;
                 }
-            }));
+            });
         }
 
         private void UpdateGroupShadowBounds()
