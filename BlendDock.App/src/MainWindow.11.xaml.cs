@@ -341,20 +341,20 @@ public partial class MainWindow : Window
                 combo.IsEnabled = false;
                 try
                 {
-                    if (string.Equals(item, "Uncertain candidates...", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item, UncertainCandidatesLabel, StringComparison.OrdinalIgnoreCase))
                     {
                         ShowUncertainVersionChoices(file);
                     }
-                    else if (item.StartsWith("Possible match: ", StringComparison.OrdinalIgnoreCase) &&
-                        BlenderVersion.TryParse(item["Possible match: ".Length..], out var candidate))
+                    else if (item.StartsWith(PossibleMatchPrefix, StringComparison.OrdinalIgnoreCase) &&
+                        BlenderVersion.TryParse(item[PossibleMatchPrefix.Length..], out var candidate))
                     {
                         SetSelectedVersionOverride(file.Id, candidate);
                     }
-                    else if (string.Equals(item, "Unknown - use compatible", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(item, UseCompatibleLabel, StringComparison.OrdinalIgnoreCase))
                     {
                         SetSelectedVersionOverride(file.Id, null);
                     }
-                    else if (string.Equals(item, "Unknown - Download latest stable", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(item, DownloadLatestLabel, StringComparison.OrdinalIgnoreCase))
                     {
                         // If no latest stable version can be determined, the current override is
                         // kept.

@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             // The width is parsed with the invariant culture, so "320.5" reads the same on every
             // locale. It is clamped to 280–420, so 500 becomes 420, before the display width is
             // derived from it.
-            inspectorRequestedWidth = Math.Clamp(capturedWidth, 280, 420);
+            inspectorRequestedWidth = Math.Clamp(capturedWidth, InspectorMinimumWidth, InspectorMaximumWidth);
             inspectorDisplayWidth = GetInitialInspectorWidth();
             AnimatedInspectorWidth = inspectorDisplayWidth;
         }
