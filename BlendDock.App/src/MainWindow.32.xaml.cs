@@ -134,11 +134,9 @@ public partial class MainWindow : Window
 
 	private async Task AnimateIncrementalToggleAsync(bool incremental, bool expanded, int durationMilliseconds)
 	{
-		var project = selectedProject;
-		var preview = project?.Files.FirstOrDefault(file => file.IsManualGroupHeader && file.IsIncrementalGroupHeader == incremental);
-		Guid? groupId = preview?.ManualGroupId;
+		var preview = selectedProject?.Files.FirstOrDefault(file => file.IsManualGroupHeader && file.IsIncrementalGroupHeader == incremental);
 		// Nothing happens when no file of this kind exists or it has no manual group.
-		if (preview is null || groupId is not Guid parent)
+		if (preview is null || preview.ManualGroupId is not Guid groupId)
 			return;
 
 		// Expanding shows the rows before animating them in. Collapsing animates while the rows
@@ -146,15 +144,15 @@ public partial class MainWindow : Window
 		if (expanded)
 		{
 			SetPreviewGroupExpanded(incremental, true);
-			await AnimateGroupTransitionAsync(parent, true, durationMilliseconds);
+			await AnimateGroupTransitionAsync(groupId, true, durationMilliseconds);
 			return;
 		}
 
-		await AnimateGroupTransitionAsync(parent, false, durationMilliseconds);
+		await AnimateGroupTransitionAsync(groupId, false, durationMilliseconds);
 		SetPreviewGroupExpanded(incremental, false);
 	}
 
-	private async void ProjectFileGroupHeader_MouseLeftButtonDown(object sender, MouseButtonEventArgs event_args)
+	private async void ProjectFileFavorite_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 	{
 		if (sender is not FrameworkElement { DataContext: PreviewFile preview }) { return; }
 		var project = FindSelectedProjectGroup();
