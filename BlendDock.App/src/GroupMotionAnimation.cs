@@ -122,7 +122,7 @@ public sealed class GroupMotionAnimation
     /// <summary>
     /// Starts the motion from the rows' current layout, replacing a running one. Arguments given
     /// here replace those the motion was made with, so a motion made while the members are still
-    /// laid out can start as a collapse. AccelerateActivityThickness also closes the folding
+    /// laid out can start as a collapse. AccelerateMarginCollapse also closes the folding
     /// members' margins on an accelerating curve.
     /// </summary>
     public void Start(
@@ -132,7 +132,7 @@ public sealed class GroupMotionAnimation
         bool? IsGroupStatusMotion = null,
         bool? IsGroupCollapse = null,
         double? ShadowContractHeight = null,
-        bool AccelerateActivityThickness = false)
+        bool AccelerateMarginCollapse = false)
     {
         Cancel();
         this.fadingMemberIds = fadingMemberIds ?? this.fadingMemberIds;
@@ -177,7 +177,7 @@ public sealed class GroupMotionAnimation
                 Begin(Translate(row), TranslateTransform.YProperty,
                     Motion(collapsing ? 0 : -foldHeight, collapsing ? -foldHeight : 0, foldEnd));
                 Begin(row, UIElement.OpacityProperty, Motion(collapsing ? 1 : 0, collapsing ? 0 : 1, foldEnd));
-                if (collapsing && AccelerateActivityThickness)
+                if (collapsing && AccelerateMarginCollapse)
                 {
                     Begin(row, FrameworkElement.MarginProperty, new ThicknessAnimation(row.Margin, new Thickness(0), duration)
                     {

@@ -264,7 +264,7 @@ public partial class MainWindow
         items.AddRange(appSettings.FavoriteBlenderVersions
             .Select(item => BlenderVersion.TryParse(item, out var version) ? (BlenderVersion?)version : null)
             .Where(item => item is not null)
-            .Select(Blender));
+            .Select(CreateBlenderFavorite));
 
         // Entries are grouped by the declaration order of FavoriteKind, then sorted by name within
         // each kind.
@@ -645,10 +645,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// File_ActionMenu_Click asks for the moved file, relinks it against the installed builds and
+    /// RelinkMissingFile_Click asks for the moved file, relinks it against the installed builds and
     /// reports a failure.
     /// </summary>
-    private void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e) => File_ActionMenu_Click(sender, e);
+    private void RelinkMissingFileMenu_Click(object sender, RoutedEventArgs e) => RelinkMissingFile_Click(sender, e);
 
     private IReadOnlyList<Guid> GetMenuFileIds()
     {

@@ -387,7 +387,7 @@ public partial class MainWindow : Window
             IsGroupStatusMotion: true,
             IsGroupCollapse: true,
             ShadowContractHeight: collapseHeight,
-            AccelerateActivityThickness: true);
+            AccelerateMarginCollapse: true);
         // The clock is kept, as the timing system holds an unapplied clock only weakly.
         _groupCollapseClock = animation.CreateClock();
     }

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
     /// The version must be non-null, because .Value on null throws. When installedBlenderBuilds is
     /// null, "== true" treats it as no match and the label is "Saved version".
     /// </summary>
-    private FavoriteItem Blender(BlenderVersion? version) =>
+    private FavoriteItem CreateBlenderFavorite(BlenderVersion? version) =>
         FavoriteItem.Blender(version!.Value, installedBlenderBuilds?.Any(install => install.Version == version.Value) == true ? "Installed" : "Saved version");
 
     /// <summary>

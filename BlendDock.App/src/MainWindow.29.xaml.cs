@@ -16,7 +16,7 @@ namespace BlendDock.App;
 
 public partial class MainWindow : Window
 {
-    private async void HandleInspector(object? sender, InspectorActionEventArgs e)
+    private async void InspectorView_ActionRequested(object? sender, InspectorActionEventArgs e)
     {
         // The plan check runs before any target is handled, so a blocked action does nothing on
         // any target.

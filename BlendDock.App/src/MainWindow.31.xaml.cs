@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void File_ActionMenu_Click(object sender, RoutedEventArgs e)
+    private async void RelinkMissingFile_Click(object sender, RoutedEventArgs e)
     {
         ActionMenu.Visibility = Visibility.Collapsed;
         var project = FindSelectedProjectGroup();

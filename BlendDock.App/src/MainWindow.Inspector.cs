@@ -27,7 +27,7 @@ public partial class MainWindow
     /// </summary>
     private void InitializeInspector()
     {
-        InspectorView.ActionRequested += HandleInspector;
+        InspectorView.ActionRequested += InspectorView_ActionRequested;
         InspectorView.ResizeRequested += InspectorView_ResizeRequested;
         InspectorView.SectionStateChanged += InspectorView_SectionStateChanged;
         InspectorView.ToggleRequested += (_, _) => SetInspectorOpen(!isInspectorOpen);
