@@ -22,7 +22,7 @@ public class TutorialTests
     {
         var app = Path.Combine(BlenderHost.RepoRoot, "BlendDock.App", "src");
         var tagged = Matches(Path.Combine(app, "MainWindow.xaml"), "TutorialTarget\\.Id=\"([^\"]+)\"");
-        var registered = Matches(Path.Combine(app, "MainWindow.5.xaml.cs"), "tutorialActions\\.Register\\(\"([^\"]+)\"");
+        var registered = Matches(Path.Combine(app, "MainWindow.PlansAndTutorials.cs"), "tutorialActions\\.Register\\(\"([^\"]+)\"");
         var tutorials = TutorialCatalog.LoadDefault();
 
         Assert.All(tutorials.SelectMany(tutorial => tutorial.Steps), step => Assert.Contains(step.TargetId!, tagged));

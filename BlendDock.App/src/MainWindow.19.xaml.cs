@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace BlendDock.App;
-
-public partial class MainWindow : Window
-{
-}
