@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             }
 
             var installs = await GetInstalledBlenderBuildsAsync();
-            // Casting to nullable makes Max return null when there are no Release artifacts,
+            // Casting to nullable makes Max return null when there are no Stable artifacts,
             // instead of throwing on an empty sequence.
             var latestStable = artifacts
                 .Where(artifact => artifact.Channel is BuildChannel.Stable)
