@@ -180,8 +180,8 @@ public partial class MainWindow
         // Enter navigates only with a selection. Without one it falls through and stays unhandled.
         if (e.Key == Key.Enter && selectedGlobalSearchResult is not null)
         {
-            await ExitGlobalSearchAsync(navigateToSelection: true);
             e.Handled = true;
+            await ExitGlobalSearchAsync(navigateToSelection: true);
             return;
         }
         if (e.Key != Key.Down || GlobalSearchResults.Count == 0) return;
@@ -205,8 +205,8 @@ public partial class MainWindow
     private async void GlobalSearchResultsList_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter || selectedGlobalSearchResult is null) return;
-        await ExitGlobalSearchAsync(navigateToSelection: true);
         e.Handled = true;
+        await ExitGlobalSearchAsync(navigateToSelection: true);
     }
 
     /// <summary>

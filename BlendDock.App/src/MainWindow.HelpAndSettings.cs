@@ -664,8 +664,8 @@ public partial class MainWindow
             return;
         }
 
-        await SaveSettingsPanelAsync();
         e.Handled = true;
+        await SaveSettingsPanelAsync();
     }
 
 }

@@ -65,8 +65,8 @@ public partial class MainWindow
         // the selection it reached.
         if (e.Key == Key.Escape && isGlobalSearchActive)
         {
-            await ExitGlobalSearchAsync(navigateToSelection: true);
             e.Handled = true;
+            await ExitGlobalSearchAsync(navigateToSelection: true);
             return;
         }
 
